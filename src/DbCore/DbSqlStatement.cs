@@ -1,0 +1,167 @@
+using System;
+using System.Linq;
+
+namespace Cydemex.TalroZa.Server.DbCore
+{
+    #region SQL Query class
+
+    /// <summary>
+    /// Innehåller data för att definiera resultatet av en databasfrågan.
+    /// </summary>
+    public class DbSqlStatement
+    {
+        private string _sqlText;
+        private DbParam[] _params;
+        private string _tableName;
+
+        /// <summary>
+        /// SQL Query som ska representeras av denna klass 
+        /// </summary>
+        /// <param name="query">SQL Queryn som ska anropas</param>
+        /// <param name="parameters">Parametrar för den SQL query som ska anropas</param>
+        public DbSqlStatement(string query, DbParam[] parameters)
+        {
+            _sqlText = query;
+            _params = parameters;            
+           
+        }
+        
+        ///<summary>
+        ///SQL Sats som ska representeras av denna klass
+        ///</summary>
+        ///<param name="sqlStatement">SQL-satsen/queryn som ska anropas</param>
+        public DbSqlStatement(string sqlStatement)
+                                :this(sqlStatement,new DbParam[0])
+        {
+        }
+
+
+
+        /// <summary>
+        /// SQL Query i textform.
+        /// </summary>
+        public string SqlText
+        {
+            get
+            {
+                if (_sqlText == null)
+                    throw new Exception("Den angivna SQL frågan kunde inte hittas.");
+                else
+                    return _sqlText;
+            }
+            set
+            {
+                _sqlText = value;
+            }
+        }
+
+        /// <summary>
+        /// Parametrar som ska skickas med förfrågningarna. I denna array skrivs samtliga parametrar för den angivna SQL-frågan.
+        /// </summary>
+        public DbParam[] Parameters
+        {
+            get
+            {
+                return _params;
+            }
+            set
+            {
+                _params = value;
+            }
+        }
+
+        /// <summary>
+        /// Ger möjlighet att kontrollera om SQL-Frågan ändrar data i den relaterade databasen
+        /// </summary>
+        public virtual bool IsModifyStatement
+        {
+            get
+            {
+                // When a ModifyStatementsWithoutLogging scope with enable=true is innermost on
+                // this thread, every statement reports false here, so no INSERT, UPDATE or DELETE
+                // is treated as modifying.
+                if (!ModifyStatementsWithoutLogging.ModifyStatementsEnabled)
+                {
+                    // Only the first six characters are compared, so a statement with leading
+                    // whitespace or one starting with WITH or MERGE is never classed as modifying.
+                    string s = Tools.Misc.StringTools.Left(this.SqlText, 6).ToUpper();
+
+                    if ((s == "INSERT") || (s == "UPDATE") || (s == "DELETE"))
+                        return true;
+                }
+                return false;
+            }
+        }
+
+      
+        /// <summary>
+        /// Databastabell(namn) som tillhör SQL-satsen. Ev parenteser ska inkluderas. 
+        /// </summary>
+        public virtual string TableName
+        {
+            get
+            {
+                if (_tableName == null)
+                {
+
+                    // Searches the whole upper-cased text, so "UPDATE" found anywhere, even inside
+                    // a column name or string literal, wins over INSERT INTO and DELETE FROM.
+                    string s = this.SqlText.ToUpper();
+                    int iStart, iStop;
+                    iStart = s.IndexOf("UPDATE");
+                    if (iStart >= 0)
+                        iStart += 6;
+                    else
+                    {
+                        iStart = s.IndexOf("INSERT INTO");
+                        if (iStart >= 0)
+                            iStart += 11;
+                        else
+                        {
+                            iStart = s.IndexOf("DELETE FROM");
+                            if (iStart >= 0)
+                                iStart += 11;
+                        }
+                    }
+
+                    if (iStart >= 0)
+                    {
+                        // Skips two characters past the keyword so the space right after it isn't
+                        // taken as the end of the name; with no further space the text runs to the
+                        // next-to-last character.
+                        iStop = s.IndexOf(" ", iStart + 2);
+                        if (iStop < 0)
+                            iStop = s.Length - 1;
+                        // Keeps only letters, digits, brackets and underscores, so a schema dot or
+                        // quotes are dropped: "UPDATE [dbo].[T] SET" gives "[dbo][T]".
+                        this._tableName = (from x in this.SqlText.Substring(iStart + 1, iStop - iStart)
+                                           where
+                                       (char.IsLetterOrDigit(x) || x == '[' || x == ']' || x == '_')
+                                           select x).SelectToString();
+                    }
+                    else
+                        this._tableName = string.Empty;
+                   
+                }
+               
+                // The result is cached on first read, so changing SqlText afterwards does not
+                // change TableName.
+                return this._tableName;
+            }
+        }
+    }
+
+    #endregion
+
+    public static class ExtensionMethodsDbSqlQueryString
+    {
+        /// <summary>
+        /// Wraps the string as a statement with an empty parameter array.
+        /// </summary>
+        public static DbSqlStatement ToSqlStatement(this string expresion)
+        {
+            return new DbSqlStatement(expresion);
+        }
+    }
+
+}

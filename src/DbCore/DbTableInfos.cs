@@ -1,0 +1,199 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Collections.Specialized;
+using System.Data;
+
+using Cydemex.TalroZa.Tools;
+using Cydemex.TalroZa.Server.Transactions;
+
+namespace Cydemex.TalroZa.Server.DbCore
+{
+	/// <summary>
+	/// Lazy map of table or view infos for one database, filtered to a single table type.
+	/// </summary>
+	public class DbTableInfos
+	{
+		private DbDatabase _Database;
+		private DbTableType _TableType;
+		private Dictionary<string, DbTableInfo> _TableInfos;
+		private HybridDictionary _TempTableInfos;
+
+		public DbTableInfo this[string TableName]
+		{
+			get
+			{
+				lock (this)
+				{
+					_Create(TableName);
+					// _Create may add nothing when the name is unknown, so the lookup returns null
+					// instead of throwing.
+					return _TableInfos.ContainsKey(TableName) ? _TableInfos[TableName] : null;
+				}
+			}
+		}
+
+		public DbTableInfo this[DbRecordFactory RecordFactory]
+		{
+			get
+			{
+				lock (this)
+				{
+					if (RecordFactory == null)
+						return null;
+
+					// Factory-based infos are kept apart from the name-keyed map and keyed
+					// case-insensitively by table name.
+					DbTableInfo tableInfo = _TempTableInfos[RecordFactory.TableName] as DbTableInfo;
+
+					if (tableInfo == null)
+					{
+						tableInfo = new DbTableInfo(_Database, RecordFactory);
+						_TempTableInfos.Add(RecordFactory.TableName, tableInfo);
+					}
+
+					return tableInfo;
+				}
+			}
+		}
+
+		public int Count
+		{
+			get
+			{
+				lock (this)
+				{
+					// Count and Keys force a full load, which only happens while the map is still
+					// null.
+					_PreloadTableInfos();
+					return _TableInfos.Count;
+				}
+			}
+		}
+
+		public ICollection Keys
+		{
+			get
+			{
+				lock (this)
+				{
+					_PreloadTableInfos();
+					return _TableInfos.Keys;
+				}
+			}
+		}
+
+		/// <summary>
+		/// This public entry point does not take the lock that the other members use.
+		/// </summary>
+		public void PreloadTableInfos()
+		{
+			_PreloadTableInfos();
+		}
+
+		public DbTableType TableType
+		{
+			get
+			{
+				return _TableType;
+			}
+		}
+
+		private void _PreloadTableInfos()
+		{
+			// If _Create has already made the map, the full list is never loaded and Count
+			// reflects only names looked up so far.
+			if (_TableInfos == null)
+			{
+				using (TransactionScope txs = new TransactionScope(TransactionScopeOption.Suppress))
+				{
+					using (IDbConnection conn = DataConnectionManager.GetConnection(_Database))
+					{
+						conn.Open();
+						IDbCommand cmd = conn.CreateCommand();
+						cmd.CommandText = "exec sp_tables_rowset;2 @table_schema, @table_type";
+						cmd.AddParameter("@table_schema", DbType.String, DBNull.Value, 256);
+
+						if (_TableType == DbTableType.Table)
+							cmd.AddParameter("@table_type", DbType.String, "TABLE", 2 * 255);
+						else
+							cmd.AddParameter("@table_type", DbType.String, "VIEW", 2 * 255);
+
+						using (IDataReader rd = cmd.ExecuteKeyInfo(CommandBehavior.SingleResult | CommandBehavior.SequentialAccess))
+						{
+							int SchemaOrdinal = rd.GetOrdinal("TABLE_SCHEMA");
+							int TableNameOrdinal = rd.GetOrdinal("TABLE_NAME");
+
+							_TableInfos = new Dictionary<string, DbTableInfo>();
+
+							while (rd.Read())
+							{
+								string Schema = rd.GetString(SchemaOrdinal);
+								string TableName = rd.GetString(TableNameOrdinal);
+
+								// Keys are bare table names, so the same name in two schemas makes
+								// Add throw.
+								_TableInfos.Add(TableName, new DbTableInfo(_Database, Schema, TableName, _TableType));
+							}
+						}
+					}
+					txs.Complete();
+				}
+			}
+
+		}
+
+		/// <summary>
+		/// Looks up one name and adds the rows found; an unknown name adds nothing and is queried
+		/// again on every access.
+		/// </summary>
+		private void _Create(string s)
+		{
+			if (_TableInfos == null)
+				_TableInfos = new Dictionary<string, DbTableInfo>();
+
+			// This dictionary is case-sensitive, so a name differing only in case triggers a new
+			// query whose Add can throw on a duplicate.
+			if (_TableInfos.ContainsKey(s))
+				return;
+
+			using (TransactionScope txs = new TransactionScope(TransactionScopeOption.Suppress))
+			{
+				using (IDbConnection conn = DataConnectionManager.GetConnection(_Database))
+				{
+					conn.Open();
+					IDbCommand cmd = conn.CreateCommand();
+					cmd.CommandText = "exec sp_tables_rowset @table";
+					cmd.AddParameter("@table", DbType.String, s, 256);
+
+					using (IDataReader rd = cmd.ExecuteKeyInfo(CommandBehavior.SingleResult | CommandBehavior.SequentialAccess))
+					{
+						int SchemaOrdinal = rd.GetOrdinal("TABLE_SCHEMA");
+						int TableNameOrdinal = rd.GetOrdinal("TABLE_NAME");
+
+						while (rd.Read())
+						{
+							string Schema = rd.GetString(SchemaOrdinal);
+							string TableName = rd.GetString(TableNameOrdinal);
+
+							_TableInfos.Add(TableName, new DbTableInfo(_Database, Schema, TableName, _TableType));
+						}
+					}
+				}
+				txs.Complete();
+			}
+		}
+
+		public bool Contains(string TableName)
+		{
+			return this[TableName] != null;
+		}
+
+		public DbTableInfos(DbDatabase Database, DbTableType TableType)
+		{
+			_TempTableInfos = new HybridDictionary(true);
+			_Database = Database;
+			_TableType = TableType;
+		}
+	}
+}
