@@ -107,7 +107,7 @@ namespace Cydemex.TalroZa.Server.DbCore
 			currentTransaction = transaction;
 
 			//Skapa anslutning med rätt typ
-			this.connection = DataConnectionManager.CreateDbConnection(this.dataConnectionManager.DbCoreConnection.DbDatabase);
+			this.connection = DataConnectionManager.ConstructConnection(this.dataConnectionManager.DbCoreConnection.DbDatabase);
 
 			//Öppna den
 				connection.Open();
@@ -186,7 +186,7 @@ namespace Cydemex.TalroZa.Server.DbCore
 				}
 				connection.Close();
 				// The manager is told only after the connection is closed.
-				dataConnectionManager.transComplete(currentTransaction);
+				dataConnectionManager.OnTransactionDisposed(currentTransaction);
 			}
 		}
 		/// <summary>
@@ -210,13 +210,13 @@ namespace Cydemex.TalroZa.Server.DbCore
 			{
 				cmd.CommandText = Sql;
 				SQLStatementHelper.AddParameters(cmd, Parameters);
-				return AdoHelper.ExecuteNonQuery(cmd);
+				return DbSqlFacade.ExecuteCommandNonQueryWinApiTimer(cmd);
 			}
 		}
 		internal int ExecSQL(IDbCommand cmd, bool RequireLogging)
 		{
 			if (RequireLogging) EnsureLogginIsRegistered();
-			return AdoHelper.ExecuteNonQuery(cmd);
+			return DbSqlFacade.ExecuteCommandNonQueryWinApiTimer(cmd);
 		}
 
 		internal bool LoggingRegistered { get { return hasInfoBeenSent; } }
@@ -243,7 +243,7 @@ namespace Cydemex.TalroZa.Server.DbCore
 		public int ExecuteReader(IDbCommand cmd, CommandBehavior Behavior, ReadRowDelegate RowReader, bool RequireLogging)
 		{
 			if (RequireLogging) EnsureLogginIsRegistered();
-			return AdoHelper.ExecuteReader(cmd, Behavior, RowReader);
+			return DbSqlFacade.ExecuteReaderCommandBehaviorMethodWinApiTimer(cmd, Behavior, RowReader);
 		}
 
 		public int ExecuteReader(IDbCommand cmd, ReadRowDelegate RowReader, bool RequireLogging, params DbParam[] Parameters)
@@ -272,13 +272,13 @@ namespace Cydemex.TalroZa.Server.DbCore
 			{
 				cmd.CommandText = sql;
 				SQLStatementHelper.AddParameters(cmd, Parameters);
-				return AdoHelper.ExecuteScalar(cmd);
+				return DbSqlFacade.ExecuteScalarWinApiTimer(cmd);
 			}
 		}
 		internal object ExecuteScalar(IDbCommand cmd, bool RequireLogging)
 		{
 			if (RequireLogging) EnsureLogginIsRegistered();
-			return AdoHelper.ExecuteScalar(cmd);
+			return DbSqlFacade.ExecuteScalarWinApiTimer(cmd);
 		}
 		/// <summary>
 		/// Utför kommando mot databasen. Anslutningen används
@@ -321,7 +321,7 @@ namespace Cydemex.TalroZa.Server.DbCore
 			using (IDbCommand cmd = CreateNewCommand())
 			{
 				cmd.CommandText = sql;
-				using (IDataReader oReader = AdoHelper.ExecuteReader(cmd, Behavior))
+				using (IDataReader oReader = DbSqlFacade.ExecuteReaderCommandBehavior(cmd, Behavior))
 				{
 					// A null name leaves the table's existing name unchanged; an empty string
 					// replaces it.
@@ -380,7 +380,7 @@ namespace Cydemex.TalroZa.Server.DbCore
 			{
 				cmd.CommandText = sql;
 				SQLStatementHelper.AddParameters(cmd, Parameters);
-				using (IDataReader oReader = AdoHelper.ExecuteReader(cmd, CommandBehavior.SingleResult | CommandBehavior.SequentialAccess))
+				using (IDataReader oReader = DbSqlFacade.ExecuteReaderCommandBehavior(cmd, CommandBehavior.SingleResult | CommandBehavior.SequentialAccess))
 				{
 					dataTable.Load(oReader);
 				}
@@ -394,7 +394,7 @@ namespace Cydemex.TalroZa.Server.DbCore
 			using (IDbCommand cmd = CreateNewCommand())
 			{
 				SqlStatement.SetupCommand(cmd);
-				AdoHelper.ExecuteNonQuery(cmd);
+				DbSqlFacade.ExecuteCommandNonQueryWinApiTimer(cmd);
 				return SqlStatement.ReturnValue;
 			}
 		}
@@ -409,7 +409,7 @@ namespace Cydemex.TalroZa.Server.DbCore
 
 			// DeriveParameters asks the server for the procedure's parameter list. In SqlClient a
 			// return-value parameter comes first in that list.
-			AdoHelper.DeriveParameters(spCmd);
+			DbSqlFacade.GetProcedureParameters(spCmd);
 
 			// dbKorrGU becomes 1 once the return-value parameter has been seen. It shifts later
 			// indexes so that parameterValues[0] maps to the first real parameter. Example:
@@ -429,7 +429,7 @@ namespace Cydemex.TalroZa.Server.DbCore
 				}
 			}
 
-			AdoHelper.ExecuteNonQuery(spCmd);
+			DbSqlFacade.ExecuteCommandNonQueryWinApiTimer(spCmd);
 
 			dbKorrGU = 0;
 			foreach (IDataParameter param in spCmd.Parameters)
@@ -461,12 +461,12 @@ namespace Cydemex.TalroZa.Server.DbCore
 			//call sp for return values
 			spCmd.CommandText = sql;
 			spCmd.CommandType = CommandType.StoredProcedure;
-			AdoHelper.DeriveParameters(spCmd);
+			DbSqlFacade.GetProcedureParameters(spCmd);
 			// Each name must match a derived parameter name exactly, including the @ prefix; a
 			// name not in the list throws. prms must not be null.
 			foreach (DbParam prm in prms)
 				(spCmd.Parameters[prm.ParameterName] as IDbDataParameter).Value = prm.Value;
-			AdoHelper.ExecuteNonQuery(spCmd);
+			DbSqlFacade.ExecuteCommandNonQueryWinApiTimer(spCmd);
 		}
 
 

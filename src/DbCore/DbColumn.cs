@@ -130,7 +130,7 @@ namespace Cydemex.TalroZa.Server.DbCore
         // Constructors
         // --------------------------------------
 
-        internal DbColumn(DataRow RowSchema, Int32 ColumnIndex, DbTableInfo.ColumnDefaultManager columnDefaults)
+        internal DbColumn(DataRow RowSchema, Int32 ColumnIndex, DbTableInfo._ColumnInfos columnDefaults)
         {
             this.m_Index = ColumnIndex;
             this.m_Name = RowSchema["ColumnName"] as String;
@@ -210,7 +210,7 @@ namespace Cydemex.TalroZa.Server.DbCore
             }
             // Columns with no default entry get hasDefault false and an empty DefaultValue, never
             // null.
-            DbTableInfo.ColumnDefault defaultManager = columnDefaults == null ? null : columnDefaults[m_Name];
+            DbTableInfo._ColumnInfo defaultManager = columnDefaults == null ? null : columnDefaults[m_Name];
             if (defaultManager != null)
             {
                 this.hasDefault = defaultManager.HasDefault;

@@ -161,7 +161,7 @@ namespace Cydemex.TalroZa.Server.DbCore
         // Constructors
         // --------------------------------------
 
-        internal DbColumns(DataTable TableSchema, DbTableInfo.ColumnDefaultManager columnDefaults)
+        internal DbColumns(DataTable TableSchema, DbTableInfo._ColumnInfos columnDefaults)
         {
             if (TableSchema != null)
             {

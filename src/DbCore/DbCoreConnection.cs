@@ -212,7 +212,7 @@ namespace Cydemex.TalroZa.Server.DbCore
         {
             using (var dataConnection = dataConnectionManager.GetDataConnection())
             {
-                return dataConnection.ExecStoredProc(ProcedureName, ref parameters, RequireLogging);
+                return dataConnection.RunStoredProcedure(ProcedureName, ref parameters, RequireLogging);
             }
         }
 
@@ -220,7 +220,7 @@ namespace Cydemex.TalroZa.Server.DbCore
         {
             using (var dataConnection = dataConnectionManager.GetDataConnection())
             {
-                dataConnection.ExecStoredProcDbParams(ProcedureName, parameters, RequireLogging);
+                dataConnection.RunStoredProcedure(ProcedureName, parameters, RequireLogging);
             }
         }
 
@@ -357,7 +357,7 @@ namespace Cydemex.TalroZa.Server.DbCore
 
         public void ReloadStatus()
         {
-            DbDatabase.ReloadStatus();
+            DbDatabase.Initialize();
         }
 
     }

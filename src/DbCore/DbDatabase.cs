@@ -142,7 +142,7 @@ namespace Cydemex.TalroZa.Server.DbCore
             // Suppressing the ambient transaction keeps these metadata reads out of any
             // transaction the caller has open.
             using (var sc = new TransactionScope(TransactionScopeOption.Suppress))
-            using (IDbConnection connection = DataConnectionManager.GetConnection(m_connectionString))
+            using (IDbConnection connection = DataConnectionManager.ConstructConnection(m_connectionString))
             {
                 connection.Open();
                 using (IDbCommand cmd = connection.CreateCommand())
@@ -189,7 +189,7 @@ namespace Cydemex.TalroZa.Server.DbCore
         {
             using (var sc = new TransactionScope(TransactionScopeOption.Suppress))
             {
-                using (IDbConnection connection = DataConnectionManager.GetConnection(m_connectionString))
+                using (IDbConnection connection = DataConnectionManager.ConstructConnection(m_connectionString))
                 {
                     connection.Open();
                     using (IDbCommand cmd = connection.CreateCommand())
@@ -230,7 +230,7 @@ namespace Cydemex.TalroZa.Server.DbCore
 
         bool IsPendingLogActive()
         {
-            using (IDbConnection connection = DataConnectionManager.GetConnection(m_connectionString))
+            using (IDbConnection connection = DataConnectionManager.ConstructConnection(m_connectionString))
             {
                 connection.Open();
                 IDbCommand cmd = connection.CreateCommand();
@@ -258,7 +258,7 @@ namespace Cydemex.TalroZa.Server.DbCore
             // is called sc2.
             using (var sc = new TransactionScope(TransactionScopeOption.Suppress))
             {
-                using (IDbConnection connection = DataConnectionManager.GetConnection(this))
+                using (IDbConnection connection = DataConnectionManager.ConstructConnection(this))
                 {
                     connection.Open();
                     IDbCommand cmd = connection.CreateCommand();

@@ -37,7 +37,7 @@ namespace Cydemex.TalroZa.Server.DbCore
         	FKTableName = ForeignTableName;
             using (var sc = new Transactions.TransactionScope(Transactions.TransactionScopeOption.Suppress))
             {
-                using (IDbConnection connection = DataConnectionManager.GetConnection(Database))
+                using (IDbConnection connection = DataConnectionManager.ConstructConnection(Database))
                 {
                     connection.Open();
                     IDbCommand cmd = connection.CreateCommand();
@@ -97,7 +97,7 @@ namespace Cydemex.TalroZa.Server.DbCore
             m_dependentTables = new List<DbDependentTable>();
             using (var sc = new Transactions.TransactionScope(Transactions.TransactionScopeOption.Suppress))
             {
-                using (IDbConnection connection = DataConnectionManager.GetConnection(Database))
+                using (IDbConnection connection = DataConnectionManager.ConstructConnection(Database))
                 {
                     connection.Open();
                     IDbCommand cmd = connection.CreateCommand();

@@ -281,7 +281,7 @@ namespace Cydemex.TalroZa.Server.DbCore
 		/// <returns></returns>
 		protected virtual int GetRowNumberFromFactory(Object[] key)
 		{
-			return recordFactory.GetRowNumber(freeSql, dbJoinType, tableJoin, orderBy, pageSize, key, parameters);
+			return recordFactory.GetRowIndex(freeSql, dbJoinType, tableJoin, orderBy, pageSize, key, parameters);
 		}
 
 		#endregion

@@ -65,7 +65,7 @@ namespace Cydemex.TalroZa.Server.DbCore
 			{
 				using (TransactionScope txs = new TransactionScope(TransactionScopeOption.Suppress))
 				{
-					using (IDbConnection conn = DataConnectionManager.GetConnection(_Database))
+					using (IDbConnection conn = DataConnectionManager.ConstructConnection(_Database))
 					{
 						conn.Open();
 						IDbCommand cmd = conn.CreateCommand();

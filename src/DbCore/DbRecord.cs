@@ -745,11 +745,11 @@ namespace Cydemex.TalroZa.Server.DbCore
               oStatement.Append(col.Name + "=" + paramName);
               // The identity values come from the current data, which may already hold changed
               // values.
-              DbCommandHelper.AddParameter(command, paramName, col, this.m_Data.GetValueAsObject(col.ColumnIndex));
+              DbSqlFacade.AddParameter(command, paramName, col, this.m_Data.GetValueAsObject(col.ColumnIndex));
             }
             command.CommandText = oStatement.ToString();
 
-            IDataReader reader = DbCommandHelper.ExecuteReader(command, CommandBehavior.SingleResult | CommandBehavior.SingleRow | CommandBehavior.SequentialAccess);
+            IDataReader reader = DbSqlFacade.ExecuteReaderCommandBehavior(command, CommandBehavior.SingleResult | CommandBehavior.SingleRow | CommandBehavior.SequentialAccess);
             try
             {
               if (reader.Read())
@@ -859,7 +859,7 @@ namespace Cydemex.TalroZa.Server.DbCore
               value = this.m_UndoBuffer.GetValueAsObject(index);
           // A null value is sent as DBNull.Value.
           if (value == null) value = DBNull.Value;
-          (prms[DbCommandHelper.GetParameterName(cols[index].Name, isKeys)] as IDataParameter).Value = value;
+          (prms[DbSqlFacade.GetKeyName(cols[index].Name, isKeys)] as IDataParameter).Value = value;
         }
       }
     }
@@ -879,7 +879,7 @@ namespace Cydemex.TalroZa.Server.DbCore
       if (!IsError)
       {
         // Only a delete without error takes the record out of its record set.
-        if (IsDeleted) m_Recordset.RemoveRecord(this);
+        if (IsDeleted) m_Recordset.RemoveThisRecord(this);
         this.m_UndoBuffer = null;
         this.m_FieldChanged = null;
         m_Flags = RecordFlags.None;

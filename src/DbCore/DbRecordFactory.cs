@@ -354,6 +354,14 @@ namespace Cydemex.TalroZa.Server.DbCore
 		}
 
 		/// <summary>
+		/// The factory's own extra condition on what it selects; none in the base.
+		/// </summary>
+		public virtual string BeforeSelect_AddCondition()
+		{
+			return string.Empty;
+		}
+
+		/// <summary>
 		/// Loads a DbRecordset from an array of Conditions.
 		/// </summary>
 		/// <param name="Conditions">An array of conditions. A condition consists of a columnnumber,
@@ -400,10 +408,10 @@ namespace Cydemex.TalroZa.Server.DbCore
 			// IgnoreQuery gives a recordset without a query. It is given its connection and
 			// columns afterwards, in the two steps that follow.
 			var dbrecordset = CreateDbRecordset(this, DbRecordset.CreateEmptyFlags.IgnoreQuery);
-			dbrecordset.SetConnection(this);
+			dbrecordset.SetRecordFactory(this);
 			// The columns come from the table info of this factory's database, so no rows need to
 			// be read.
-			dbrecordset.InitializeColumns(m_DbCoreConnection.DbDatabase.TableInfos[this].Columns);
+			dbrecordset.SetColumnInfo(m_DbCoreConnection.DbDatabase.TableInfos[this].Columns);
 			return dbrecordset;
 		}
 
@@ -414,8 +422,8 @@ namespace Cydemex.TalroZa.Server.DbCore
 		public DbRecordset CreateEmptyRecordset(DbRecordFactory RecordFactory, DbColumns Columns)
 		{
 			var dbrecordset = CreateDbRecordset(this, DbRecordset.CreateEmptyFlags.IgnoreQuery);
-			dbrecordset.SetConnection(RecordFactory);
-			dbrecordset.InitializeColumns(Columns);
+			dbrecordset.SetRecordFactory(RecordFactory);
+			dbrecordset.SetColumnInfo(Columns);
 			return dbrecordset;
 		}
 
@@ -549,7 +557,7 @@ namespace Cydemex.TalroZa.Server.DbCore
 			if (keyValues == null || keyValues.Length == 0)
 				throw new System.Exception("The key has no value");
 	
-			IPageingProvider provider = PageingProviderFactory.GetProvider(DbCoreConnection.DbDatabase.Version);
+			IPageingProvider provider = DbPageingProviderFactory.ProviderFor(DbCoreConnection.DbDatabase.Version);
 			// The first "where" found in sourceSql, ignoring case, is taken as the start of the
 			// filter. A match at position 0 is ignored.
 			int iIdx = sourceSql.IndexOf("where", System.StringComparison.InvariantCultureIgnoreCase);

@@ -53,7 +53,7 @@ namespace Cydemex.TalroZa.Server.DbCore
 				if(i > 0) builder.Append(" AND ");
 				builder.Append(col.Name);
 				builder.Append("=");
-				builder.Append(DbCommandHelper.Parametername(col.Name, true));
+				builder.Append(DbSqlFacade.GetKeyName(col.Name, true));
 				
 			}
 
@@ -92,7 +92,7 @@ namespace Cydemex.TalroZa.Server.DbCore
 		private void DeleteRecord(DbRecord Record)
 		{
 			Record.FireOnBeforeDelete();
-			if(!Record.DeleteRecord(this.m_CoreConnection.GetDbEvents()))
+			if(!Record.DeleteRecord(this.m_CoreConnection.GetDataConnectionManager()))
 			{
 				this.CanSave();
 
@@ -105,10 +105,10 @@ namespace Cydemex.TalroZa.Server.DbCore
                         this.m_DeleteCommand = this.m_DataConnection.CreateNewCommand();
                         this.m_DeleteCommand.CommandText = "DELETE FROM " + this.m_RecordFactory.SchemaTableName + " WHERE " + this.m_Where;
                         this.InitSave(this.m_DeleteCommand);
-                        DbCommandHelper.PrepareCommand(this.m_DeleteCommand);// We need to prepare the command since it will be executed multiple times
+                        DbSqlFacade.PrepareCommandWinApiTimer(this.m_DeleteCommand);// We need to prepare the command since it will be executed multiple times
                     }
                     Record.WriteToParameters(this.m_DeleteCommand.Parameters, this.m_IdentityColumns, true, -1);
-                    this.m_DataConnection.ExecuteNonQuery(this.m_DeleteCommand, true);
+                    this.m_DataConnection.ExecSQL(this.m_DeleteCommand, true);
 				}
 			}
 			Record.FireOnAfterDelete();
@@ -142,7 +142,7 @@ namespace Cydemex.TalroZa.Server.DbCore
 		private void UpdateRecord(DbRecord Record)
 		{
 			Record.FireOnBeforeUpdate();
-			if(!Record.UpdateRecord(this.m_CoreConnection.GetDbEvents()))
+			if(!Record.UpdateRecord(this.m_CoreConnection.GetDataConnectionManager()))
 			{
 				this.CanSave();
 
@@ -158,12 +158,12 @@ namespace Cydemex.TalroZa.Server.DbCore
 					for(int i=0;i<columnCount;i++)
 					{
 						DbColumn column = this.m_Columns[updateFields[i]];
-						string paramName = DbCommandHelper.Parametername(column.Name, false);
+						string paramName = DbSqlFacade.GetKeyName(column.Name, false);
 						if(i > 0) set.Append(", ");
 						set.Append(column.Name);
 						set.Append("=");
 						set.Append(paramName);
-                        DbCommandHelper.AddParameter(command, paramName, column);
+                        DbSqlFacade.AddParameter(command, paramName, column);
 					}
 					command.CommandText = "UPDATE " + this.m_RecordFactory.SchemaTableName + " SET " + set.ToString() + " WHERE " + this.m_Where;
 					
@@ -171,7 +171,7 @@ namespace Cydemex.TalroZa.Server.DbCore
 					Record.WriteToParameters(command.Parameters, this.m_IdentityColumns, true, -1);
 					Record.WriteToParameters(command.Parameters, updateFields, false, -1);
 					
-					this.m_DataConnection.ExecuteNonQuery(command, true);
+					this.m_DataConnection.ExecSQL(command, true);
 				}
 
 			}
@@ -181,7 +181,7 @@ namespace Cydemex.TalroZa.Server.DbCore
 		private void InsertRecord(DbRecord Record)
 		{	
 			Record.FireOnBeforeInsert();
-			if(!Record.InsertRecord(this.m_CoreConnection.GetDbEvents()))
+			if(!Record.InsertRecord(this.m_CoreConnection.GetDataConnectionManager()))
 			{
 				this.CanSave();
 				
@@ -199,7 +199,7 @@ namespace Cydemex.TalroZa.Server.DbCore
 
 				// The delegate captures defaultFields, so it sees the identity bit that is set
 				// further down.
-				ReadRowDelegate readRowWithDefaultFields = delegate(IDataReader rdr) { Record.LoadFromReader(rdr, defaultFields); };
+				ReadRowDelegate readRowWithDefaultFields = delegate(IDataReader rdr) { Record.ReadFromRecord(rdr, defaultFields); };
 				
 				// Each name gets a leading ", " so it follows the identity expression in the
 				// trailing SELECT, e.g. ", Created, Status".
@@ -236,9 +236,9 @@ namespace Cydemex.TalroZa.Server.DbCore
 								
 								string paramName;
 								if(columnindex == identityColumn)
-									paramName = DbCommandHelper.Parametername("tempid", false);
+									paramName = DbSqlFacade.GetKeyName("tempid", false);
 								else
-									paramName = DbCommandHelper.Parametername(currentColumn.Name, false);
+									paramName = DbSqlFacade.GetKeyName(currentColumn.Name, false);
 								
 								if(columnnames.Length > 0)
 								{
@@ -252,7 +252,7 @@ namespace Cydemex.TalroZa.Server.DbCore
 								// The identity placeholder is declared inside the batch, so no
 								// command parameter is added for it.
 								if(columnindex != identityColumn)
-									DbCommandHelper.AddParameter(command, paramName, currentColumn);
+									DbSqlFacade.AddParameter(command, paramName, currentColumn);
 							}
 						}
 						
@@ -338,7 +338,7 @@ namespace Cydemex.TalroZa.Server.DbCore
                         }
                         else
                         {
-                            dc.ExecuteNonQuery(command, true);
+                            dc.ExecSQL(command, true);
                         }
                     }
 				}
@@ -418,7 +418,7 @@ namespace Cydemex.TalroZa.Server.DbCore
 						record.SetErrorException(e);
 					}
 					// Runs for every record, whether it was saved, was unchanged or failed.
-					record.AfterSave();
+					record.CleanUp();
 
 					record.FireOnSaveCompleted();
 				}
@@ -431,7 +431,7 @@ namespace Cydemex.TalroZa.Server.DbCore
 			finally
 			{	
                     if(this.m_DataConnection != null)
-                        this.m_DataConnection.Dispose();
+                        ((IDisposable)this.m_DataConnection).Dispose();
 			}
 		}
 
@@ -444,7 +444,7 @@ namespace Cydemex.TalroZa.Server.DbCore
 			for(int i=0;i<this.m_IdentityColumns.Length;i++)
 			{
 				DbColumn column = this.m_Columns[this.m_IdentityColumns[i]];
-                DbCommandHelper.AddParameter(command, DbCommandHelper.Parametername(column.Name, true), column);
+                DbSqlFacade.AddParameter(command, DbSqlFacade.GetKeyName(column.Name, true), column);
 			}
 		}
 

@@ -125,7 +125,7 @@ namespace Cydemex.TalroZa.Server.DbCore
                 {
                     // The provider type is chosen from the database version. It is created once
                     // and kept, and the count query reuses it.
-                    pageingProvider = PageingProviderFactory.CreateProvider(dbCoreConnection.DbDatabase.Version);
+                    pageingProvider = DbPageingProviderFactory.ProviderFor(dbCoreConnection.DbDatabase.Version);
                 }
                 return pageingProvider;
             }
@@ -359,7 +359,7 @@ namespace Cydemex.TalroZa.Server.DbCore
         /// <param name="CreateColumns">If true the Columns information will be created from the SchemaTable of the sql results</param>
         private void FillUpRecordsWithData(IDbCommand selectCommand, BitArray LoadedColumns, bool CreateColumns)
         {
-            using (IDataReader reader = DbUtility.ExecuteReader(selectCommand,
+            using (IDataReader reader = DbSqlFacade.ExecuteReaderCommandBehavior(selectCommand,
                 CommandBehavior.SingleResult | CommandBehavior.SequentialAccess))
             {
                 if (CreateColumns)
@@ -415,10 +415,10 @@ namespace Cydemex.TalroZa.Server.DbCore
             // When an existing data connection was given, it is used and is not closed by
             // CloseDataConnection.
             DataConnection dn = GetDataConnection();
-            // With logging required, a transaction is opened on the data connection before the
+            // With logging required, the user is registered on the data connection before the
             // select runs.
             if (RequireLogging)
-                dn.CreateTransaction();
+                dn.EnsureLogginIsRegistered();
             try
             {
                 IDbCommand cmd = dn.CreateNewCommand();
@@ -452,7 +452,7 @@ namespace Cydemex.TalroZa.Server.DbCore
 
             DataConnection dn = GetDataConnection();
             if (RequireLogging)
-                dn.CreateTransaction();
+                dn.EnsureLogginIsRegistered();
             try
             {				
                 using (IDbCommand selectCommand = dn.CreateNewCommand())
@@ -476,7 +476,7 @@ namespace Cydemex.TalroZa.Server.DbCore
 
             DataConnection dn = GetDataConnection();
             if (RequireLogging)
-                dn.CreateTransaction();
+                dn.EnsureLogginIsRegistered();
             try
             {
                 using (IDbCommand selectCommand = dn.CreateNewCommand())
@@ -503,7 +503,7 @@ namespace Cydemex.TalroZa.Server.DbCore
 
             DataConnection dn = GetDataConnection();
             if (RequireLogging)
-                dn.CreateTransaction();
+                dn.EnsureLogginIsRegistered();
             try
             {
                 // Sorts the caller's array in place. The select list and the loaded-column bits
@@ -535,7 +535,7 @@ namespace Cydemex.TalroZa.Server.DbCore
             InitializeDbCoreRecordset(RecordFactory.DbCoreConnection);
             DataConnection dn = GetDataConnection();
             if (RequireLogging)
-                dn.CreateTransaction();
+                dn.EnsureLogginIsRegistered();
             try
             {
                 // Sorted in place for the same reason. Columns must not be null here, and the
@@ -574,7 +574,7 @@ namespace Cydemex.TalroZa.Server.DbCore
             InitializeDbCoreRecordset(RecordFactory.DbCoreConnection);
             DataConnection dn = GetDataConnection();
             if (RequireLogging)
-                dn.CreateTransaction();
+                dn.EnsureLogginIsRegistered();
             try
             {
                 // This command is not disposed here, unlike the commands in the other overloads.
@@ -604,7 +604,7 @@ namespace Cydemex.TalroZa.Server.DbCore
                         {
                             sb.Append("=");
                             sb.Append(pname);
-                            DbUtility.AddParameter(cmd, pname, Columns[Conditions[x].index], vl);
+                            DbSqlFacade.AddParameter(cmd, pname, Columns[Conditions[x].index], vl);
                         }
                         else
                             sb.Append(" IS NULL");
@@ -664,7 +664,7 @@ namespace Cydemex.TalroZa.Server.DbCore
             this.existingDataConnection = ExistingDataConnection;
             DataConnection dn = GetDataConnection();
             if (RequireLogging)
-                dn.CreateTransaction();
+                dn.EnsureLogginIsRegistered();
             try
             {
                 // The records are loaded under the caller's existing connection when one is given,
@@ -1021,7 +1021,7 @@ namespace Cydemex.TalroZa.Server.DbCore
             {
                 // SQL Server errors are printed and then rethrown unchanged. Other exceptions pass
                 // through without being printed.
-                DbUtility.PrintSqlExceptions(sqlEx);
+                DbSqlFacade.PrintSqlExceptions(sqlEx);
                 throw;
             }
         }

@@ -221,6 +221,15 @@ namespace Cydemex.TalroZa.Server.DbCore
             return m_Records;
         }
 
+        /// <summary>
+        /// A new list of the records that are new, changed or deleted. It is not the live list,
+        /// because CleanUp removes deleted records from the recordset while the saver walks it.
+        /// </summary>
+        internal List<DbRecord> m_NewAndChanged()
+        {
+            return m_Records.FindAll(delegate(DbRecord record) { return record.IsChanged; });
+        }
+
         internal void SignalFieldChanged(int Index)
         {
             if (m_Indexes != null)

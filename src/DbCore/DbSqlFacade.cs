@@ -381,6 +381,14 @@ namespace Cydemex.TalroZa.Server.DbCore
             return stb.ToString();
         }
 
+        /// <summary>
+        /// Writes the SQL Server errors of the exception to the event log.
+        /// </summary>
+        internal static void PrintSqlExceptions(SqlException sqle)
+        {
+            CydemexEventLog.EventLogWriteError(SqlExceptionToString(sqle));
+        }
+
         private static object ExecuteCommandScalar(IDbCommand cmd)
         {
             try

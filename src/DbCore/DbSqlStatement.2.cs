@@ -71,7 +71,7 @@ namespace Cydemex.TalroZa.Server.DbCore
     /// Base for anything that can configure an IDbCommand and report a return value after it has
     /// run.
     /// </summary>
-    public abstract class DbSqlStatement
+    public partial class DbSqlStatement
     {
         protected DbParam[] m_Params;
 
@@ -87,9 +87,24 @@ namespace Cydemex.TalroZa.Server.DbCore
         /// </summary>
         public DbSqlStatement() : this((DbParam[])null) { }
 
-        public abstract object ReturnValue { get; }
+        /// <summary>
+        /// Plain SQL text has no return value.
+        /// </summary>
+        public virtual object ReturnValue
+        {
+            get { return null; }
+        }
 
-        public abstract void SetupCommand(IDbCommand cmd);
+        /// <summary>
+        /// Sets the command up with this statement's own text and parameters.
+        /// </summary>
+        public virtual void SetupCommand(IDbCommand cmd)
+        {
+            cmd.CommandText = SqlText;
+            cmd.CommandType = System.Data.CommandType.Text;
+
+            SQLStatementHelper.AddParameters(cmd, Parameters);
+        }
     }
 
     /// <summary>

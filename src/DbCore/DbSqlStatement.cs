@@ -8,10 +8,9 @@ namespace Cydemex.TalroZa.Server.DbCore
     /// <summary>
     /// Innehåller data för att definiera resultatet av en databasfrågan.
     /// </summary>
-    public class DbSqlStatement
+    public partial class DbSqlStatement
     {
         private string _sqlText;
-        private DbParam[] _params;
         private string _tableName;
 
         /// <summary>
@@ -22,7 +21,7 @@ namespace Cydemex.TalroZa.Server.DbCore
         public DbSqlStatement(string query, DbParam[] parameters)
         {
             _sqlText = query;
-            _params = parameters;            
+            m_Params = parameters;            
            
         }
         
@@ -62,11 +61,11 @@ namespace Cydemex.TalroZa.Server.DbCore
         {
             get
             {
-                return _params;
+                return m_Params;
             }
             set
             {
-                _params = value;
+                m_Params = value;
             }
         }
 
@@ -161,6 +160,14 @@ namespace Cydemex.TalroZa.Server.DbCore
         public static DbSqlStatement ToSqlStatement(this string expresion)
         {
             return new DbSqlStatement(expresion);
+        }
+
+        /// <summary>
+        /// Joins the characters into one string.
+        /// </summary>
+        public static string SelectToString(this System.Collections.Generic.IEnumerable<char> characters)
+        {
+            return new string(characters.ToArray());
         }
     }
 

@@ -77,7 +77,7 @@ namespace Cydemex.TalroZa.Server.DbCore
 							// any caller's transaction.
 							using (TransactionScope txs = new TransactionScope(TransactionScopeOption.Suppress))
 							{
-								using (IDbConnection conn = DataConnectionManager.GetConnection(_Database))
+								using (IDbConnection conn = DataConnectionManager.ConstructConnection(_Database))
 								{
 									conn.Open();
 									_ColumnInfos ColumnInfo = new _ColumnInfos(conn, Schema, TableName);
@@ -148,7 +148,7 @@ namespace Cydemex.TalroZa.Server.DbCore
 					{
 						using (TransactionScope txs = new TransactionScope(TransactionScopeOption.Suppress))
 						{
-							using (IDbConnection conn = DataConnectionManager.GetConnection(_Database))
+							using (IDbConnection conn = DataConnectionManager.ConstructConnection(_Database))
 							{
 								conn.Open();
 								IDbCommand cmd = conn.CreateCommand();
@@ -352,6 +352,18 @@ namespace Cydemex.TalroZa.Server.DbCore
 					// Closed in finally because this reader is not in a using block and the
 					// connection is reused right afterwards.
 					rd.Close();
+				}
+			}
+
+			/// <summary>
+			/// A column with no row in the rowset gives null.
+			/// </summary>
+			public new _ColumnInfo this[string columnName]
+			{
+				get
+				{
+					_ColumnInfo Info;
+					return TryGetValue(columnName, out Info) ? Info : null;
 				}
 			}
 		}

@@ -107,7 +107,7 @@ namespace Cydemex.TalroZa.Server.DbCore
 			{
 				using (TransactionScope txs = new TransactionScope(TransactionScopeOption.Suppress))
 				{
-					using (IDbConnection conn = DataConnectionManager.GetConnection(_Database))
+					using (IDbConnection conn = DataConnectionManager.ConstructConnection(_Database))
 					{
 						conn.Open();
 						IDbCommand cmd = conn.CreateCommand();
@@ -159,7 +159,7 @@ namespace Cydemex.TalroZa.Server.DbCore
 
 			using (TransactionScope txs = new TransactionScope(TransactionScopeOption.Suppress))
 			{
-				using (IDbConnection conn = DataConnectionManager.GetConnection(_Database))
+				using (IDbConnection conn = DataConnectionManager.ConstructConnection(_Database))
 				{
 					conn.Open();
 					IDbCommand cmd = conn.CreateCommand();

@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Data;
 using System.Text;
-using Cydemex.TalroZa.Common.Constants;
 using Cydemex.TalroZa.Server.Common;
 using Cydemex.TalroZa.Server.Common.Exceptions;
 
@@ -229,26 +228,26 @@ namespace Cydemex.TalroZa.Server.DbCore
 					switch (p.ColumnType)
 					{
 						case ColumnTypes.DbString:
-							DbCommandHelper.CreateParameter(cmd, p.ParameterName, DbType.AnsiString, p.Value, p.Length);
+							DbSqlFacade.AddParameter(cmd, p.ParameterName, DbType.AnsiString, p.Value, p.Length);
 							break;
 						case ColumnTypes.DbInteger:
-							DbCommandHelper.CreateParameter(cmd, p.ParameterName, DbType.Int32, p.Value, -1);
+							DbSqlFacade.AddParameter(cmd, p.ParameterName, DbType.Int32, p.Value, -1);
 							break;
 						case ColumnTypes.DbDouble:
-							DbCommandHelper.CreateParameter(cmd, p.ParameterName, DbType.Double, p.Value, -1);
+							DbSqlFacade.AddParameter(cmd, p.ParameterName, DbType.Double, p.Value, -1);
 							break;
 						case ColumnTypes.DbDateTime:
-							DbCommandHelper.CreateParameter(cmd, p.ParameterName, DbType.DateTime, p.Value, -1);
+							DbSqlFacade.AddParameter(cmd, p.ParameterName, DbType.DateTime, p.Value, -1);
 							break;
 						case ColumnTypes.DbBinary:
-							DbCommandHelper.CreateParameter(cmd, p.ParameterName, DbType.Binary, p.Value, -1);
+							DbSqlFacade.AddParameter(cmd, p.ParameterName, DbType.Binary, p.Value, -1);
 							break;
 						case ColumnTypes.DbBoolean:
-							DbCommandHelper.CreateParameter(cmd, p.ParameterName, DbType.Boolean, p.Value, -1);
+							DbSqlFacade.AddParameter(cmd, p.ParameterName, DbType.Boolean, p.Value, -1);
 							break;
 						// Column types without a case are sent as DbType.Object.
 						default:
-							DbCommandHelper.CreateParameter(cmd, p.ParameterName, DbType.Object, p.Value, -1);
+							DbSqlFacade.AddParameter(cmd, p.ParameterName, DbType.Object, p.Value, -1);
 							break;
 					}
 				}

@@ -304,7 +304,7 @@ namespace Cydemex.TalroZa.Server.TempTables
                 // object is then discarded, and the table is looked up or created again under the
                 // generated name.
                 tt = new TempTable(this.dataConnection, string.Empty, tableType, false);
-                tableDefinition = tt.AdjustDefinitionName(tableDefinition);
+                tableDefinition = tt.PrepareTableDefinition(tableDefinition);
                 tableName = tt.Name;
                 if (tableName.Length == 0)
                 {

@@ -393,7 +393,7 @@ namespace Cydemex.TalroZa.Server.TempTables
 			if (originalName == String.Empty)
 				throw new ArgumentException("Temptabell kan inte skapas, namn är inte giltigt");
 
-			columns.Initialize(connection);
+			columns.buildFromSelect(connection);
 
 			// An existing table is kept unless allowOverwrite is set; in that case it is dropped
 			// and created again.

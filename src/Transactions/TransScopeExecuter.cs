@@ -20,7 +20,7 @@ namespace Cydemex.TalroZa.Server.Transactions
 		/// <param name="transScopeObject">
 		/// Föregående transaktionsobjekt, null om nytt
 		/// </param>
-		public static void prepareTransScope(TransactionLevel serTransactionLevel, TransObject transObject,
+		public static void prepareTransScope(TransactionLevel serTransactionLevel, TransactionalObject transObject,
 			TransactionLevel transactionLevel, ref TransactionScopedObject transScopeObject)
 		{
 			// Objects are bound only when the level passed in does not exceed the object's own

@@ -15,7 +15,7 @@ namespace Cydemex.TalroZa.Server.Transactions
 		List<SavedField> savedFields;//observera: null
 		Transaction transaction;
 
-		public TransactionScopedObject(Transaction transaction, TransObject transObject)
+		public TransactionScopedObject(Transaction transaction, TransactionalObject transObject)
 		{
 			this.transaction = transaction;
 			this.obj = transObject;

@@ -36,7 +36,7 @@ namespace Cydemex.TalroZa.Server.Transactions
 			this.m_ScopeOption = scopeOption;
 			this.m_Completed = false;
             this.m_Disposed = false;
-			TransactionManager.BeginTransaction(this);
+			TransactionManager.AddScope(this);
 		}
 		
 		public TransactionScope() : this(TransactionScopeOption.Required)
@@ -63,9 +63,9 @@ namespace Cydemex.TalroZa.Server.Transactions
                 try
                 {
                     if (this.m_Completed) 
-                        TransactionManager.CommitTransaction(this);
+                        TransactionManager.ExitCurrentTransactionScopeCommit(this);
                     else 
-                        TransactionManager.RollbackTransaction(this);
+                        TransactionManager.ExitCurrentTransactionScopeRollback(this);
                 }
                 finally
                 {

@@ -4,10 +4,10 @@ namespace Cydemex.TalroZa.Server.Transactions
   /// Base for objects whose state is tracked by the transaction manager; it holds this object's
   /// node and the level it is sensitive to.
   /// </summary>
-  public class TransactionalObject : ITransactableObject
+  public class TransactionalObject : ITransactionListener
   {
 
-    private TransactionNode m_TransactionNode;
+    private TransactionScopedObject m_TransactionNode;
     private TransactionLevel m_SensitiveLevel;
 
     protected TransactionalObject(TransactionLevel transactionSensitiveLevel)
@@ -27,7 +27,7 @@ namespace Cydemex.TalroZa.Server.Transactions
     /// </summary>
     protected void CheckTransaction(TransactionLevel transactionSensitiveLevel)
     {
-      TransactionManager.CheckTransaction(transactionSensitiveLevel, this, m_SensitiveLevel, ref m_TransactionNode);
+      TransScopeExecuter.prepareTransScope(transactionSensitiveLevel, this, m_SensitiveLevel, ref m_TransactionNode);
     }
 
     protected void CheckTransaction()
@@ -35,19 +35,19 @@ namespace Cydemex.TalroZa.Server.Transactions
       CheckTransaction(TransactionLevel.Full);
     }
 
-    #region ITransactableObject Members
+    #region ITransactionListener Members
 
     /// <summary>
     /// On commit or abort the manager releases or rolls back the node through the same ref field.
     /// </summary>
-    void ITransactableObject.TransactionCommitted()
+    void ITransactionListener.TransactionCommitted()
     {
-      TransactionManager.CleanTransactionNode(ref m_TransactionNode);
+      TransScopeExecuter.clearTransScope(ref m_TransactionNode);
     }
 
-    void ITransactableObject.TransactionAborted()
+    void ITransactionListener.TransactionAborted()
     {
-      TransactionManager.AbortTransactionNode(ref m_TransactionNode);
+      TransScopeExecuter.discardTransObject(ref m_TransactionNode);
     }
 
     #endregion
