@@ -964,6 +964,8 @@ namespace Cydemex.TalroZa.Server.DbCore
     }
     internal virtual void FireOnFieldChanged(int index)
     {
+      // The recordset's search indexes on this column must be sorted again.
+      m_Recordset.SignalFieldChanged(index);
       foreach (IDbRecordEvents listner in m_EventListners)
       {
         listner.OnFieldChanged(this, index);

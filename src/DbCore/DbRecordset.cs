@@ -1068,6 +1068,9 @@ namespace Cydemex.TalroZa.Server.DbCore
             CheckTransaction(TransactionLevel.Full);
             DbRecord dr = recordFactory != null ? recordFactory.CreateDbRecord(this) : new DbRecord(this);
             this.m_Records.Add(dr);
+            if (m_Indexes != null)
+                foreach (RecordIndex index in m_Indexes)
+                    index.RecordAdded(dr);
             return dr;
         }
 
