@@ -170,11 +170,17 @@ namespace Cydemex.TalroZa.Server.DbCore
 					{
 						int SchemaOrdinal = rd.GetOrdinal("TABLE_SCHEMA");
 						int TableNameOrdinal = rd.GetOrdinal("TABLE_NAME");
+						int TableTypeOrdinal = rd.GetOrdinal("TABLE_TYPE");
 
 						while (rd.Read())
 						{
 							string Schema = rd.GetString(SchemaOrdinal);
 							string TableName = rd.GetString(TableNameOrdinal);
+
+							// The rowset lists every type; only this collection's type is kept, as
+							// in _PreloadTableInfos.
+							if (rd.GetString(TableTypeOrdinal) != (_TableType == DbTableType.Table ? "TABLE" : "VIEW"))
+								continue;
 
 							_TableInfos.Add(TableName, new DbTableInfo(_Database, Schema, TableName, _TableType));
 						}

@@ -483,7 +483,8 @@ namespace System.Data.SqlClient
             Token previous = null;
             foreach (Token token in tokens)
             {
-                bool glue = previous != null && (previous.IsSymbol(".") || token.IsSymbol("."));
+                bool glue = previous != null && (previous.IsSymbol(".") || token.IsSymbol(".") || previous.IsSymbol("(") || token.IsSymbol(")")
+                    || token.IsSymbol(",") || (token.IsSymbol("(") && previous.Kind == TokenKind.Word));
                 if (previous != null && !glue) sql.Append(' ');
                 switch (token.Kind)
                 {
