@@ -1,0 +1,78 @@
+using System;
+using System.Linq;
+using Cydemex.TalroZa.Server.DbCore;
+using Xunit;
+
+namespace Cydemex.TalroZa.Server.Tests
+{
+    /// <summary>Job 5: typed loading through a record factory.</summary>
+    public class LoadingTests
+    {
+        private static string[] Names(DbRecordset rs)
+        {
+            return rs.Cast<DbRecord>().Select(r => r.GetAsString(Item.NAME)).ToArray();
+        }
+
+        [Fact]
+        public void LoadRecordsetFiltersAndOrders()
+        {
+            using (var db = new TestDatabase(Item.Create))
+            {
+                Item.Insert(db.Connection, "b", 1, "a", 1, "c", 2);
+                TableRecordset rs = Item.Factory(db.Connection).LoadRecordset("CATEGORY = @C", "NAME DESC", new DbParam("C", ColumnTypes.DbInteger, 1));
+                Assert.Equal(new[] { "b", "a" }, Names(rs));
+                Assert.Equal(2.5, rs[1].GetAsDouble(Item.AMOUNT));
+            }
+        }
+
+        [Fact]
+        public void LoadConditionalTakesColumnValuePairs()
+        {
+            using (var db = new TestDatabase(Item.Create))
+            {
+                Item.Insert(db.Connection, "b", 1, "a", 1, "c", 2, "n", DBNull.Value);
+                TableFactory f = Item.Factory(db.Connection);
+                Assert.Equal(new[] { "b", "a" }, Names(f.LoadConditional(new[] { new CVal(Item.CATEGORY, 1) }, new[] { new OBVal(Item.NAME, OBEnum.adcDesc) })));
+                Assert.Equal(new[] { "n" }, Names(f.LoadConditional(new[] { new CVal(Item.CATEGORY, null) })));
+                Assert.Equal(new[] { "a", "b" }, Names(f.CreateDbRecordset(f, new object[] { Item.CATEGORY, 1 }, new object[] { Item.NAME, OBEnum.adcAsc })));
+                Assert.Throws<DbCoreException>(() => f.CreateDbRecordset(f, new object[] { Item.CATEGORY }, null));
+            }
+        }
+
+        [Fact]
+        public void ColumnsNotLoadedAreLoadedOnFirstRead()
+        {
+            using (var db = new TestDatabase(Item.Create))
+            {
+                Item.Insert(db.Connection, "a", 7);
+                TableRecordset rs = Item.Factory(db.Connection).LoadRecordset(new[] { Item.NAME, Item.ID }, "SELECT {COLUMNS} FROM {TABLE} WHERE NAME = @N", new DbParam("N", ColumnTypes.DbString, "a"));
+                Assert.True(rs[0].GetDataVector().GetIsNull(Item.CATEGORY));
+                Assert.Equal(7, rs[0].GetAsLong(Item.CATEGORY));
+                Assert.Equal("a", rs[0].GetAsString(Item.NAME));
+            }
+        }
+
+        [Fact]
+        public void StatementCountDeleteAndEmptyRecordset()
+        {
+            using (var db = new TestDatabase(Item.Create))
+            {
+                Item.Insert(db.Connection, "a", 1, "b", 2, "c", 2);
+                TableFactory f = Item.Factory(db.Connection);
+                DbParam two = new DbParam("C", ColumnTypes.DbInteger, 2);
+                Assert.Equal(new[] { "b", "c" }, Names(f.LoadRecordset(new DbSqlStatement("SELECT * FROM ITEM WHERE CATEGORY = @C ORDER BY NAME", new[] { two }))));
+                Assert.Equal(3, f.GetCount());
+                Assert.Equal(2, f.GetCount("CATEGORY = @C", two));
+                f.Delete("CATEGORY = @C", two);
+                Assert.Equal(1, f.GetCount());
+
+                TableRecordset empty = f.CreateEmptyRecordset();
+                Assert.Empty(empty);
+                Assert.Equal(7, empty.Columns.Count);
+                empty.Add().SetAsString(Item.NAME, "d");
+                empty.Save();
+                Assert.Equal(2, f.GetCount());
+            }
+        }
+    }
+}
