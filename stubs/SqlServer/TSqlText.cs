@@ -288,7 +288,6 @@ namespace System.Data.SqlClient
                         bool union = previous != null && (previous.Is("UNION") || previous.Is("ALL") || previous.Is("EXCEPT") || previous.Is("INTERSECT"));
                         if (word == "SELECT" && (union || (kind == "INSERT" && !values))) { }
                         else if (word == "SET" && kind == "UPDATE" && !set) set = true;
-                        else if (word == "DELETE" && previous != null && previous.Is("ON")) { }
                         else break;
                     }
                 }
