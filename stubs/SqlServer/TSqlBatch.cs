@@ -26,7 +26,7 @@ namespace System.Data.SqlClient
 
         private readonly SqlConnection m_Connection;
         private readonly int m_Timeout;
-        private readonly bool m_SchemaOnly, m_SingleRow, m_SingleResult;
+        private readonly bool m_SchemaOnly, m_SingleRow, m_SingleResult, m_KeyInfo;
         private readonly List<ResultSet> m_Results = new List<ResultSet>();
         private int m_RecordsAffected = -1;
         private int m_RowCount;
@@ -38,6 +38,7 @@ namespace System.Data.SqlClient
             m_SchemaOnly = (behavior & CommandBehavior.SchemaOnly) != 0;
             m_SingleRow = (behavior & CommandBehavior.SingleRow) != 0;
             m_SingleResult = (behavior & CommandBehavior.SingleResult) != 0;
+            m_KeyInfo = (behavior & CommandBehavior.KeyInfo) != 0;
         }
 
         public static string VariableName(string name)
@@ -144,7 +145,7 @@ namespace System.Data.SqlClient
             }
             if (m_SingleResult && m_Results.Count > 1)
                 m_Results.RemoveRange(1, m_Results.Count - 1);
-            return new SqlDataReader(m_Results, m_RecordsAffected, true);
+            return new SqlDataReader(m_Results, m_RecordsAffected, m_KeyInfo);
         }
 
         /// <summary>A variable holds the parameter's value as the parameter's type would send it.</summary>

@@ -3,7 +3,6 @@ using System.Data.SqlClient;
 using System.Diagnostics;
 using System.Text;
 using System.Threading;
-using System.Threading.Tasks;
 using Cydemex.TalroZa.Server.Common;
 using Cydemex.TalroZa.Server.DbCore;
 using Cydemex.TalroZa.Server.Transactions;
@@ -53,9 +52,13 @@ namespace Cydemex.TalroZa.Server.Tests
                 try
                 {
                     Barrier barrier = new Barrier(2);
-                    Task<SqlException> first = Task.Run(() => ReadThenUpdate(db, barrier, "first"));
-                    Task<SqlException> second = Task.Run(() => ReadThenUpdate(db, barrier, "second"));
-                    SqlException[] results = { first.Result, second.Result };
+                    SqlException[] results = new SqlException[2];
+                    Thread first = new Thread(() => results[0] = ReadThenUpdate(db, barrier, "first"));
+                    Thread second = new Thread(() => results[1] = ReadThenUpdate(db, barrier, "second"));
+                    first.Start();
+                    second.Start();
+                    first.Join();
+                    second.Join();
                     SqlException victim = results[0] ?? results[1];
                     Assert.NotNull(victim);
                     Assert.True(results[0] == null || results[1] == null);

@@ -33,6 +33,7 @@ namespace Cydemex.TalroZa.Server.Tests
         public void Dispose()
         {
             Connection.Dispose();
+            Directory.Delete(Folder, true);
         }
     }
 }
