@@ -82,12 +82,6 @@ namespace System.Data.SqlClient
             SqlDbType = dbType;
         }
 
-        public SqlParameter(string parameterName, object value)
-        {
-            ParameterName = parameterName;
-            Value = value;
-        }
-
         /// <summary>True when a type was given; otherwise the value decides how it is sent.</summary>
         internal bool HasType { get { return m_DbTypeSet; } }
 

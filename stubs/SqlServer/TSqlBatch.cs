@@ -223,11 +223,6 @@ namespace System.Data.SqlClient
                     return;
                 case "RETURN":
                     throw new ReturnSignal { Value = t.Count > 1 ? Convert.ToInt32(Scalar(t.GetRange(1, t.Count - 1), env)) : 0 };
-                case "PRINT":
-                    return;
-                case "RAISERROR":
-                    List<List<Token>> args = TSqlText.SplitTopLevel(t, 2, t.Count - 1, ",");
-                    throw new SqlException(50000, Convert.ToString(Scalar(args[0], env)), env.Procedure, null);
                 case "DROP":
                     if (t.Count > 2 && (t[1].Is("PROCEDURE") || t[1].Is("PROC")))
                     {
@@ -235,14 +230,11 @@ namespace System.Data.SqlClient
                         return;
                     }
                     break;
-                case "TRUNCATE":
-                    t = new List<Token> { Raw("DELETE FROM") }.Concat(t.Skip(2)).ToList();
-                    break;
                 case "INSERT":
                     if (t.Count > 1 && !t[1].Is("INTO"))
                         t = new List<Token> { t[0], Raw("INTO") }.Concat(t.Skip(1)).ToList();
                     break;
-                case "UPDATE": case "DELETE": case "CREATE": case "ALTER":
+                case "UPDATE": case "DELETE": case "CREATE":
                     break;
                 default:
                     throw new SqlException(156, "Incorrect syntax near the keyword '" + t[0].Text + "'.", env.Procedure, null);
@@ -253,7 +245,7 @@ namespace System.Data.SqlClient
             if (first == "CREATE" && t[1].Is("TABLE"))
                 rewritten = TSqlText.CreateTable(rewritten);
             int changes = Sql(TSqlText.Emit(rewritten), Variables(rewritten), env, null);
-            if (first == "INSERT" || first == "UPDATE" || first == "DELETE" || first == "TRUNCATE")
+            if (first == "INSERT" || first == "UPDATE" || first == "DELETE")
             {
                 m_RowCount = changes;
                 m_RecordsAffected = Math.Max(m_RecordsAffected, 0) + changes;
@@ -307,14 +299,7 @@ namespace System.Data.SqlClient
 
         private void RunExec(List<Token> t, Env env)
         {
-            int p = 1;
-            string returnTarget = null;
-            if (t.Count > 3 && t[1].Kind == TokenKind.Variable && t[2].IsSymbol("="))
-            {
-                returnTarget = t[1].Text;
-                p = 3;
-            }
-            int nameEnd = p;
+            int nameEnd = 1;
             while (nameEnd + 1 < t.Count && t[nameEnd + 1].IsSymbol(".")) nameEnd += 2;
             string name = t[nameEnd].Text;
             List<KeyValuePair<string, object>> args = new List<KeyValuePair<string, object>>();
@@ -338,15 +323,13 @@ namespace System.Data.SqlClient
                 args.Add(new KeyValuePair<string, object>(parameter, value.Count == 1 && value[0].Is("DEFAULT") ? null : Scalar(value, env) ?? DBNull.Value));
             }
             Dictionary<string, object> outputs;
-            int result = CallProcedure(name, args, out outputs);
+            CallProcedure(name, args, out outputs);
             foreach (KeyValuePair<string, string> target in outputTargets)
             {
                 object value;
                 if (outputs.TryGetValue(target.Key, out value))
                     env.Vars[target.Value] = value;
             }
-            if (returnTarget != null)
-                env.Vars[returnTarget] = result;
         }
 
         // ----------------------------------------------------------------------------------------

@@ -68,7 +68,7 @@ namespace System.Data.SqlClient
         private static readonly HashSet<string> StatementStarts = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
         {
             "SELECT", "INSERT", "UPDATE", "DELETE", "SET", "DECLARE", "IF", "ELSE", "BEGIN", "END", "RETURN",
-            "EXEC", "EXECUTE", "CREATE", "DROP", "ALTER", "PRINT", "RAISERROR", "TRUNCATE"
+            "EXEC", "EXECUTE", "CREATE", "DROP"
         };
 
         private static readonly HashSet<string> TableHints = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
@@ -426,7 +426,7 @@ namespace System.Data.SqlClient
                     i++;
                     continue;
                 }
-                if ((token.Is("DATEADD") || token.Is("DATEDIFF")) && call && i + 2 < input.Count && input[i + 2].Kind == TokenKind.Word)
+                if (token.Is("DATEADD") && call && i + 2 < input.Count && input[i + 2].Kind == TokenKind.Word)
                 {
                     t.Add(token);
                     t.Add(next);
