@@ -113,8 +113,10 @@ namespace Cydemex.TalroZa.Server.Tests
                     rs[0].SetAsString(Item.NAME, "changed");
                     rs[1].Delete(false);
                     rs.Add();
-                    Assert.NotNull(db.Connection.GetTableInfo("ITEM").Columns);
+                    db.Connection.ExecSQL("CREATE TABLE NEWT (A int)", false);
+                    Assert.Null(db.Connection.GetTableInfo("NEWT"));
                 }
+                Assert.Null(db.Connection.GetTableInfo("NEWT"));
                 Assert.Equal(2, rs.Count);
                 Assert.Equal("a", rs[0].GetAsString(Item.NAME));
                 Assert.False(rs[0].IsChanged);
