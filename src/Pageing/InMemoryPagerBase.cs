@@ -78,11 +78,6 @@ namespace Cydemex.TalroZa.Common.Pageing
             pageSize = PageSize;
         }
 
-        public int PageSize
-        {
-            get { return pageSize; }
-        }
-
         public int Count
         {
             get { return adaptor.Count; }

@@ -16,7 +16,6 @@ namespace System.Data.SqlClient
             { "sp_tables_rowset;2", new[] { "@table_schema", "@table_type" } },
             { "sp_columns_rowset;1", new[] { "@table_name", "@table_schema", "@column_name" } },
             { "sp_primary_keys_rowset;1", new[] { "@table_name", "@table_schema" } },
-            { "sp_procedures_rowset;1", new[] { "@procedure_name", "@group_number", "@procedure_schema" } },
             { "sp_procedures_rowset;2", new[] { "@procedure_schema" } },
             { "sp_procedure_params_rowset;1", new[] { "@procedure_name", "@group_number", "@procedure_schema", "@parameter_name" } },
             { "sp_foreign_keys_rowset;1", new[] { "@pk_table_name", "@pk_table_schema", "@foreignkey_tab_name", "@foreignkey_tab_schema" } },
@@ -91,8 +90,7 @@ namespace System.Data.SqlClient
                     string table = TSqlText.ObjectName(Arg("@table_name"));
                     if (dbo)
                         foreach (object[] row in TableInfo(table))
-                            if (Matches(Arg("@column_name"), (string)row[0]))
-                                result.Rows.Add(new object[] { table, row[0], Convert.ToInt32(row[5]) + 1, row[3] != null, row[3] == null ? null : "(" + row[3] + ")" });
+                            result.Rows.Add(new object[] { table, row[0], Convert.ToInt32(row[5]) + 1, row[3] != null, row[3] == null ? null : "(" + row[3] + ")" });
                     return result;
                 }
                 case "sp_primary_keys_rowset;1":
@@ -104,12 +102,11 @@ namespace System.Data.SqlClient
                             result.Rows.Add(new object[] { table, row[0], Convert.ToInt32(row[4]) });
                     return result;
                 }
-                case "sp_procedures_rowset;1":
                 case "sp_procedures_rowset;2":
                 {
                     ResultSet result = Result("PROCEDURE_SCHEMA", typeof(string), "PROCEDURE_NAME", typeof(string), "PROCEDURE_TYPE", typeof(short));
                     foreach (object[] row in Rows("SELECT name FROM __standin_procedures ORDER BY name", null))
-                        if (dbo && Matches(Arg("@procedure_name"), (string)row[0]))
+                        if (dbo)
                             result.Rows.Add(new object[] { "dbo", row[0] + ";1", (short)3 });
                     return result;
                 }
@@ -127,8 +124,7 @@ namespace System.Data.SqlClient
                         SqlType type = SqlType.Parse(parameters[i].Value);
                         short direction = i == 0 ? (short)4 : outputs[i - 1] ? (short)2 : (short)1;
                         bool numeric = type.Precision != 255 && type.ClrType != typeof(DateTime);
-                        if (Matches(Arg("@parameter_name"), parameters[i].Key))
-                            result.Rows.Add(new object[] { parameters[i].Key, (short)i, direction, DataType(type.Name), type.Name,
+                        result.Rows.Add(new object[] { parameters[i].Key, (short)i, direction, DataType(type.Name), type.Name,
                                 numeric ? (object)type.Precision : null, numeric && type.ClrType == typeof(decimal) ? (object)type.Scale : null });
                     }
                     return result;
@@ -137,7 +133,7 @@ namespace System.Data.SqlClient
                 {
                     ResultSet result = Result("PK_TABLE_NAME", typeof(string), "PK_COLUMN_NAME", typeof(string), "FK_TABLE_NAME", typeof(string), "FK_COLUMN_NAME", typeof(string));
                     string pkTable = TSqlText.ObjectName(Arg("@pk_table_name"));
-                    string fkTable = Arg("@foreignkey_tab_name") ?? Arg("@fk_table_name");
+                    string fkTable = Arg("@foreignkey_tab_name");
                     foreach (object[] table in Rows(UserTables + " AND type = 'table' ORDER BY name", null))
                     {
                         if (!dbo || !Matches(fkTable, (string)table[0]))
@@ -168,11 +164,10 @@ namespace System.Data.SqlClient
                 case "money": return 6;
                 case "bit": return 11;
                 case "tinyint": return 17;
-                case "bigint": return 20;
                 case "binary": case "varbinary": case "image": return 128;
                 case "char": case "varchar": case "text": return 129;
                 case "decimal": case "numeric": return 131;
-                case "datetime": case "smalldatetime": case "date": return 135;
+                case "datetime": return 135;
                 default: return 130;
             }
         }

@@ -76,10 +76,13 @@ namespace System.Data.SqlClient
 
         public SqlParameter() { }
 
+        /// <summary>The library names SqlDbType.Int only.</summary>
         public SqlParameter(string parameterName, SqlDbType dbType)
         {
+            if (dbType != SqlDbType.Int)
+                throw new NotSupportedException(dbType.ToString());
             ParameterName = parameterName;
-            SqlDbType = dbType;
+            DbType = DbType.Int32;
         }
 
         /// <summary>True when a type was given; otherwise the value decides how it is sent.</summary>
@@ -89,50 +92,6 @@ namespace System.Data.SqlClient
         {
             get { return m_DbType; }
             set { m_DbType = value; m_DbTypeSet = true; }
-        }
-
-        public SqlDbType SqlDbType
-        {
-            get
-            {
-                switch (m_DbType)
-                {
-                    case DbType.Int16: return SqlDbType.SmallInt;
-                    case DbType.Int32: return SqlDbType.Int;
-                    case DbType.Int64: return SqlDbType.BigInt;
-                    case DbType.Byte: return SqlDbType.TinyInt;
-                    case DbType.Boolean: return SqlDbType.Bit;
-                    case DbType.DateTime: return SqlDbType.DateTime;
-                    case DbType.Decimal: return SqlDbType.Decimal;
-                    case DbType.Double: return SqlDbType.Float;
-                    case DbType.Single: return SqlDbType.Real;
-                    case DbType.Binary: return SqlDbType.VarBinary;
-                    case DbType.AnsiString: return SqlDbType.VarChar;
-                    case DbType.AnsiStringFixedLength: return SqlDbType.Char;
-                    case DbType.StringFixedLength: return SqlDbType.NChar;
-                    default: return SqlDbType.NVarChar;
-                }
-            }
-            set
-            {
-                switch (value)
-                {
-                    case SqlDbType.SmallInt: DbType = DbType.Int16; break;
-                    case SqlDbType.Int: DbType = DbType.Int32; break;
-                    case SqlDbType.BigInt: DbType = DbType.Int64; break;
-                    case SqlDbType.TinyInt: DbType = DbType.Byte; break;
-                    case SqlDbType.Bit: DbType = DbType.Boolean; break;
-                    case SqlDbType.DateTime: case SqlDbType.SmallDateTime: case SqlDbType.Date: DbType = DbType.DateTime; break;
-                    case SqlDbType.Decimal: case SqlDbType.Money: DbType = DbType.Decimal; break;
-                    case SqlDbType.Float: DbType = DbType.Double; break;
-                    case SqlDbType.Real: DbType = DbType.Single; break;
-                    case SqlDbType.VarBinary: case SqlDbType.Binary: case SqlDbType.Image: DbType = DbType.Binary; break;
-                    case SqlDbType.VarChar: case SqlDbType.Text: DbType = DbType.AnsiString; break;
-                    case SqlDbType.Char: DbType = DbType.AnsiStringFixedLength; break;
-                    case SqlDbType.NChar: DbType = DbType.StringFixedLength; break;
-                    default: DbType = DbType.String; break;
-                }
-            }
         }
 
         public override ParameterDirection Direction { get; set; } = ParameterDirection.Input;

@@ -25,13 +25,13 @@ namespace System.Data.SqlClient
 
         public string DataSource { get { return Get("Data Source"); } set { this["Data Source"] = value; } }
         public string InitialCatalog { get { return Get("Initial Catalog"); } set { this["Initial Catalog"] = value; } }
-        public string UserID { get { return Get("User ID"); } set { this["User ID"] = value; } }
-        public string Password { get { return Get("Password"); } set { this["Password"] = value; } }
-        public int PacketSize { get { return int.Parse(Get("Packet Size")); } set { this["Packet Size"] = value; } }
-        public bool PersistSecurityInfo { get { return bool.Parse(Get("Persist Security Info")); } set { this["Persist Security Info"] = value; } }
-        public string ApplicationName { get { return Get("Application Name"); } set { this["Application Name"] = value; } }
-        public int ConnectTimeout { get { return int.Parse(Get("Connect Timeout")); } set { this["Connect Timeout"] = value; } }
-        public string WorkstationID { get { return Get("Workstation ID"); } set { this["Workstation ID"] = value; } }
+        public string UserID { set { this["User ID"] = value; } }
+        public string Password { set { this["Password"] = value; } }
+        public int PacketSize { set { this["Packet Size"] = value; } }
+        public bool PersistSecurityInfo { set { this["Persist Security Info"] = value; } }
+        public string ApplicationName { set { this["Application Name"] = value; } }
+        public int ConnectTimeout { set { this["Connect Timeout"] = value; } }
+        public string WorkstationID { set { this["Workstation ID"] = value; } }
     }
 
     public sealed class SqlConnection : DbConnection

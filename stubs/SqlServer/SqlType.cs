@@ -51,9 +51,9 @@ namespace System.Data.SqlClient
                 case "char": case "varchar": case "nchar": case "nvarchar":
                     if (args.Length == 0) length = 1;
                     return Make(name, typeof(string), length, NotApplicable, NotApplicable, name + "(" + length + ")");
-                case "text": case "ntext": case "sysname":
-                    return Make(name, typeof(string), name == "sysname" ? 128 : int.MaxValue, NotApplicable, NotApplicable, name);
-                case "datetime": case "smalldatetime": case "date": case "datetime2":
+                case "text":
+                    return Make(name, typeof(string), int.MaxValue, NotApplicable, NotApplicable, name);
+                case "datetime":
                     return Make(name, typeof(DateTime), 8, 23, 3, name);
                 case "decimal": case "numeric":
                     short precision = args.Length > 0 ? short.Parse(args[0].Trim()) : (short)18;

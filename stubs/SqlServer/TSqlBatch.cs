@@ -72,13 +72,8 @@ namespace System.Data.SqlClient
             double n = Convert.ToDouble(number, CultureInfo.InvariantCulture);
             switch (Convert.ToString(part).ToLowerInvariant())
             {
-                case "year": case "yy": case "yyyy": value = value.AddYears((int)n); break;
-                case "month": case "mm": case "m": value = value.AddMonths((int)n); break;
-                case "day": case "dd": case "d": value = value.AddDays(n); break;
-                case "hour": case "hh": value = value.AddHours(n); break;
-                case "minute": case "mi": case "n": value = value.AddMinutes(n); break;
-                case "second": case "ss": case "s": value = value.AddSeconds(n); break;
-                case "millisecond": case "ms": value = value.AddMilliseconds(n); break;
+                case "day": value = value.AddDays(n); break;
+                case "ms": value = value.AddMilliseconds(n); break;
                 default: throw new ArgumentException("DATEADD part " + part);
             }
             return SqlType.FormatDate(value);
@@ -303,7 +298,6 @@ namespace System.Data.SqlClient
             while (nameEnd + 1 < t.Count && t[nameEnd + 1].IsSymbol(".")) nameEnd += 2;
             string name = t[nameEnd].Text;
             List<KeyValuePair<string, object>> args = new List<KeyValuePair<string, object>>();
-            Dictionary<string, string> outputTargets = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             int position = 0;
             foreach (List<Token> arg in TSqlText.SplitTopLevel(t, nameEnd + 1, t.Count, ","))
             {
@@ -315,21 +309,10 @@ namespace System.Data.SqlClient
                     parameter = arg[0].Text;
                     value = arg.Skip(2).ToList();
                 }
-                if (value.Count > 1 && (value[value.Count - 1].Is("OUTPUT") || value[value.Count - 1].Is("OUT")))
-                {
-                    value = value.Take(value.Count - 1).ToList();
-                    outputTargets[parameter] = value[0].Text;
-                }
                 args.Add(new KeyValuePair<string, object>(parameter, value.Count == 1 && value[0].Is("DEFAULT") ? null : Scalar(value, env) ?? DBNull.Value));
             }
             Dictionary<string, object> outputs;
             CallProcedure(name, args, out outputs);
-            foreach (KeyValuePair<string, string> target in outputTargets)
-            {
-                object value;
-                if (outputs.TryGetValue(target.Key, out value))
-                    env.Vars[target.Value] = value;
-            }
         }
 
         // ----------------------------------------------------------------------------------------
@@ -352,9 +335,9 @@ namespace System.Data.SqlClient
                 if (part.Count < 2) continue;
                 ProcedureParameter parameter = new ProcedureParameter { Name = part[0].Text };
                 int end = part.Count;
-                while (end > 0 && (part[end - 1].Is("OUTPUT") || part[end - 1].Is("OUT") || part[end - 1].Is("READONLY")))
+                if (part[end - 1].Is("OUTPUT") || part[end - 1].Is("OUT"))
                 {
-                    parameter.Output |= !part[end - 1].Is("READONLY");
+                    parameter.Output = true;
                     end--;
                 }
                 int equals = TSqlText.FindTopLevel(part, 1, x => x.IsSymbol("="));
@@ -438,11 +421,6 @@ namespace System.Data.SqlClient
             }
             foreach (ProcedureParameter parameter in parameters.Where(x => x.Output))
                 outputs[parameter.Name] = env.Vars[parameter.Name];
-            foreach (KeyValuePair<string, object> arg in args.Where(a => a.Key.StartsWith("#")))
-            {
-                ProcedureParameter parameter = parameters[int.Parse(arg.Key.Substring(1), CultureInfo.InvariantCulture)];
-                if (parameter.Output) outputs[arg.Key] = env.Vars[parameter.Name];
-            }
             return result;
         }
 

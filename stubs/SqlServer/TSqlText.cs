@@ -71,11 +71,6 @@ namespace System.Data.SqlClient
             "EXEC", "EXECUTE", "CREATE", "DROP"
         };
 
-        private static readonly HashSet<string> TableHints = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
-        {
-            "NOLOCK", "TABLOCK", "TABLOCKX", "UPDLOCK", "ROWLOCK", "HOLDLOCK", "XLOCK", "READPAST", "PAGLOCK", "NOWAIT", "SERIALIZABLE", "READCOMMITTED"
-        };
-
         private static bool IsWordChar(char c)
         {
             return char.IsLetterOrDigit(c) || c == '_' || c == '#' || c == '$' || c == '@';
@@ -413,19 +408,13 @@ namespace System.Data.SqlClient
                     string name = token.Text.ToUpperInvariant();
                     if (name == "@@TRANCOUNT") { t.Add(Raw(tranCount.ToString(CultureInfo.InvariantCulture))); continue; }
                     if (name == "@@ROWCOUNT") { t.Add(Raw(rowCount.ToString(CultureInfo.InvariantCulture))); continue; }
-                    if (name == "@@IDENTITY") { t.Add(Raw("last_insert_rowid()")); continue; }
                 }
-                if (token.Is("WITH") && call && i + 2 < input.Count && input[i + 2].Kind == TokenKind.Word && TableHints.Contains(input[i + 2].Text))
+                if (token.Is("WITH") && call && i + 2 < input.Count && input[i + 2].Is("TABLOCKX"))
                 {
                     i = MatchingParen(input, i + 1);
                     continue;
                 }
-                if (token.Is("COLLATE") && next != null)
-                {
-                    if (!next.Is("database_default")) t.Add(Raw("COLLATE NOCASE"));
-                    i++;
-                    continue;
-                }
+                if (token.Is("COLLATE") && next != null && next.Is("database_default")) { i++; continue; }
                 if (token.Is("DATEADD") && call && i + 2 < input.Count && input[i + 2].Kind == TokenKind.Word)
                 {
                     t.Add(token);
@@ -466,13 +455,6 @@ namespace System.Data.SqlClient
                 t.Add(token);
             }
             return t;
-        }
-
-        private static bool IsPrimaryKeyOf(string element, string column)
-        {
-            List<Token> k = Tokenize(element);
-            int open = FindTopLevel(k, 0, x => x.IsSymbol("("));
-            return k.Any(x => x.Is("PRIMARY")) && open >= 0 && k.Count == open + 3 && k[open + 1].Text.Equals(column, StringComparison.OrdinalIgnoreCase);
         }
 
         /// <summary>Writes tokens back as SQLite text; #temp names are quoted.</summary>
@@ -518,12 +500,11 @@ namespace System.Data.SqlClient
                 return t;
             int close = MatchingParen(t, open);
             List<List<Token>> elements = SplitTopLevel(t, open + 1, close, ",");
-            string identity = null;
             List<string> output = new List<string>();
             foreach (List<Token> element in elements)
             {
                 if (element.Count == 0) continue;
-                List<Token> e = element.Where(x => !x.Is("CLUSTERED") && !x.Is("NONCLUSTERED")).ToList();
+                List<Token> e = element;
                 if (e[0].Is("CONSTRAINT") || e[0].Is("PRIMARY") || e[0].Is("FOREIGN") || e[0].Is("UNIQUE") || e[0].Is("CHECK"))
                 {
                     output.Add(Emit(e));
@@ -552,11 +533,9 @@ namespace System.Data.SqlClient
                         i = end;
                     }
                 }
-                if (baseType == "integer") type = "int";
                 string text = Emit(e.GetRange(0, 1)) + " " + type;
                 if (isIdentity)
                 {
-                    identity = e[0].Text;
                     text = Emit(e.GetRange(0, 1)) + " INTEGER PRIMARY KEY AUTOINCREMENT";
                     rest.RemoveAll(x => x.Is("PRIMARY") || x.Is("KEY"));
                 }
@@ -564,9 +543,6 @@ namespace System.Data.SqlClient
                     rest.Add(Raw("COLLATE NOCASE"));
                 output.Add(rest.Count > 0 ? text + " " + Emit(rest) : text);
             }
-            // The identity column is the key; a table constraint that names only it says so again.
-            if (identity != null)
-                output.RemoveAll(x => IsPrimaryKeyOf(x, identity));
             bool temp = t[2].Text.StartsWith("#");
             List<Token> result = new List<Token> { Raw(temp ? "CREATE TEMP TABLE" : "CREATE TABLE") };
             result.AddRange(t.GetRange(2, open - 2));
