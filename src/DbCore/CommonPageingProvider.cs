@@ -83,9 +83,9 @@ namespace Cydemex.TalroZa.Server.DbCore
         public DbSqlQuery GetTotalCountQuery()
         {
             return GetTotalCountQuery(m_TableJoin,
-                String.Format("select count(*) from {0} where {1}",
+                String.Format("select count(*) from {0}{1}",
                                "{TABLEJOIN}",
-                               m_WhereSQL));
+                               (string.IsNullOrEmpty(m_WhereSQL) ? string.Empty : " where " + m_WhereSQL)));
         }
 
         /// <summary>
@@ -207,11 +207,11 @@ namespace Cydemex.TalroZa.Server.DbCore
 
             var identityColumns = m_RecordFactory.GetIdentityColumns();
             string identityOrderBySuffix = string.Empty;
-            if (identityColumns.Length > 0)
+            for (int i = 0; i < identityColumns.Length; i++)
             {
-                // The first identity column is added to the order as a tie-breaker so row numbers
-                // stay stable between pages.
-                identityOrderBySuffix = " ," + m_RecordFactory.SchemaTableName + "." + m_RecordFactory.Columns[identityColumns[0]];
+                // Every identity column is added to the order as a tie-breaker so row numbers
+                // stay stable between pages and match GetIndexFindQuery.
+                identityOrderBySuffix += " ," + m_RecordFactory.SchemaTableName + "." + m_RecordFactory.Columns[identityColumns[i]];
             }
 
             //Select 
@@ -219,7 +219,7 @@ namespace Cydemex.TalroZa.Server.DbCore
             // Row numbers are given over the filtered set in a derived table, aliased
             // PAGEINGTABLE, and the outer query selects one range of them.
             sb.Append(String.Format("(select {2} , row_number() OVER (order by {0}) AS ROW from {1} {3})",
-                                        m_OrderBySQL + identityOrderBySuffix,
+                                        (string.IsNullOrEmpty(m_OrderBySQL) ? identityOrderBySuffix.Substring(2) : m_OrderBySQL + identityOrderBySuffix),
                                         tableJoin,
                                         coreColumnList,
                                         (string.IsNullOrEmpty(m_WhereSQL) ? string.Empty : "where " + m_WhereSQL)));
@@ -269,9 +269,9 @@ namespace Cydemex.TalroZa.Server.DbCore
                         String PrimaryKeyColumn = m_RecordFactory.Columns[Index];
                         coreColumnList = m_RecordFactory.SchemaTableName + "." + PrimaryKeyColumn;
                         var joinPrimaryKeyColumn = "LOOKUPTABLE." + PrimaryKeyColumn;
-                        // Plain text replace on the column name, so other columns whose names
-                        // contain the key name are rewritten too.
-                        loadedColumnList = m_LoadedColumnListNotComplete.Replace(PrimaryKeyColumn, joinPrimaryKeyColumn);
+                        // Only the key column itself is prefixed, not other columns whose names
+                        // contain the key name.
+                        loadedColumnList = string.Join(", ", m_LoadedColumnListNotComplete.Split(new[] { ", " }, StringSplitOptions.None).Select(c => c == PrimaryKeyColumn ? joinPrimaryKeyColumn : c));
                         break;
 
                     default:
@@ -290,8 +290,7 @@ namespace Cydemex.TalroZa.Server.DbCore
             int[] identityColumns = m_RecordFactory.GetIdentityColumns();
             // Where filter parameters come first, then one parameter I0, I1 and so on per identity
             // column.
-            var parameters = new List<DbParam>(identityColumns.Length + m_Params.Length);
-            parameters.AddRange(m_Params);
+            var parameters = new List<DbParam>(m_Params ?? new DbParam[0]);
 
             var validatorWhereExpresion = string.Empty;
             var noneAliasIdentityColumnListExpresion = string.Empty;
@@ -307,7 +306,7 @@ namespace Cydemex.TalroZa.Server.DbCore
                                             m_RecordFactory.SchemaTableName + "." + m_RecordFactory.Columns[identityColumns[i]]  + " as " + m_RecordFactory.Columns[identityColumns[i]];
                 // Every identity column is added to the order so each row number is unique and
                 // matches the paging query.
-                orderBy.AppendFormat(",{0}", m_RecordFactory.SchemaTableName + "." + m_RecordFactory.Columns[identityColumns[i]]);
+                orderBy.AppendFormat(orderBy.Length == 0 ? "{0}" : ",{0}", m_RecordFactory.SchemaTableName + "." + m_RecordFactory.Columns[identityColumns[i]]);
 
                 if (i < identityColumns.Length - 1)
                 {

@@ -481,7 +481,7 @@ namespace Cydemex.TalroZa.Server.DbCore
 		//<gen>macro:901bbfc1-4302-4b7c-a98f-83fdc4c163ce</gen>
 		public int GetCount(string sWhere, params DbParam[] parameters)
 		{
-			DbSqlQuery sql = new DbSqlQuery("select count(*) from " + SchemaTableName + " where " + sWhere, parameters);
+			DbSqlQuery sql = new DbSqlQuery("select count(*) from " + SchemaTableName + (string.IsNullOrEmpty(sWhere) ? string.Empty : " where " + sWhere), parameters);
 			return ExecuteScalarAsInt(sql);
 		}
 		//<endgen>:901bbfc1-4302-4b7c-a98f-83fdc4c163ce

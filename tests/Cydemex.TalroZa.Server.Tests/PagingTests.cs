@@ -93,19 +93,36 @@ namespace Cydemex.TalroZa.Server.Tests
         }
 
         [Fact]
-        public void SqlPagerFindsACompositeKey()
+        public void PagingWithoutWhereOrOrderWithNullParametersAndTiedKeys()
         {
-            using (var db = new TestDatabase("CREATE TABLE PAIR (A int NOT NULL, B int NOT NULL, NAME varchar(10) NULL, PRIMARY KEY (A, B))"))
+            using (var db = new TestDatabase(Item.Create, "CREATE TABLE SPAN (ID int NOT NULL PRIMARY KEY, VALID_FROM int NULL)",
+                "INSERT INTO SPAN (ID, VALID_FROM) VALUES (1, 7)",
+                "CREATE TABLE PAIR (A int NOT NULL, B int NOT NULL, NAME varchar(10) NULL, PRIMARY KEY (A, B))",
+                "INSERT INTO PAIR (A, B, NAME) VALUES (0, 5, 'x')", "INSERT INTO PAIR (A, B, NAME) VALUES (0, 3, 'x')",
+                "INSERT INTO PAIR (A, B, NAME) VALUES (0, 1, 'x')"))
             {
-                for (int i = 0; i < 5; i++)
-                    db.Connection.ExecSQL("INSERT INTO PAIR (A, B, NAME) VALUES (@A, @B, @N)", false,
-                        new DbParam("A", ColumnTypes.DbInteger, i % 2), new DbParam("B", ColumnTypes.DbInteger, i), new DbParam("N", ColumnTypes.DbString, "n" + (9 - i)));
-                TableFactory f = new TableFactory(db.Connection, "PAIR", -1, "A", "B", "NAME");
-                SQLPager<TableRecordset, TableRecord> pager = f.GetPager(2, null, "SELECT {COLUMNS} FROM {TABLEJOIN} WHERE A >= 0", "NAME");
-                PagePosition position = pager.GetPagePosition("1@3");
-                Assert.Equal(0, position.PageNumber);
-                Assert.Equal(1, position.PageIndex);
-                Assert.Equal("1@3", pager[position.PageNumber][position.PageIndex].UniqueID);
+                TableFactory f = Load(db);
+                TableRecordset all = f.LoadRecordset(0, 3, "", "NAME");
+                Assert.Equal(new[] { "a", "b", "c" }, Names(all));
+                Assert.Equal(3, all.PageCount);
+                Assert.Equal(2, f.LoadRecordset(0, 5, new[] { Item.ID, Item.NAME }, f.SchemaTableName, "SELECT {COLUMNS} FROM {TABLEJOIN}", "NAME").PageCount);
+                Assert.Equal(7, f.GetCount(""));
+
+                Assert.Equal(new[] { "c", "b" }, Names(f.LoadRecordset(1, 2, "CATEGORY = 1", "")));
+                PagePosition position = f.GetPager(2, null, Matching, "", One).GetPagePosition("4");
+                Assert.Equal(new[] { 1, 0 }, new[] { position.PageNumber, position.PageIndex });
+                position = new SQLPager<TableRecordset, TableRecord>(f, null, "SELECT {COLUMNS} FROM {TABLEJOIN} WHERE ID > 0", "NAME", 2, null).GetPagePosition("3");
+                Assert.Equal(new[] { 1, 1 }, new[] { position.PageNumber, position.PageIndex });
+
+                TableFactory span = new TableFactory(db.Connection, "SPAN", 0, "ID", "VALID_FROM");
+                Assert.Equal(7, span.LoadRecordset(0, 5, new[] { 0, 1 }, DbJoinTypeEnum.JoinOnPrimary, span.SchemaTableName, "SELECT {COLUMNS} FROM {TABLEJOIN}", "ID")[0].GetAsLong(1));
+
+                SQLPager<TableRecordset, TableRecord> pairs = new TableFactory(db.Connection, "PAIR", -1, "A", "B", "NAME").GetPager(1, null, "SELECT {COLUMNS} FROM {TABLEJOIN} WHERE B > 0", "NAME");
+                foreach (string key in new[] { "0@5", "0@3", "0@1" })
+                {
+                    position = pairs.GetPagePosition(key);
+                    Assert.Equal(key, pairs[position.PageNumber][position.PageIndex].UniqueID);
+                }
             }
         }
 
