@@ -674,9 +674,9 @@ namespace Cydemex.TalroZa.Server.DbCore
                             case ColumnTypes.DbByte:
                                 PutValueAsByte(j, Rec.GetByte(k));
                                 break;
-                            // Column types with no reader mapping are stored as NULL.
+                            // Column types with no reader mapping are stored as the reader's value.
                             default:
-                                SetIsNull(j, true);
+                                PutValueAsObject(j, Rec.GetValue(k));
                                 break;
                         }
                     }

@@ -239,10 +239,12 @@ namespace Cydemex.TalroZa.Server.DbCore
 
     public void CopyFrom(DbRecord recordSource, bool resetRecordStatus)
     {
-      BitArray oldUndoF = m_FieldChanged;
+      BitArray oldUndoF = m_FieldChanged == null ? null : new BitArray(m_FieldChanged);
       foreach (DbColumn col in this.Columns)
       {
-        switch (col.ColumnType)
+        // A NULL in the source stays NULL in the target.
+        if (recordSource[col.Name] == null) this.SetIsNull(col.ColumnIndex, true);
+        else switch (col.ColumnType)
         {
           // Each value goes through the typed setter, so transaction checks, undo storage and
           // change events apply to every column; DbObject writes the vector directly and skips
@@ -259,8 +261,8 @@ namespace Cydemex.TalroZa.Server.DbCore
         }
       }
       // With resetRecordStatus the field-changed bits seen before the copy are put back; the undo
-      // buffer keeps whatever the copy stored in it.
-      if (resetRecordStatus) this.m_FieldChanged = oldUndoF;
+      // buffer keeps whatever the copy stored in it, unless there was no change before the copy.
+      if (resetRecordStatus) { this.m_FieldChanged = oldUndoF; if (oldUndoF == null) this.m_UndoBuffer = null; }
     }
 
     #region IEnumerator, ICollection imlement members
@@ -413,8 +415,8 @@ namespace Cydemex.TalroZa.Server.DbCore
 
     public string GetOriginalValueAsString(int Index)
     {
-      // Reads the undo buffer with no load check, so it needs an earlier change that created the
-      // buffer.
+      // A field that is not changed has its current value as its original.
+      if (!GetIsFieldChanged(Index)) return GetAsString(Index);
       if (this.m_UndoBuffer.GetIsNull(Index)) return ""; else return this.m_UndoBuffer.GetValueAsString(Index);
     }
 
@@ -828,9 +830,8 @@ namespace Cydemex.TalroZa.Server.DbCore
           this.m_UndoBuffer = null;
           this.m_FieldChanged = null;
         }
-        // Passing None changes no bits, so the flags stay as they were; the call only runs the
-        // transaction check.
-        this.ClearFlag(RecordFlags.None);
+        // A cancel also takes back a delete mark.
+        this.ClearFlag(RecordFlags.IsDeleted);
         return false;
       }
     }

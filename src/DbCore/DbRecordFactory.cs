@@ -498,10 +498,8 @@ namespace Cydemex.TalroZa.Server.DbCore
 		{
 			// A null or empty sWhere leaves out the where clause, so every row in the table is
 			// deleted.
-			DbSqlQuery sql = new DbSqlQuery("delete from " + SchemaTableName + (string.IsNullOrEmpty(sWhere) ? string.Empty : " where " +  sWhere), parameters);
-			// This runs as a scalar query, so the return value is the first column of the first
-			// result row, if any, or int.MinValue. It is not the number of rows affected.
-			return ExecuteScalarAsInt(sql);
+			// Returns the number of rows deleted.
+			return DbCoreConnection.ExecSQL("delete from " + SchemaTableName + (string.IsNullOrEmpty(sWhere) ? string.Empty : " where " +  sWhere), false, parameters);
 		}
 		//<endgen>:d6c54ca2-32ea-4e04-aed1-8e2ae4d4e740
 

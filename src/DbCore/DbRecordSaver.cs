@@ -42,7 +42,8 @@ namespace Cydemex.TalroZa.Server.DbCore
 			this.m_CoreConnection = this.m_RecordFactory.DbCoreConnection;
 			this.m_Records = Records;
 
-			this.m_IdentityColumns = this.m_RecordFactory.GetIdentityColumns();
+			// A table with no key gives null; an insert needs no key.
+			this.m_IdentityColumns = this.m_RecordFactory.GetIdentityColumns() ?? new int[0];
 			this.m_Columns = this.m_CoreConnection.DbDatabase.TableInfos[this.m_RecordFactory].Columns;
 
 			StringBuilder builder = new StringBuilder();
@@ -201,18 +202,18 @@ namespace Cydemex.TalroZa.Server.DbCore
 				// further down.
 				ReadRowDelegate readRowWithDefaultFields = delegate(IDataReader rdr) { Record.ReadFromRecord(rdr, defaultFields); };
 				
-				// Each name gets a leading ", " so it follows the identity expression in the
-				// trailing SELECT, e.g. ", Created, Status".
+				// The identity expression ({0}) and the defaulted columns of the trailing SELECT, in
+				// column order as ReadFromRecord fills them, e.g. "Created, {0}, Status".
 				string returnDefaultsFields;
 				if(defaultFields != null)
 				{
 					StringBuilder tmp = new StringBuilder();
 					for(int i=0; i < this.m_Columns.Count; i++)
-						if(defaultFields[i]) tmp.Append(", " + this.m_Columns[i].Name);
+						if(defaultFields[i] || i == identityColumn) tmp.Append((tmp.Length > 0 ? ", " : "") + (i == identityColumn ? "{0}" : this.m_Columns[i].Name));
 					returnDefaultsFields = tmp.ToString();
 				}
 				else
-					returnDefaultsFields = null;	// Enbart for att undvika kompileringsfel
+					returnDefaultsFields = "{0}";
 
 				// The insert and the read-back run on their own connection inside one scope. An
 				// exception before Complete leaves the scope uncompleted, so Dispose rolls back.
@@ -275,9 +276,9 @@ namespace Cydemex.TalroZa.Server.DbCore
 								command.CommandText =
 									"SET NOCOUNT ON " +
 									"DECLARE @tempid int SELECT @tempid=ISNULL(MAX(" + this.m_Columns[identityColumn].Name + "), 0)+1 FROM " + this.m_RecordFactory.SchemaTableName + " WITH (TABLOCKX) " +
-									"INSERT " + this.m_RecordFactory.SchemaTableName + columns + " SELECT @tempid";
+									"INSERT " + this.m_RecordFactory.SchemaTableName + columns + " SELECT " + string.Format(returnDefaultsFields, "@tempid");
 							else
-								command.CommandText = "INSERT " + this.m_RecordFactory.SchemaTableName + columns + " SELECT CAST(SCOPE_IDENTITY() AS int)";
+								command.CommandText = "INSERT " + this.m_RecordFactory.SchemaTableName + columns + " SELECT " + string.Format(returnDefaultsFields, "CAST(SCOPE_IDENTITY() AS int)");
 
 							if(defaultFields != null)
 							{
@@ -286,7 +287,7 @@ namespace Cydemex.TalroZa.Server.DbCore
 								defaultFields[identityColumn] = true;
 								// Reads the default columns from the new row, found by its key, in
 								// the same batch.
-								command.CommandText += returnDefaultsFields + " FROM " + this.m_RecordFactory.SchemaTableName + " WHERE " + this.m_Columns[identityColumn].Name + " = ";
+								command.CommandText += " FROM " + this.m_RecordFactory.SchemaTableName + " WHERE " + this.m_Columns[identityColumn].Name + " = ";
 								if(this.m_RecordFactory.SelectMax)
 									command.CommandText += "@tempid";
 								else

@@ -1093,14 +1093,14 @@ namespace Cydemex.TalroZa.Server.DbCore
                 {
                     if (dn[y] != null)
                     {
-                        // Only string, int, double, bool and DateTime values are copied; a
-                        // non-null value of any other type leaves the target field at its default,
-                        // though it is still marked unchanged below.
+                        // String, int, double, bool, DateTime, binary and byte values are copied.
                         if (dn[y].GetType() == typeof(string)) de.SetAsString(y, dn.GetAsString(y));
                         else if (dn[y].GetType() == typeof(int)) de.SetAsLong(y, dn.GetAsLong(y));
                         else if (dn[y].GetType() == typeof(double)) de.SetAsDouble(y, dn.GetAsDouble(y));
                         else if (dn[y].GetType() == typeof(bool)) de.SetAsBoolean(y, dn.GetAsBoolean(y));
                         else if (dn[y].GetType() == typeof(DateTime)) de.SetAsDateTime(y, dn.GetAsDateTime(y));
+                        else if (dn[y].GetType() == typeof(byte[])) de.SetAsBinary(y, dn.GetAsBinary(y));
+                        else if (dn[y].GetType() == typeof(byte)) de.SetAsByte(y, dn.GetAsByte(y));
                     }
                     // Every field is marked unchanged, and IsNew is cleared after the loop, so the
                     // copy looks like a row already stored in the database and a later Save does

@@ -53,6 +53,16 @@ namespace Cydemex.TalroZa.Server.Tests
         }
 
         [Fact]
+        public void ABigintColumnLoadsItsValue()
+        {
+            using (var db = new TestDatabase("CREATE TABLE BIG (ID int NOT NULL PRIMARY KEY, N bigint NULL)", "INSERT INTO BIG (ID, N) VALUES (1, 5000000000)"))
+            {
+                TableRecord r = new TableFactory(db.Connection, "BIG", 0, "ID", "N").LoadRecordset("", "ID")[0];
+                Assert.Equal(5000000000L, r.GetAsObject(1));
+            }
+        }
+
+        [Fact]
         public void StatementCountDeleteAndEmptyRecordset()
         {
             using (var db = new TestDatabase(Item.Create))
@@ -63,7 +73,7 @@ namespace Cydemex.TalroZa.Server.Tests
                 Assert.Equal(new[] { "b", "c" }, Names(f.LoadRecordset(new DbSqlStatement("SELECT * FROM ITEM WHERE CATEGORY = @C ORDER BY NAME", new[] { two }))));
                 Assert.Equal(3, f.GetCount());
                 Assert.Equal(2, f.GetCount("CATEGORY = @C", two));
-                f.Delete("CATEGORY = @C", two);
+                Assert.Equal(2, f.Delete("CATEGORY = @C", two));
                 Assert.Equal(1, f.GetCount());
 
                 TableRecordset empty = f.CreateEmptyRecordset();

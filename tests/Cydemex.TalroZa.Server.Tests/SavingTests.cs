@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Linq;
 using Cydemex.TalroZa.Server.DbCore;
 using Xunit;
 
@@ -104,6 +105,10 @@ namespace Cydemex.TalroZa.Server.Tests
                 Assert.Single(rs);
                 Assert.Equal("a", rs[0].GetAsString(Item.NAME));
                 Assert.False(rs[0].IsChanged);
+                rs.Delete(0);
+                rs.Cancel();
+                rs.Save();
+                Assert.False(rs[0].IsDeleted);
                 Assert.Equal(1, Count(db, "1 = 1"));
             }
         }
@@ -224,6 +229,53 @@ namespace Cydemex.TalroZa.Server.Tests
                 Assert.Equal(3, table.Rows.Count);
                 Assert.Equal(3, table.Rows[2]["ID"]);
                 Assert.Equal("c", table.Rows[2]["NAME"]);
+            }
+        }
+
+        [Fact]
+        public void CopiesKeepNullsBinaryBytesAndTheRecordStatus()
+        {
+            using (var db = new TestDatabase("CREATE TABLE T (ID int NOT NULL PRIMARY KEY, NAME varchar(10) NULL, DATA varbinary(10) NULL, SMALL tinyint NULL)",
+                "INSERT INTO T (ID, NAME, SMALL) VALUES (1, 'a', 7)", "INSERT INTO T (ID) VALUES (2)", "INSERT INTO T (ID, NAME) VALUES (3, 'c')"))
+            {
+                db.Connection.ExecSQL("UPDATE T SET DATA = @D WHERE ID = 1", false, new DbParam("D", ColumnTypes.DbBinary, new byte[] { 1, 2 }));
+                TableRecordset rs = new TableFactory(db.Connection, "T", 0, "ID", "NAME", "DATA", "SMALL").LoadRecordset("", "ID");
+                DbRecordset copy = rs.Copy(new[] { new CVal(0, 1) });
+                Assert.Equal(new byte[] { 1, 2 }, copy[0].GetAsBinaryN(2));
+                Assert.Equal((byte)7, copy[0].GetAsObject(3));
+
+                rs[0].CopyFrom(rs[1], true);
+                Assert.Null(rs[0].GetAsStringN(1));
+                Assert.False(rs[0].IsChanged);
+                rs[0].SetAsString(1, "x");
+                Assert.Equal("", rs[0].GetOriginalValueAsString(1));
+                Assert.Equal("2", rs[0].GetOriginalValueAsString(0));
+
+                rs[2].SetAsLong(3, 4);
+                rs[2].CopyFrom(rs[1], true);
+                Assert.Equal(new[] { false, false, false, true }, new[] { 0, 1, 2, 3 }.Select(rs[2].GetIsFieldChanged));
+            }
+        }
+
+        [Fact]
+        public void InsertsReadDefaultsBeforeTheKeyBackAndNeedNoKey()
+        {
+            using (var db = new TestDatabase("CREATE TABLE T2 (NAME varchar(10) NULL, CREATED datetime NOT NULL DEFAULT getdate(), ID int NOT NULL PRIMARY KEY)",
+                "CREATE TABLE T3 (NAME varchar(10) NULL, CREATED datetime NOT NULL DEFAULT getdate(), ID int IDENTITY(1,1) PRIMARY KEY)",
+                "CREATE TABLE NOKEY (NAME varchar(10) NULL)"))
+            {
+                foreach (TableFactory f in new[] { new TableFactory(db.Connection, "T2", 2, "NAME", "CREATED", "ID"), new TableFactory(db.Connection, "T3", 2, "NAME", "CREATED", "ID") { SelectMax = false } })
+                {
+                    TableRecord r = f.CreateEmptyRecordset().Add();
+                    r.SetAsString(0, "a");
+                    r.Save();
+                    Assert.Equal(1, r.GetAsLong(2));
+                    Assert.Equal(DateTime.Today, r.GetAsDateTime(1).Date);
+                }
+                TableRecordset rs = new TableFactory(db.Connection, "NOKEY", -1, "NAME").CreateEmptyRecordset();
+                rs.Add().SetAsString(0, "n");
+                rs.Save();
+                Assert.Equal("n", db.Connection.ExecuteScalar("select NAME from NOKEY", false));
             }
         }
 
