@@ -711,6 +711,9 @@ namespace Cydemex.TalroZa.Server.DbCore
     internal void ReadFromRecord(IDataRecord rec, BitArray loadedColumns)
     {
       this.m_Data.ReadFromRecord(rec, loadedColumns);
+      // The recordset's search indexes on the columns read must be sorted again.
+      for (int i = 0; i < loadedColumns.Count; i++)
+        if (loadedColumns[i]) m_Recordset.SignalFieldChanged(i);
     }
     private void RemainingValuesLoaded()
     {
@@ -826,7 +829,10 @@ namespace Cydemex.TalroZa.Server.DbCore
           int i, loopEnd = this.m_Data.Columns.Count;
           for (i = 0; i < loopEnd; i++)
             if (this.GetIsFieldChanged(i))
+            {
               this.m_Data.PutValueAsObject(i, this.m_UndoBuffer.GetValueAsObject(i));
+              m_Recordset.SignalFieldChanged(i);
+            }
           this.m_UndoBuffer = null;
           this.m_FieldChanged = null;
         }

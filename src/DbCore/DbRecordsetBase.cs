@@ -537,6 +537,9 @@ namespace Cydemex.TalroZa.Server.DbCore
                     for (int index = 0; index < numRecords; index++)
                     {
                         DbRecord record = indexedRecordset[index];
+                        // Indexed columns that are not loaded yet are loaded before they are read.
+                        foreach (int column in indexedColumnIndexes)
+                            record.GetAsObject(column);
                         // get the index fields from the record into a comparison vector
                         indexedVectors.Add(new ComparisonVector(record.GetDataVector().GetDataArray(), index));
                     }

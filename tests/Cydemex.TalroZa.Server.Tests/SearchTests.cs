@@ -52,6 +52,28 @@ namespace Cydemex.TalroZa.Server.Tests
         }
 
         [Fact]
+        public void TheIndexFollowsCancelSavedKeysAndColumnsLoadedLater()
+        {
+            using (var db = new TestDatabase(Item.Create))
+            {
+                TableRecordset rs = Load(db);
+                rs[1].SetAsLong(Item.CATEGORY, 0);
+                Assert.Same(rs[1], rs.FindFirst(Item.CATEGORY, 0));
+                rs[1].Cancel();
+                Assert.Same(rs[1], rs.FindFirst(Item.CATEGORY, 2));
+
+                TableRecord added = rs.Add();
+                added.SetAsString(Item.NAME, "e");
+                Assert.Null(rs.FindFirst(Item.ID, 5));
+                rs.Save();
+                Assert.Same(added, rs.FindFirst(Item.ID, 5));
+
+                TableRecordset part = Item.Factory(db.Connection).LoadRecordset(new[] { Item.NAME, Item.ID }, "SELECT {COLUMNS} FROM {TABLE} WHERE ID < 5");
+                Assert.Equal("b", part.FindFirst(Item.CATEGORY, 2).GetAsString(Item.NAME));
+            }
+        }
+
+        [Fact]
         public void AWrongValueTypeOrColumnIsRefused()
         {
             using (var db = new TestDatabase(Item.Create))
@@ -78,6 +100,21 @@ namespace Cydemex.TalroZa.Server.Tests
                 Assert.Same(added, rs[4]);
                 Assert.Equal(4, ones.Count);
                 Assert.Equal(7, ones.Columns.Count);
+
+                DbRecordCollection some = new DbRecordCollection(rs);
+                some.AddItem(rs[0]);
+                Assert.Same(rs[0], some.FindFirst(Item.NAME, "a"));
+                some.AddItem(rs[1]);
+                Assert.Same(rs[1], some.FindFirst(Item.NAME, "b"));
+                some.Delete(0);
+                Assert.Null(some.FindFirst(Item.NAME, "a"));
+                some.AddCollection(ones);
+                Assert.Same(rs[2], some.FindFirst(Item.NAME, "c"));
+                some.Clear();
+                Assert.Null(some.FindFirst(Item.NAME, "b"));
+                DbRecord z = some.Add();
+                z.SetAsString(Item.NAME, "z");
+                Assert.Same(z, some.FindFirst(Item.NAME, "z"));
             }
         }
     }
