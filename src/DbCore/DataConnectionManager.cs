@@ -54,7 +54,7 @@ namespace Cydemex.TalroZa.Server.DbCore
         public int CommandTimeout
         {
             get { return m_commandTimeout; }
-            private set { m_commandTimeout = value; }
+            internal set { m_commandTimeout = value; }
         }
 
         private Dictionary<Transaction, DataConnection> dataConnections = new Dictionary<Transaction, DataConnection>();
@@ -99,8 +99,7 @@ namespace Cydemex.TalroZa.Server.DbCore
         }
 
         /// <summary>
-        /// CommandTimeout is never assigned on this path, so it stays 0 and is not taken from
-        /// DefaultCommandTimeout.
+        /// CommandTimeout is DefaultCommandTimeout on this path.
         /// </summary>
         public DataConnectionManager(DbCoreConnection DbCoreConnection, EnumAktivtSystem AktivtSystem)
             : this(DbCoreConnection, AktivtSystem, -1)
@@ -119,6 +118,7 @@ namespace Cydemex.TalroZa.Server.DbCore
                     LopNrAnv = lopNrAnv,
                     InloggningsTyp = SessionManagementStaticSettings.LoggningsKalla
                 };
+            CommandTimeout = DefaultCommandTimeout;
 
             this.dbCoreConnection = DbCoreConnection;
         }

@@ -98,11 +98,11 @@ namespace Cydemex.TalroZa.Server.DbCore
             this.dataConnectionManager = new DataConnectionManager(this, AktivtSystem);
         }
 
-        private DbCoreConnection(string ServerName, string DatabaseName, string UserName, string Password, EnumAktivtSystem AktivtSystem, int lopNrAnv)
+        private DbCoreConnection(string ServerName, string DatabaseName, string UserName, string Password, EnumAktivtSystem AktivtSystem, int lopNrAnv, int connectionTimeout, int commandTimeout)
         {
-            this.database = new DbDatabase(ServerName, DatabaseName, UserName, Password);
+            this.database = new DbDatabase(ServerName, DatabaseName, UserName, Password, connectionTimeout);
             DbDatabases.Databases.Add(this.database);
-            this.dataConnectionManager = new DataConnectionManager(this, AktivtSystem, lopNrAnv);
+            this.dataConnectionManager = new DataConnectionManager(this, AktivtSystem, lopNrAnv) { CommandTimeout = commandTimeout };
         }
 
         public DbCoreConnection(string ServerName, string DatabaseName, string UserName, string Password, int? connectionTimeout, int? commandTimeout)
@@ -274,12 +274,12 @@ namespace Cydemex.TalroZa.Server.DbCore
         }
 
         /// <summary>
-        /// The clone copies server, credentials, system, user and guid, but not any command or
-        /// connection timeout set through the timeout constructor.
+        /// The clone copies server, credentials, system, user, guid and the command and
+        /// connection timeouts.
         /// </summary>
         public DbCoreConnection Clone()
         {
-            return new DbCoreConnection(database.ServerName, database.DatabaseName, database.UserName, database.Password, dataConnectionManager.AktivtSystem, this.LoginInfo.LopNrAnv) { ConnectionGuid = ConnectionGuid };
+            return new DbCoreConnection(database.ServerName, database.DatabaseName, database.UserName, database.Password, dataConnectionManager.AktivtSystem, this.LoginInfo.LopNrAnv, database.ConnectionTimeout, dataConnectionManager.CommandTimeout) { ConnectionGuid = ConnectionGuid };
         }
 
         internal DataConnectionManager GetDataConnectionManager()

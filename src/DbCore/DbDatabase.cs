@@ -85,6 +85,11 @@ namespace Cydemex.TalroZa.Server.DbCore
             get { return m_Password; }
         }
 
+        internal int ConnectionTimeout
+        {
+            get { return m_connectionTimeout; }
+        }
+
         public ServerVersion Version
         {
             get { return m_Version; }

@@ -101,14 +101,18 @@ namespace Cydemex.TalroZa.Server.DbCore
                 {
                     connection.Open();
                     IDbCommand cmd = connection.CreateCommand();
-                    // sysreferences lists one row per foreign key, so a table referencing
-                    // TableName through two keys shows up twice.
+                    // sysreferences lists one row per foreign key; a table referencing TableName
+                    // through two keys is listed once, with the pairs of both.
                     cmd.CommandText = "select object_name(fkeyid) from sysreferences where rkeyid = object_id(@tablename) order by 1";
                     DbSqlFacade.AddParameter(cmd, "@tablename", DbType.String, TableName, 4000);
                     using(IDataReader dr = DbSqlFacade.ExecuteReaderCommandBehavior(cmd, CommandBehavior.SingleResult | CommandBehavior.SequentialAccess))
                     {
                         while (dr.Read())
-                            m_dependentTables.Add(new DbDependentTable(Database, TableName, dr.GetString(0)));
+                        {
+                            string foreignTableName = dr.GetString(0);
+                            if (!m_dependentTables.Exists(t => t.FKTableName == foreignTableName))
+                                m_dependentTables.Add(new DbDependentTable(Database, TableName, foreignTableName));
+                        }
                     }
                 }
                 sc.Complete();

@@ -406,15 +406,8 @@ namespace Cydemex.TalroZa.Server.DbCore
 
         internal static object ExecuteScalarWinApiTimer(IDbCommand cmd)
         {
-            try
-            {
-                return ExecuteCommandScalar(cmd);
-            }
-            catch (SqlException e)
-            {
-                DeadlockChecker(e);
-                throw e;
-            }
+            // ExecuteCommandScalar has already checked for a deadlock or a timeout.
+            return ExecuteCommandScalar(cmd);
         }
 
         /// <summary>

@@ -115,7 +115,7 @@ namespace Cydemex.TalroZa.Server.DbCore
         protected string m_CommandText = string.Empty;
 
         public DbSqlQuery(string Sql, params DbParam[] Prms)
-            : base(Prms)
+            : base(Sql, Prms)
         {
             m_CommandText = Sql;
         }

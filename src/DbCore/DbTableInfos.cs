@@ -17,6 +17,7 @@ namespace Cydemex.TalroZa.Server.DbCore
 		private DbDatabase _Database;
 		private DbTableType _TableType;
 		private Dictionary<string, DbTableInfo> _TableInfos;
+		private bool _Preloaded;
 		private HybridDictionary _TempTableInfos;
 
 		public DbTableInfo this[string TableName]
@@ -63,8 +64,7 @@ namespace Cydemex.TalroZa.Server.DbCore
 			{
 				lock (this)
 				{
-					// Count and Keys force a full load, which only happens while the map is still
-					// null.
+					// Count and Keys force a full load, once.
 					_PreloadTableInfos();
 					return _TableInfos.Count;
 				}
@@ -101,9 +101,8 @@ namespace Cydemex.TalroZa.Server.DbCore
 
 		private void _PreloadTableInfos()
 		{
-			// If _Create has already made the map, the full list is never loaded and Count
-			// reflects only names looked up so far.
-			if (_TableInfos == null)
+			// Runs once, also after _Create has looked up single names; their infos are kept.
+			if (!_Preloaded)
 			{
 				using (TransactionScope txs = new TransactionScope(TransactionScopeOption.Suppress))
 				{
@@ -124,7 +123,7 @@ namespace Cydemex.TalroZa.Server.DbCore
 							int SchemaOrdinal = rd.GetOrdinal("TABLE_SCHEMA");
 							int TableNameOrdinal = rd.GetOrdinal("TABLE_NAME");
 
-							_TableInfos = new Dictionary<string, DbTableInfo>();
+							Dictionary<string, DbTableInfo> loaded = new Dictionary<string, DbTableInfo>(StringComparer.OrdinalIgnoreCase);
 
 							while (rd.Read())
 							{
@@ -133,8 +132,10 @@ namespace Cydemex.TalroZa.Server.DbCore
 
 								// Keys are bare table names, so the same name in two schemas makes
 								// Add throw.
-								_TableInfos.Add(TableName, new DbTableInfo(_Database, Schema, TableName, _TableType));
+								loaded.Add(TableName, _TableInfos != null && _TableInfos.ContainsKey(TableName) ? _TableInfos[TableName] : new DbTableInfo(_Database, Schema, TableName, _TableType));
 							}
+							_TableInfos = loaded;
+							_Preloaded = true;
 						}
 					}
 					txs.Complete();
@@ -150,10 +151,9 @@ namespace Cydemex.TalroZa.Server.DbCore
 		private void _Create(string s)
 		{
 			if (_TableInfos == null)
-				_TableInfos = new Dictionary<string, DbTableInfo>();
+				_TableInfos = new Dictionary<string, DbTableInfo>(StringComparer.OrdinalIgnoreCase);
 
-			// This dictionary is case-sensitive, so a name differing only in case triggers a new
-			// query whose Add can throw on a duplicate.
+			// Names match without case, as the server's do.
 			if (_TableInfos.ContainsKey(s))
 				return;
 

@@ -68,6 +68,20 @@ namespace Cydemex.TalroZa.Server.Tests
         }
 
         [Fact]
+        public void CommandsGetTheDefaultTimeoutAndAClonesKeepItsTimeouts()
+        {
+            using (var db = new TestDatabase())
+            {
+                using (DataConnection connection = db.Connection.GetPersistentDataConnection())
+                    Assert.Equal(DataConnectionManager.DefaultCommandTimeout, connection.CreateNewCommand().CommandTimeout);
+                DbCoreConnection clone = new DbCoreConnection(db.Folder, "db1", "sa", "", 7, 30).Clone();
+                using (DataConnection connection = clone.GetPersistentDataConnection())
+                    Assert.Equal(30, connection.CreateNewCommand().CommandTimeout);
+                Assert.Contains("Connect Timeout=7", clone.DbDatabase.ConnectionString);
+            }
+        }
+
+        [Fact]
         public void CloneWorksWithTheSameUserAndGuid()
         {
             using (var db = new TestDatabase())

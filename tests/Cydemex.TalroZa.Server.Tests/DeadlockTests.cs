@@ -94,9 +94,10 @@ namespace Cydemex.TalroZa.Server.Tests
                         {
                             SqlException e = Assert.Throws<SqlException>(() => impatient.ExecSQL("UPDATE ITEM SET NAME = 'waiting'", false));
                             Assert.Equal(-2, e.Number);
+                            Assert.Throws<SqlException>(() => impatient.ExecuteScalar("UPDATE ITEM SET NAME = 'waiting'", false));
                         }
                     }
-                    Assert.Contains("Timeout inträffade", log.Text);
+                    Assert.Equal(2, log.Text.Split("Timeout inträffade").Length - 1);
                 }
                 finally
                 {

@@ -33,6 +33,11 @@ namespace Cydemex.TalroZa.Server.Tests
                 Assert.Equal(DbTableType.View, db.Connection.ViewInfos["PARENTVIEW"].TableType);
                 Assert.Equal(DbTableType.View, db.Connection.GetTableInfo("PARENTVIEW").TableType);
                 Assert.Null(db.Connection.GetTableInfo("UNKNOWN"));
+
+                DbTableInfos fresh = new DbCoreConnection(db.Folder, "db1", "sa", "").TableInfos;
+                Assert.Equal("CHILD", fresh["child"].TableName);
+                Assert.Equal(6, fresh.Count);
+                Assert.Equal("PARENT", fresh["parent"].TableName);
             }
         }
 
@@ -82,8 +87,12 @@ namespace Cydemex.TalroZa.Server.Tests
         {
             using (var db = Database())
             {
+                db.Connection.ExecSQL("CREATE TABLE TWICE (PA1 int NOT NULL, PB1 smallint NOT NULL, PA2 int NOT NULL, PB2 smallint NOT NULL, " +
+                    "FOREIGN KEY (PB1, PA1) REFERENCES PARENT (B, A), FOREIGN KEY (PB2, PA2) REFERENCES PARENT (B, A))", false);
                 DbDependentTables dependents = db.Connection.GetTableInfo("PARENT").DependentTables;
-                Assert.Equal(1, dependents.Count);
+                Assert.Equal(2, dependents.Count);
+                Assert.Equal("TWICE", dependents[1].FKTableName);
+                Assert.Equal(4, dependents[1].ConstraintColumns.Count);
                 Assert.Equal("CHILD", dependents[0].FKTableName);
                 Assert.Equal(new[] { "B:PB", "A:PA" }, dependents[0].ConstraintColumns.Select(p => p.PKColumnName + ":" + p.FKColumnName));
                 Assert.Equal(0, db.Connection.GetTableInfo("CHILD").DependentTables.Count);

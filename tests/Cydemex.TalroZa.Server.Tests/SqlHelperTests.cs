@@ -99,6 +99,9 @@ namespace Cydemex.TalroZa.Server.Tests
             Assert.Equal("[dbo][ITEM]", insert.TableName);
             Assert.Equal("ITEM", new DbSqlStatement("UPDATE ITEM SET NAME = 'a'").TableName);
             Assert.Equal("ITEM", new DbSqlStatement("DELETE FROM ITEM").TableName);
+            DbSqlQuery query = new DbSqlQuery("UPDATE ITEM SET NAME = @N", new DbParam("N", ColumnTypes.DbString, "a"));
+            Assert.True(query.IsModifyStatement);
+            Assert.Equal("ITEM", query.TableName);
 
             ModifyStatementsWithoutLogging outer = new ModifyStatementsWithoutLogging(true);
             Assert.False(insert.IsModifyStatement);
