@@ -103,25 +103,17 @@ namespace Cydemex.TalroZa.Server.DbCore
                 if (_tableName == null)
                 {
 
-                    // Searches the whole upper-cased text, so "UPDATE" found anywhere, even inside
-                    // a column name or string literal, wins over INSERT INTO and DELETE FROM.
+                    // Only the keyword that the statement itself starts with, after any leading
+                    // blanks, names the table.
                     string s = this.SqlText.ToUpper();
                     int iStart, iStop;
-                    iStart = s.IndexOf("UPDATE");
-                    if (iStart >= 0)
+                    iStart = s.Length - s.TrimStart().Length;
+                    if (s.IndexOf("UPDATE", iStart) == iStart)
                         iStart += 6;
+                    else if (s.IndexOf("INSERT INTO", iStart) == iStart || s.IndexOf("DELETE FROM", iStart) == iStart)
+                        iStart += 11;
                     else
-                    {
-                        iStart = s.IndexOf("INSERT INTO");
-                        if (iStart >= 0)
-                            iStart += 11;
-                        else
-                        {
-                            iStart = s.IndexOf("DELETE FROM");
-                            if (iStart >= 0)
-                                iStart += 11;
-                        }
-                    }
+                        iStart = -1;
 
                     if (iStart >= 0)
                     {
@@ -131,11 +123,11 @@ namespace Cydemex.TalroZa.Server.DbCore
                         iStop = s.IndexOf(" ", iStart + 2);
                         if (iStop < 0)
                             iStop = s.Length - 1;
-                        // Keeps only letters, digits, brackets and underscores, so a schema dot or
-                        // quotes are dropped: "UPDATE [dbo].[T] SET" gives "[dbo][T]".
+                        // Keeps only letters, digits, brackets, dots and underscores, so quotes are
+                        // dropped: "UPDATE [dbo].[T] SET" gives "[dbo].[T]".
                         this._tableName = (from x in this.SqlText.Substring(iStart + 1, iStop - iStart)
                                            where
-                                       (char.IsLetterOrDigit(x) || x == '[' || x == ']' || x == '_')
+                                       (char.IsLetterOrDigit(x) || x == '[' || x == ']' || x == '.' || x == '_')
                                            select x).SelectToString();
                     }
                     else

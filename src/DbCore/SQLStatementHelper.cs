@@ -95,8 +95,7 @@ namespace Cydemex.TalroZa.Server.DbCore
 			IEnumerator collectionEnumerator = collection.GetEnumerator();
 			string paramNamePrefix = "@" + parameterKeyPrefix;
 			// The counter also advances for skipped items, so names can have gaps; a separator is
-			// only written once the counter is past zero, so a skipped first item yields a leading
-			// ", ".
+			// only written after a written item.
 			int counter = 0;
 
 			while (collectionEnumerator.MoveNext())
@@ -106,7 +105,7 @@ namespace Cydemex.TalroZa.Server.DbCore
 				if ((o != null) && !String.IsNullOrEmpty(o.ToString()))
 				{
 					//valid item
-					if (counter > 0)
+					if (sb.Length > 0)
 					{
 						sb.Append(", ");
 					}

@@ -367,9 +367,11 @@ namespace Cydemex.TalroZa.Server.TempTables
 				return false;
 
 			tempTable.DeleteTable();
-			// The active index is not adjusted when a table is removed, so it can point to another
-			// table or past the end.
+			// The active index follows the removal; it is none when its own table goes.
+			int index = tableList.IndexOf(tempTable);
 			tableList.Remove(tempTable);
+			if (activeTempTableIdx == index) activeTempTableIdx = -1;
+			else if (index >= 0 && activeTempTableIdx > index) activeTempTableIdx--;
 
 			return true;
 		}

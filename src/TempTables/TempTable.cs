@@ -307,9 +307,8 @@ namespace Cydemex.TalroZa.Server.TempTables
 						return definition.Replace(TableObjectTag, NameFull);
 					else
 					{
-						// Character 1, not 0, is tested, so this only passes when the definition
-						// has one leading character before "(", for example a space.
-						if (definition.Substring(1, 1) != "(")
+						// The first character that is not blank must be "(".
+						if (!definition.TrimStart().StartsWith("("))
 							throw new Exception("Ogiltig syntax för och skapa fråga");
 						return "CREATE TABLE " + NameFull + definition;
 					}
@@ -426,7 +425,10 @@ namespace Cydemex.TalroZa.Server.TempTables
 		public void DeleteTable()
 		{
 			if (isCreated && (connection != null))
+			{
 				connection.ExecSQL(SqlDeleteIfExist, false);
+				isCreated = false;
+			}
 		}
 
 		/// <summary>
@@ -440,11 +442,11 @@ namespace Cydemex.TalroZa.Server.TempTables
 
 		public void CreateTableLegacy(string tableDefinition, bool allowOverwrite)
 		{
-			// Running the same definition again without overwrite is skipped.
+			tableDefinition = PrepareTableDefinition(tableDefinition);
+			// Running the same definition again without overwrite is skipped; the stored one has
+			// the name in place, so the two are compared after PrepareTableDefinition.
 			if (legacyDefinition == tableDefinition && (!allowOverwrite) && isCreated)
 				return;
-
-			tableDefinition = PrepareTableDefinition(tableDefinition);
 			connection.ExecSQL(SqlDeleteIfExist, false);
 			string sql = BuildLegacyCreateSql(tableDefinition);
 			connection.ExecSQL(sql, true);
@@ -490,26 +492,26 @@ namespace Cydemex.TalroZa.Server.TempTables
 		// Get temp table name from SELECT into #tmp 
 		private string ExtractNameFromSelectInto(string statement)
 		{
-			// The returned statement is upper-cased, so string literals inside it are changed as
-			// well.
+			// Only the search for INTO uses the upper-cased copy; the name is replaced by the
+			// placeholder, as in ExtractNameFromCreate.
 			string ret = NormalizeWhitespace(statement);
-			ret = ret.ToUpper();
-			int start = ret.IndexOf(" INTO ");
-			// This throws if INTO is missing; the name must be followed by a space, or Substring
-			// fails.
+			int start = ret.ToUpper().IndexOf(" INTO ");
+			// This throws if INTO is missing; the name ends at a space or at the end of the text.
 			if (start < 1)
 				throw new ArgumentException("Kunde inte lokalisera tabellnamn i tabelldefinitionen");
 			start += " INTO ".Length;
 			int end = ret.IndexOf(" ", start);
+			if (end < 0) end = ret.Length;
 			originalName = ret.Substring(start, end - start);
-			return ret;
+			return ret.Substring(0, start) + TableObjectTag + ret.Substring(end);
 		}
 
 		// Get temp table name from CREATE TABLE #tmp
 		private string ExtractNameFromCreate(string statement)
 		{
 			// The third word (after CREATE and TABLE) is taken as the name and replaced by the
-			// placeholder. Text with fewer than three words, or nothing after the name, throws.
+			// placeholder; the name ends at a blank or "(". Text with fewer than three words, or
+			// nothing after the name, throws.
 			bool searching = true;
 			int index = -1;
 			int nameStart = 0, nameEnd = 0;
@@ -532,7 +534,7 @@ namespace Cydemex.TalroZa.Server.TempTables
 					searching = false;
 				}
 			}
-			nameEnd = text.IndexOf(' ', index);
+			nameEnd = text.IndexOfAny(new[] { ' ', '(' }, index);
 			originalName = text.Substring(nameStart, nameEnd - nameStart);
 			text = text.Substring(0, nameStart) + TableObjectTag + text.Substring(nameEnd);
 			return text;

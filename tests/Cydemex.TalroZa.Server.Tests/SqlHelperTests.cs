@@ -39,9 +39,9 @@ namespace Cydemex.TalroZa.Server.Tests
             {
                 Item.Insert(db.Connection, "a", 1, "b", 2, "c", 3);
                 DbParamCollection parameters = new DbParamCollection();
-                string list = SQLStatementHelper.CreateCommaSeperatedString<string>(new[] { "a", "c" }, ColumnTypes.DbString, ref parameters, s => s, "n");
-                Assert.Equal("@n_0, @n_1", list);
-                Assert.True(parameters.Contains("@N_1"));
+                string list = SQLStatementHelper.CreateCommaSeperatedString<string>(new[] { null, "a", "c" }, ColumnTypes.DbString, ref parameters, s => s, "n");
+                Assert.Equal("@n_1, @n_2", list);
+                Assert.True(parameters.Contains("@N_2"));
                 Assert.Equal(new[] { "a", "c" }, Names(db.Connection.GetRecordset("select NAME from ITEM where NAME in (" + list + ") order by NAME", false, parameters)));
 
                 DbParamCollection many = new DbParamCollection();
@@ -96,7 +96,8 @@ namespace Cydemex.TalroZa.Server.Tests
             Assert.True(new DbSqlStatement("update ITEM SET NAME = 'a'").IsModifyStatement);
             Assert.True(new DbSqlStatement("DELETE FROM ITEM").IsModifyStatement);
             Assert.False(new DbSqlStatement("SELECT * FROM ITEM").IsModifyStatement);
-            Assert.Equal("[dbo][ITEM]", insert.TableName);
+            Assert.Equal("[dbo].[ITEM]", insert.TableName);
+            Assert.Equal("PERSON", new DbSqlStatement("INSERT INTO PERSON (NAME, LASTUPDATE) VALUES ('a', 1)").TableName);
             Assert.Equal("ITEM", new DbSqlStatement("UPDATE ITEM SET NAME = 'a'").TableName);
             Assert.Equal("ITEM", new DbSqlStatement("DELETE FROM ITEM").TableName);
             DbSqlQuery query = new DbSqlQuery("UPDATE ITEM SET NAME = @N", new DbParam("N", ColumnTypes.DbString, "a"));

@@ -128,6 +128,49 @@ namespace Cydemex.TalroZa.Server.Tests
         }
 
         [Fact]
+        public void LegacyDefinitionsRepeatsRecreatesAndTheActiveIndex()
+        {
+            using (var db = new TestDatabase(Item.Create))
+            {
+                Item.Insert(db.Connection, "a", 1, "b", 2);
+                TempTableHandler handler = new TempTableHandler(db.Connection);
+                handler.CreateTempTableLegacy("P", "(A int)");
+                Assert.Equal(0, Count(handler.Connection, "#P"));
+                foreach (string[] legacy in new[] { new[] { "L2", "CREATE TABLE %%OBJECT%% (B int)" }, new[] { "", "CREATE TABLE #L3 (B int)" } })
+                {
+                    TempTable table = handler.CreateTempTableLegacy(legacy[0], legacy[1], TempTableEnum.tableInTempDbPrivate, false, false);
+                    handler.Connection.ExecSQL("INSERT INTO " + table.Name + " (B) VALUES (1)", false);
+                    handler.CreateTempTableLegacy(legacy[0], legacy[1], TempTableEnum.tableInTempDbPrivate, false, false);
+                    Assert.Equal(1, Count(handler.Connection, table.Name));
+                }
+                TempTable x = handler.CreateTempTableLegacy("CREATE TABLE #x(A int)", TempTableEnum.tableInTempDbPrivate);
+                handler.CreateTempTableLegacy("CREATE TABLE #x(A int)", TempTableEnum.tableInTempDbPrivate);
+                Assert.Equal("#X", x.Name);
+                handler.CreateTempTableLegacy("select NAME, 'new' as STATE into #st from ITEM", TempTableEnum.tableInTempDbPrivate);
+                Assert.Equal("new", handler.Connection.ExecuteScalar("select STATE from #st", false));
+                TempTable unique = handler.CreateTempTableLegacy("select NAME into #uq from ITEM", TempTableEnum.tableInTempDbPrivateUnique);
+                handler.CreateTempTableLegacy("select NAME into #uq from ITEM", TempTableEnum.tableInTempDbPrivateUnique);
+                Assert.Equal(2, Count(handler.Connection, unique.Name));
+                Assert.Equal(1, Count(handler.Connection, handler.CreateTempTableLegacy("select 1 as A into #one", TempTableEnum.tableInTempDbPrivate).Name));
+
+                handler.ActiveTempTableIndex = 2;
+                TempTable active = handler.ActiveTempTable;
+                handler.DeleteTable(0);
+                Assert.Same(active, handler.ActiveTempTable);
+                handler.DeleteTable(active);
+                Assert.Null(handler.ActiveTempTable);
+                handler.ActiveTempTableIndex = handler.Count - 1;
+                handler.DeleteTables();
+                Assert.Null(handler.ActiveTempTable);
+
+                TempTable again = new TempTable(db.Connection, "dc", TempTableEnum.tableInTempDbPrivate, new TempTableColumnInt("A"));
+                again.DeleteTable();
+                again.CreateTable();
+                Assert.Equal(0, Count(again.Connection, "#dc"));
+            }
+        }
+
+        [Fact]
         public void BadDefinitionsAreRefused()
         {
             using (var db = new TestDatabase())
@@ -144,7 +187,7 @@ namespace Cydemex.TalroZa.Server.Tests
                 Assert.Throws<ArgumentException>(() => new TempTable(db.Connection, "t", TempTableEnum.tableInTempDbPrivate, flags));
 
                 TempTableHandler handler = new TempTableHandler(db.Connection);
-                Assert.Contains("Ogiltig syntax", Assert.Throws<Exception>(() => handler.CreateTempTableLegacy("T", "(A int)")).Message);
+                Assert.Contains("Ogiltig syntax", Assert.Throws<Exception>(() => handler.CreateTempTableLegacy("T", "A int")).Message);
             }
         }
     }
