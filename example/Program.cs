@@ -86,7 +86,7 @@ namespace Cydemex.TalroZa.Server.Example
             foreach (string batch in Regex.Split(sql, @"^\s*GO\s*$", RegexOptions.Multiline))
                 if (batch.Trim().Length > 0)
                     connection.ExecSQL(batch, false);
-            connection.ExecSQL("CREATE TABLE PERSON (ID int IDENTITY(1,1) PRIMARY KEY, NAME varchar(40) NOT NULL, CITY varchar(40) NULL, CREATED datetime NOT NULL DEFAULT getdate())", false);
+            connection.ExecSQL("CREATE TABLE PERSON (ID int NOT NULL PRIMARY KEY, NAME varchar(40) NOT NULL, CITY varchar(40) NULL, CREATED datetime NOT NULL DEFAULT getdate())", false);
             Console.WriteLine("Installed DbCore.sql and the table PERSON; procedures: {0}", connection.ProcedureInfos.Count);
 
             PersonFactory persons = new PersonFactory(connection);

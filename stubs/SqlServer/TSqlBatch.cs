@@ -239,12 +239,29 @@ namespace System.Data.SqlClient
             List<Token> rewritten = Rewrite(t);
             if (first == "CREATE" && t[1].Is("TABLE"))
                 rewritten = TSqlText.CreateTable(rewritten);
+            if (first == "INSERT")
+                RefuseIdentityValue(rewritten, env);
             int changes = Sql(TSqlText.Emit(rewritten), Variables(rewritten), env, null);
             if (first == "INSERT" || first == "UPDATE" || first == "DELETE")
             {
                 m_RowCount = changes;
                 m_RecordsAffected = Math.Max(m_RecordsAffected, 0) + changes;
             }
+        }
+
+        /// <summary>
+        /// An INSERT whose column list names an IDENTITY column (the table's INTEGER key, see
+        /// TSqlText.CreateTable) is refused as SQL Server refuses it while IDENTITY_INSERT is OFF.
+        /// </summary>
+        private void RefuseIdentityValue(List<Token> t, Env env)
+        {
+            if (t.Count < 4 || !t[2].IsName || !t[3].IsSymbol("("))
+                return;
+            ResultSet identity = Query("SELECT name FROM pragma_table_info(@table) WHERE pk > 0 AND type = 'INTEGER'",
+                new Dictionary<string, object> { { "@table", t[2].Text } });
+            int close = TSqlText.FindTopLevel(t, 4, x => x.IsSymbol(")"));
+            if (identity.Rows.Count > 0 && TSqlText.SplitTopLevel(t, 4, close, ",").Any(c => c.Count == 1 && string.Equals(c[0].Text, (string)identity.Rows[0][0], StringComparison.OrdinalIgnoreCase)))
+                throw new SqlException(544, "Cannot insert explicit value for identity column in table '" + t[2].Text + "' when IDENTITY_INSERT is set to OFF.", env.Procedure, null);
         }
 
         private void RunSelect(List<Token> t, Env env)

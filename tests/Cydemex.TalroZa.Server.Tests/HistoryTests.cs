@@ -19,6 +19,7 @@ namespace Cydemex.TalroZa.Server.Tests
                 m_TableName = "HIST";
                 m_Columns = new[] { "LOP_NR_IDENTITY", "HISTORIK_FOMTID", "HISTORIK_TILLTID", "HISTORIK_ERSATT_AV", "HISTORIK_LOP_NR_ANV", "HISTORIK_LOGDATUM" };
                 m_IdentityColumn = DbHistoryRecord.cLOP_NR_IDENTITY;
+                m_SelectMax = false;
             }
 
             public override DbRecordset CreateDbRecordset(DbRecordFactory recordFactory, int[] Columns, string FreeSQL, params DbParam[] Params)

@@ -111,7 +111,7 @@ namespace Cydemex.TalroZa.Server.Tests
         public TableRecord(DbRecordset recordset, IDataRecord rec, BitArray loadedColumns) : base(recordset, rec, loadedColumns) { }
     }
 
-    /// <summary>The test table ITEM and its factory.</summary>
+    /// <summary>The test table ITEM and its factory; ID is an IDENTITY column, so SelectMax is off.</summary>
     public static class Item
     {
         public const string Create =
@@ -121,7 +121,7 @@ namespace Cydemex.TalroZa.Server.Tests
 
         public static TableFactory Factory(DbCoreConnection connection)
         {
-            return new TableFactory(connection, "ITEM", ID, "ID", "NAME", "AMOUNT", "CREATED", "ACTIVE", "DATA", "CATEGORY");
+            return new TableFactory(connection, "ITEM", ID, "ID", "NAME", "AMOUNT", "CREATED", "ACTIVE", "DATA", "CATEGORY") { SelectMax = false };
         }
 
         /// <summary>Rows (NAME, CATEGORY) inserted with plain SQL.</summary>

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Data.SqlClient;
 using System.Linq;
 using Cydemex.TalroZa.Server.DbCore;
 using Xunit;
@@ -34,25 +35,30 @@ namespace Cydemex.TalroZa.Server.Tests
         }
 
         [Fact]
-        public void KeyComesFromTheIdentityWhenSelectMaxIsOff()
+        public void KeyComesFromTheIdentityOrFromSelectMax()
         {
-            using (var db = new TestDatabase(Item.Create))
+            using (var db = new TestDatabase(Item.Create, "CREATE TABLE PLAIN (ID int NOT NULL PRIMARY KEY, NAME varchar(10) NULL)", "INSERT INTO PLAIN (ID, NAME) VALUES (7, 'a')"))
             {
                 Item.Insert(db.Connection, "a", 1, "b", 1, "c", 1);
                 db.Connection.ExecSQL("DELETE FROM ITEM WHERE ID = 3", false);
                 TableFactory f = Item.Factory(db.Connection);
-                f.SelectMax = false;
                 TableRecord r = f.CreateEmptyRecordset().Add();
                 r.SetAsString(Item.NAME, "d");
                 r.Save();
                 Assert.Equal(4, r.GetAsLong(Item.ID));
                 Assert.Equal(DateTime.Today, r.GetAsDateTime(Item.CREATED).Date);
 
+                TableRecord p = new TableFactory(db.Connection, "PLAIN", 0, "ID", "NAME").CreateEmptyRecordset().Add();
+                p.SetAsString(1, "b");
+                p.Save();
+                Assert.Equal(8, p.GetAsLong(0));
+
                 f.SelectMax = true;
                 TableRecord s = f.CreateEmptyRecordset().Add();
                 s.SetAsString(Item.NAME, "e");
-                s.Save();
-                Assert.Equal(5, s.GetAsLong(Item.ID));
+                Assert.Throws<DbCoreException>(() => s.Save());
+                Assert.Equal(544, ((SqlException)s.Error).Number);
+                Assert.True(s.IsNew);
             }
         }
 
