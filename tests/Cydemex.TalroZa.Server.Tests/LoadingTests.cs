@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using Cydemex.TalroZa.Server.DbCore;
 using Xunit;
 
@@ -8,11 +7,6 @@ namespace Cydemex.TalroZa.Server.Tests
     /// <summary>Job 5: typed loading through a record factory.</summary>
     public class LoadingTests
     {
-        private static string[] Names(DbRecordset rs)
-        {
-            return rs.Cast<DbRecord>().Select(r => r.GetAsString(Item.NAME)).ToArray();
-        }
-
         [Fact]
         public void LoadRecordsetFiltersAndOrders()
         {
@@ -20,7 +14,7 @@ namespace Cydemex.TalroZa.Server.Tests
             {
                 Item.Insert(db.Connection, "b", 1, "a", 1, "c", 2);
                 TableRecordset rs = Item.Factory(db.Connection).LoadRecordset("CATEGORY = @C", "NAME DESC", new DbParam("C", ColumnTypes.DbInteger, 1));
-                Assert.Equal(new[] { "b", "a" }, Names(rs));
+                Assert.Equal(new[] { "b", "a" }, Item.Names(rs));
                 Assert.Equal(2.5, rs[1].GetAsDouble(Item.AMOUNT));
             }
         }
@@ -32,9 +26,9 @@ namespace Cydemex.TalroZa.Server.Tests
             {
                 Item.Insert(db.Connection, "b", 1, "a", 1, "c", 2, "n", DBNull.Value);
                 TableFactory f = Item.Factory(db.Connection);
-                Assert.Equal(new[] { "b", "a" }, Names(f.LoadConditional(new[] { new CVal(Item.CATEGORY, 1) }, new[] { new OBVal(Item.NAME, OBEnum.adcDesc) })));
-                Assert.Equal(new[] { "n" }, Names(f.LoadConditional(new[] { new CVal(Item.CATEGORY, null) })));
-                Assert.Equal(new[] { "a", "b" }, Names(f.CreateDbRecordset(f, new object[] { Item.CATEGORY, 1 }, new object[] { Item.NAME, OBEnum.adcAsc })));
+                Assert.Equal(new[] { "b", "a" }, Item.Names(f.LoadConditional(new[] { new CVal(Item.CATEGORY, 1) }, new[] { new OBVal(Item.NAME, OBEnum.adcDesc) })));
+                Assert.Equal(new[] { "n" }, Item.Names(f.LoadConditional(new[] { new CVal(Item.CATEGORY, null) })));
+                Assert.Equal(new[] { "a", "b" }, Item.Names(f.CreateDbRecordset(f, new object[] { Item.CATEGORY, 1 }, new object[] { Item.NAME, OBEnum.adcAsc })));
                 Assert.Throws<DbCoreException>(() => f.CreateDbRecordset(f, new object[] { Item.CATEGORY }, null));
             }
         }
@@ -70,7 +64,7 @@ namespace Cydemex.TalroZa.Server.Tests
                 Item.Insert(db.Connection, "a", 1, "b", 2, "c", 2);
                 TableFactory f = Item.Factory(db.Connection);
                 DbParam two = new DbParam("C", ColumnTypes.DbInteger, 2);
-                Assert.Equal(new[] { "b", "c" }, Names(f.LoadRecordset(new DbSqlStatement("SELECT * FROM ITEM WHERE CATEGORY = @C ORDER BY NAME", new[] { two }))));
+                Assert.Equal(new[] { "b", "c" }, Item.Names(f.LoadRecordset(new DbSqlStatement("SELECT * FROM ITEM WHERE CATEGORY = @C ORDER BY NAME", new[] { two }))));
                 Assert.Equal(3, f.GetCount());
                 Assert.Equal(2, f.GetCount("CATEGORY = @C", two));
                 Assert.Equal(2, f.Delete("CATEGORY = @C", two));

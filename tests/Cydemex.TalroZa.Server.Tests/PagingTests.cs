@@ -20,21 +20,16 @@ namespace Cydemex.TalroZa.Server.Tests
             return Item.Factory(db.Connection);
         }
 
-        private static string[] Names(DbRecordset rs)
-        {
-            return rs.Cast<DbRecord>().Select(r => r.GetAsString(Item.NAME)).ToArray();
-        }
-
         [Fact]
         public void PagesComeFromTheServerInOrder()
         {
             using (var db = new TestDatabase(Item.Create))
             {
                 TableFactory f = Load(db);
-                Assert.Equal(new[] { "a", "b" }, Names(f.LoadRecordset(0, 2, "CATEGORY = @C", "NAME", One)));
-                Assert.Equal(new[] { "c", "d" }, Names(f.LoadRecordset(1, 2, "CATEGORY = @C", "NAME", One)));
+                Assert.Equal(new[] { "a", "b" }, Item.Names(f.LoadRecordset(0, 2, "CATEGORY = @C", "NAME", One)));
+                Assert.Equal(new[] { "c", "d" }, Item.Names(f.LoadRecordset(1, 2, "CATEGORY = @C", "NAME", One)));
                 TableRecordset last = f.LoadRecordset(2, 2, "CATEGORY = @C", "NAME", One);
-                Assert.Equal(new[] { "e" }, Names(last));
+                Assert.Equal(new[] { "e" }, Item.Names(last));
                 Assert.Equal(3, last.PageCount);
                 Assert.Equal(3, f.GetPageCount(f.SchemaTableName, Matching, 2, One));
             }
@@ -51,11 +46,11 @@ namespace Cydemex.TalroZa.Server.Tests
                 string free = "SELECT {COLUMNS} FROM {TABLEJOIN} WHERE CAT.TITLE = @T";
                 DbParam two = new DbParam("T", ColumnTypes.DbString, "two");
                 TableRecordset included = f.LoadRecordset(0, 5, new[] { Item.NAME, Item.ID }, DbJoinTypeEnum.IncludeAllSpecifiedColumns, join, free, "NAME DESC", two);
-                Assert.Equal(new[] { "y", "x" }, Names(included));
+                Assert.Equal(new[] { "y", "x" }, Item.Names(included));
                 Assert.Equal(2, included[0].GetAsLong(Item.CATEGORY));
 
                 TableRecordset joined = f.LoadRecordset(1, 1, new[] { Item.ID, Item.NAME, Item.CATEGORY }, DbJoinTypeEnum.JoinOnPrimary, join, free, "NAME", two);
-                Assert.Equal(new[] { "y" }, Names(joined));
+                Assert.Equal(new[] { "y" }, Item.Names(joined));
                 Assert.Equal(5, joined[0].GetAsLong(Item.ID));
             }
         }
@@ -75,7 +70,7 @@ namespace Cydemex.TalroZa.Server.Tests
                 Assert.Equal("d", page[1].GetAsString(Item.NAME));
                 Assert.Equal(1, page.IndexOf(r => r.GetAsString(Item.NAME) == "d"));
                 Assert.Equal(-1, page.IndexOf(r => r.GetAsString(Item.NAME) == "a"));
-                Assert.Equal(new[] { "c", "d" }, Names(pager.ToRecordset()));
+                Assert.Equal(new[] { "c", "d" }, Item.Names(pager.ToRecordset()));
                 Assert.Equal("d", pager.ToDataTable("page").Rows[1]["NAME"]);
                 Assert.Throws<IndexOutOfRangeException>(() => pager[3]);
                 Assert.Equal(new[] { 0, 1, 2 }, pager.Select(p => p.PageNumber));
@@ -103,12 +98,12 @@ namespace Cydemex.TalroZa.Server.Tests
             {
                 TableFactory f = Load(db);
                 TableRecordset all = f.LoadRecordset(0, 3, "", "NAME");
-                Assert.Equal(new[] { "a", "b", "c" }, Names(all));
+                Assert.Equal(new[] { "a", "b", "c" }, Item.Names(all));
                 Assert.Equal(3, all.PageCount);
                 Assert.Equal(2, f.LoadRecordset(0, 5, new[] { Item.ID, Item.NAME }, f.SchemaTableName, "SELECT {COLUMNS} FROM {TABLEJOIN}", "NAME").PageCount);
                 Assert.Equal(7, f.GetCount(""));
 
-                Assert.Equal(new[] { "c", "b" }, Names(f.LoadRecordset(1, 2, "CATEGORY = 1", "")));
+                Assert.Equal(new[] { "c", "b" }, Item.Names(f.LoadRecordset(1, 2, "CATEGORY = 1", "")));
                 PagePosition position = f.GetPager(2, null, Matching, "", One).GetPagePosition("4");
                 Assert.Equal(new[] { 1, 0 }, new[] { position.PageNumber, position.PageIndex });
                 position = new SQLPager<TableRecordset, TableRecord>(f, null, "SELECT {COLUMNS} FROM {TABLEJOIN} WHERE ID > 0", "NAME", 2, null).GetPagePosition("3");

@@ -1,5 +1,6 @@
 using System.Collections;
 using System.Data;
+using System.Linq;
 using Cydemex.TalroZa.Server.DbCore;
 
 namespace Cydemex.TalroZa.Server.Tests
@@ -122,6 +123,12 @@ namespace Cydemex.TalroZa.Server.Tests
         public static TableFactory Factory(DbCoreConnection connection)
         {
             return new TableFactory(connection, "ITEM", ID, "ID", "NAME", "AMOUNT", "CREATED", "ACTIVE", "DATA", "CATEGORY") { SelectMax = false };
+        }
+
+        /// <summary>The NAME of each record, in order.</summary>
+        public static string[] Names(DbRecordsetBase records)
+        {
+            return records.Cast<DbRecord>().Select(r => r.GetAsString(NAME)).ToArray();
         }
 
         /// <summary>Rows (NAME, CATEGORY) inserted with plain SQL.</summary>

@@ -1,4 +1,3 @@
-using System.Linq;
 using Cydemex.TalroZa.Server.DbCore;
 using Xunit;
 
@@ -13,11 +12,6 @@ namespace Cydemex.TalroZa.Server.Tests
             return Item.Factory(db.Connection).LoadRecordset("", "ID");
         }
 
-        private static string[] Names(DbRecordsetBase records)
-        {
-            return records.Cast<DbRecord>().Select(r => r.GetAsString(Item.NAME)).ToArray();
-        }
-
         [Fact]
         public void FindReturnsEveryMatchAndTheFirstByPosition()
         {
@@ -25,10 +19,10 @@ namespace Cydemex.TalroZa.Server.Tests
             {
                 TableRecordset rs = Load(db);
                 CVal[] one = { new CVal(Item.CATEGORY, 1) };
-                Assert.Equal(new[] { "a", "c", "d" }, Names(rs.FindAll(one)));
+                Assert.Equal(new[] { "a", "c", "d" }, Item.Names(rs.FindAll(one)));
                 Assert.Equal("a", rs.FindFirst(one).GetAsString(Item.NAME));
                 Assert.Equal(new[] { 0, 2, 3 }, rs.FindAllIndexes(one));
-                Assert.Equal(new[] { "c" }, Names(rs.FindAll(Item.CATEGORY, 1, Item.NAME, "c")));
+                Assert.Equal(new[] { "c" }, Item.Names(rs.FindAll(Item.CATEGORY, 1, Item.NAME, "c")));
                 Assert.Equal("b", rs.FindFirst(Item.CATEGORY, "2").GetAsString(Item.NAME));
                 Assert.Null(rs.FindFirst(Item.CATEGORY, 3));
             }
@@ -43,7 +37,7 @@ namespace Cydemex.TalroZa.Server.Tests
                 Assert.Equal(3, rs.FindAll(Item.CATEGORY, 1).Count);
                 rs[1].SetAsLong(Item.CATEGORY, 1);
                 rs[0].SetAsLong(Item.CATEGORY, 5);
-                Assert.Equal(new[] { "b", "c", "d" }, Names(rs.FindAll(Item.CATEGORY, 1)));
+                Assert.Equal(new[] { "b", "c", "d" }, Item.Names(rs.FindAll(Item.CATEGORY, 1)));
                 TableRecord added = rs.Add();
                 added.SetAsString(Item.NAME, "e");
                 added.SetAsLong(Item.CATEGORY, 1);
@@ -93,9 +87,9 @@ namespace Cydemex.TalroZa.Server.Tests
                 TableRecordset rs = Load(db);
                 DbRecordCollection ones = rs.FindAll(Item.CATEGORY, 1);
                 ones.AddCollection(rs.FindAll(Item.CATEGORY, 2));
-                Assert.Equal(new[] { "a", "c", "d", "b" }, Names(ones));
+                Assert.Equal(new[] { "a", "c", "d", "b" }, Item.Names(ones));
                 ones.Delete(0);
-                Assert.Equal(new[] { "c", "d", "b" }, Names(ones));
+                Assert.Equal(new[] { "c", "d", "b" }, Item.Names(ones));
                 DbRecord added = ones.Add();
                 Assert.Same(added, rs[4]);
                 Assert.Equal(4, ones.Count);
