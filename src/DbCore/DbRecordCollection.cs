@@ -68,13 +68,10 @@ namespace Cydemex.TalroZa.Server.DbCore
         public void Clear()
         {
             m_Records.Clear();
-            // Every change of the list drops the search indexes; findIndex builds them again.
-            m_Indexes = null;
         }
         public void AddItem(DbRecord Item)
         {
             m_Records.Add(Item);
-            m_Indexes = null;
         }
         public void AddCollection(DbRecordCollection Collection)
         {
@@ -82,7 +79,6 @@ namespace Cydemex.TalroZa.Server.DbCore
           // only once.
           for (int i = Collection.Count, j = 0; j < i; j++)
             m_Records.Add(Collection[j]);
-          m_Indexes = null;
         }
         public override void Delete(int Index)
         {
@@ -90,7 +86,6 @@ namespace Cydemex.TalroZa.Server.DbCore
             {
                 // An index out of range is silently ignored.
                 m_Records.RemoveAt(Index);
-                m_Indexes = null;
             }
             catch { }
         }
@@ -114,7 +109,6 @@ namespace Cydemex.TalroZa.Server.DbCore
                 // The record is created in the parent first, then also kept in this collection.
                 DbRecord AddedItem = _parentRecordSet.Add();
                 m_Records.Add(AddedItem);
-                m_Indexes = null;
                 return AddedItem;
             }
         }

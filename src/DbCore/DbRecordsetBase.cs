@@ -866,6 +866,10 @@ namespace Cydemex.TalroZa.Server.DbCore
 
         private RecordIndex findIndex(CVal[] Conditions)
         {
+            // A record tells only its own recordset of a field change, so a collection builds its
+            // indexes again for each search.
+            if (this is DbRecordCollection)
+                m_Indexes = null;
             if (m_Indexes != null)
             {
                 foreach (RecordIndex match in m_Indexes)

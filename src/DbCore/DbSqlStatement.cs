@@ -118,16 +118,16 @@ namespace Cydemex.TalroZa.Server.DbCore
                     if (iStart >= 0)
                     {
                         // Skips two characters past the keyword so the space right after it isn't
-                        // taken as the end of the name; with no further space the text runs to the
-                        // next-to-last character.
-                        iStop = s.IndexOf(" ", iStart + 2);
+                        // taken as the end of the name, which ends at a space or "("; with neither
+                        // the text runs to its end.
+                        iStop = s.IndexOfAny(new char[] { ' ', '(' }, iStart + 2);
                         if (iStop < 0)
                             iStop = s.Length - 1;
-                        // Keeps only letters, digits, brackets, dots and underscores, so quotes are
-                        // dropped: "UPDATE [dbo].[T] SET" gives "[dbo].[T]".
+                        // Keeps only letters, digits, brackets, dots, underscores and the '#' of a
+                        // temp table, so quotes are dropped: "UPDATE [dbo].[T] SET" gives "[dbo].[T]".
                         this._tableName = (from x in this.SqlText.Substring(iStart + 1, iStop - iStart)
                                            where
-                                       (char.IsLetterOrDigit(x) || x == '[' || x == ']' || x == '.' || x == '_')
+                                       (char.IsLetterOrDigit(x) || x == '[' || x == ']' || x == '.' || x == '_' || x == '#')
                                            select x).SelectToString();
                     }
                     else

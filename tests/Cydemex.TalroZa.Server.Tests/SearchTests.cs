@@ -104,6 +104,8 @@ namespace Cydemex.TalroZa.Server.Tests
                 Assert.Null(some.FindFirst(Item.NAME, "a"));
                 some.AddCollection(ones);
                 Assert.Same(rs[2], some.FindFirst(Item.NAME, "c"));
+                rs[2].SetAsString(Item.NAME, "aa");
+                Assert.Same(rs[2], some.FindFirst(Item.NAME, "aa"));
                 some.Clear();
                 Assert.Null(some.FindFirst(Item.NAME, "b"));
                 DbRecord z = some.Add();

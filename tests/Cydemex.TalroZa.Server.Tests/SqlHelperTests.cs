@@ -100,6 +100,10 @@ namespace Cydemex.TalroZa.Server.Tests
             Assert.Equal("PERSON", new DbSqlStatement("INSERT INTO PERSON (NAME, LASTUPDATE) VALUES ('a', 1)").TableName);
             Assert.Equal("ITEM", new DbSqlStatement("UPDATE ITEM SET NAME = 'a'").TableName);
             Assert.Equal("ITEM", new DbSqlStatement("DELETE FROM ITEM").TableName);
+            Assert.Equal("ITEM", new DbSqlStatement("INSERT INTO ITEM(NAME) VALUES ('x')").TableName);
+            Assert.Equal("#tmp", new DbSqlStatement("UPDATE #tmp SET A = 1").TableName);
+            Assert.Equal("dbo.ITEM", new DbSqlStatement("  UPDATE dbo.ITEM SET A=1").TableName);
+            Assert.Equal("", new DbSqlStatement("SELECT * FROM ITEM").TableName);
             DbSqlQuery query = new DbSqlQuery("UPDATE ITEM SET NAME = @N", new DbParam("N", ColumnTypes.DbString, "a"));
             Assert.True(query.IsModifyStatement);
             Assert.Equal("ITEM", query.TableName);
