@@ -118,6 +118,8 @@ namespace Cydemex.TalroZa.Server.DbCore
         {
             var coreColumnList = m_LoadedColumnList;            
             var tableJoin = m_TableJoin;
+            // An empty where text keeps every row.
+            var whereSQL = string.IsNullOrEmpty(m_WhereSQL) ? "1 = 1" : m_WhereSQL;
 
             StringBuilder sqlBuilder = new StringBuilder();
 
@@ -125,7 +127,7 @@ namespace Cydemex.TalroZa.Server.DbCore
             // page 2 of size 20 excludes the top 40.
             sqlBuilder.AppendLine("SELECT TOP " + m_PageSize + " " + coreColumnList + " FROM " + tableJoin);
             sqlBuilder.AppendLine(" WHERE ( (");
-            sqlBuilder.AppendLine(m_WhereSQL);
+            sqlBuilder.AppendLine(whereSQL);
             sqlBuilder.AppendLine(")");
             sqlBuilder.AppendLine(" AND " + m_PrimaryKey + " NOT IN (SELECT TOP ");
             // Page numbers start at 0; page 0 gives TOP 0, so nothing is excluded.
@@ -135,7 +137,7 @@ namespace Cydemex.TalroZa.Server.DbCore
             sqlBuilder.AppendLine(" FROM ");
             sqlBuilder.Append(tableJoin);
             sqlBuilder.AppendLine(" WHERE (");
-            sqlBuilder.AppendLine(m_WhereSQL);
+            sqlBuilder.AppendLine(whereSQL);
             sqlBuilder.AppendLine(")");
             sqlBuilder.AppendLine(" ORDER BY ");
             sqlBuilder.Append(m_OrderBySQL);
@@ -146,9 +148,8 @@ namespace Cydemex.TalroZa.Server.DbCore
 
             sqlBuilder = sqlBuilder.Replace("{TABLE}", m_RecordFactory.SchemaTableName);
 
-            // Passed without parameters, so any parameters referenced in the where text are not
-            // sent.
-            return new DbSqlQuery(sqlBuilder.ToString());
+            // The parameters referenced in the where text are sent with the query.
+            return new DbSqlQuery(sqlBuilder.ToString(), m_Params);
         }
 
         public override bool SupportsDirectIndexFinding
@@ -173,10 +174,10 @@ namespace Cydemex.TalroZa.Server.DbCore
 
             var findQuery =
                     new StringBuilder(
-                        string.Format("select {0} from {1} where {2} order by {3}",
+                        string.Format("select {0} from {1} {2} order by {3}",
                             identityColumnList,
                             m_TableJoin,
-                            m_WhereSQL,
+                            (string.IsNullOrEmpty(m_WhereSQL) ? string.Empty : "where " + m_WhereSQL),
                             m_OrderBySQL));
 
             findQuery.Replace("{TABLE}", m_RecordFactory.SchemaTableName);

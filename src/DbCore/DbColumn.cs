@@ -203,6 +203,12 @@ namespace Cydemex.TalroZa.Server.DbCore
                     m_Type = ColumnTypes.DbByte;
                     m_DbType = DbType.Byte;
                     break;
+                // DbInteger holds 32 bits, so a bigint keeps its whole value as an object but is
+                // sent as a bigint parameter.
+                case TypeCode.Int64:
+                    m_Type = ColumnTypes.DbObject;
+                    m_DbType = DbType.Int64;
+                    break;
                 default:
                     m_Type = ColumnTypes.DbObject;
                     m_DbType = DbType.Object;

@@ -16,12 +16,15 @@ namespace Cydemex.TalroZa.Server.DbCore
 		{
 			get
 			{
-				// The shared instance is created without a lock.
-				if (_databases == null)
+				// The shared instance is created under a lock, so every thread gets the same one.
+				lock (typeof(DbDatabases))
 				{
-					_databases = new DbDatabases();
+					if (_databases == null)
+					{
+						_databases = new DbDatabases();
+					}
+					return _databases;
 				}
-				return _databases;
 			}
 		}
 
@@ -31,7 +34,8 @@ namespace Cydemex.TalroZa.Server.DbCore
 			{
 				lock (this)
 				{
-					return _Databases.Keys;
+					// A copy, so a database added or removed meanwhile does not break the caller's loop.
+					return new ArrayList(_Databases.Keys);
 				}
 			}
 		}

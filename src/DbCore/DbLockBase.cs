@@ -23,7 +23,8 @@ namespace Cydemex.TalroZa.Server.DbCore
         /// <summary>
         /// Per-thread registry of the locks held, keyed by lock key and lock type, so a second
         /// instance with the same key on the same thread can reuse the held lock instead of asking
-        /// the database again.
+        /// the database again. It holds its locks weakly, so a lock nobody disposes is still
+        /// released by its finalizer and is not reused after that.
         /// </summary>
         protected sealed class DbLockInstances
         {
@@ -32,8 +33,8 @@ namespace Cydemex.TalroZa.Server.DbCore
                                                               LockRecursionPolicy.
                                                               NoRecursion);
 
-            private Dictionary<string, DbLockBase> d =
-                new Dictionary<string, DbLockBase>();
+            private Dictionary<string, WeakReference> d =
+                new Dictionary<string, WeakReference>();
 
             public DbLockInstances()
             {
@@ -46,10 +47,10 @@ namespace Cydemex.TalroZa.Server.DbCore
                     () =>
                     {
                         var key = ResolveLockKey(dbLock);
-                        // The first lock registered for a key stays; a later instance with the
-                        // same key is not stored.
-                        if (!d.ContainsKey(key))
-                            d.Add(key, dbLock);
+                        // The first live lock registered for a key stays; a later instance with
+                        // the same key is not stored.
+                        if (!d.ContainsKey(key) || d[key].Target == null)
+                            d[key] = new WeakReference(dbLock);
                     });
             }
 
@@ -61,10 +62,9 @@ namespace Cydemex.TalroZa.Server.DbCore
                         var key = ResolveLockKey(dbLock);
                         if (d.ContainsKey(key))
                         {
-                            // Only the instance that registered the key may remove it, compared by
-                            // InternalLockID, so disposing a reusing instance leaves the entry in
-                            // place.
-                            if (d[key].InternalLockID == dbLock.InternalLockID)
+                            // Only the instance that registered the key may remove it, so disposing
+                            // a reusing instance leaves the entry in place.
+                            if (d[key].Target == dbLock)
                             {
                                 d.Remove(key);
                             }
@@ -91,7 +91,7 @@ namespace Cydemex.TalroZa.Server.DbCore
                     () =>
                     {
                         if (d.ContainsKey(key))
-                            result = d[key];
+                            result = d[key].Target as DbLockBase;
                     });
 
                 return result;
@@ -157,6 +157,9 @@ namespace Cydemex.TalroZa.Server.DbCore
         {
             get { return AquirePingIntervalTime; }
         }
+
+        // The registered instance whose lock this one reuses, kept alive as long as this one.
+        DbLockBase _ReusedLock;
 
         Guid _InternalLockID;
         private Guid InternalLockID
@@ -483,6 +486,7 @@ namespace Cydemex.TalroZa.Server.DbCore
 
                     // Sharing the LockID means both instances refer to the same database row.
                     LockID = ll.LockID;
+                    _ReusedLock = ll;
                     return true;
                 }
 

@@ -214,9 +214,11 @@ namespace Cydemex.TalroZa.Server.DbCore
 								while (rd.Read())
 									Params.Add(new DbProcedureParameter(rd));
 
-								_Parameters = new DbProcedureParameter[Params.Count];
+								// Filled before it is published, so another thread never sees empty slots.
+								DbProcedureParameter[] parameters = new DbProcedureParameter[Params.Count];
 								for (int i = 0; i < Params.Count; i++)
-									_Parameters[i] = Params[i];
+									parameters[i] = Params[i];
+								_Parameters = parameters;
 							}
 						}
 						txs.Complete();

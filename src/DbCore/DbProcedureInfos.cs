@@ -87,8 +87,8 @@ namespace Cydemex.TalroZa.Server.DbCore
 								string ProcedureName = rd.GetString(ProcedureNameOrdinal);
 
 								// Keys keep the ';' suffix while DbProcedureInfo stores the name
-								// without it, and the same name in two schemas makes Add throw.
-								_ProcedureInfos.Add(ProcedureName, new DbProcedureInfo(_Database, Schema, ProcedureName));
+								// without it; the same name in two schemas keeps the last one listed.
+								_ProcedureInfos[ProcedureName] = new DbProcedureInfo(_Database, Schema, ProcedureName);
 							}
 						}
 					}

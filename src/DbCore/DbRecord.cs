@@ -695,8 +695,8 @@ namespace Cydemex.TalroZa.Server.DbCore
       loopEnd = columns.Count;
       for (i = 0; i < loopEnd; i++)
       {
-        // Lists the columns whose bit is set in m_LoadedColumns.
-        if (this.m_LoadedColumns[i])
+        // Lists the columns that are not loaded yet.
+        if (!this.m_LoadedColumns[i])
         {
           if (statementStr.Length > 0)
           {
@@ -733,9 +733,9 @@ namespace Cydemex.TalroZa.Server.DbCore
             DbColumn col;
             StringBuilder oStatement = new StringBuilder();
             IDbCommand command = Connection.CreateNewCommand();
-            // BitArray.Not inverts in place and returns the same object, so m_LoadedColumns itself
-            // now holds the inverse and LoadColumns is that same array.
-            BitArray LoadColumns = this.m_LoadedColumns.Not();
+            // The columns to load are the inverse of a copy, so m_LoadedColumns stays as it is if the
+            // load fails.
+            BitArray LoadColumns = new BitArray(this.m_LoadedColumns).Not();
             string paramName;
 
             // Values pass as parameters named "@" plus the column name; table and column names are
@@ -748,9 +748,8 @@ namespace Cydemex.TalroZa.Server.DbCore
               paramName = "@" + col.Name;
               if (i > 0) oStatement.Append(" AND ");
               oStatement.Append(col.Name + "=" + paramName);
-              // The identity values come from the current data, which may already hold changed
-              // values.
-              DbSqlFacade.AddParameter(command, paramName, col, this.m_Data.GetValueAsObject(col.ColumnIndex));
+              // A changed identity value is looked up by its original value, as the row stores it.
+              DbSqlFacade.AddParameter(command, paramName, col, this.GetIsFieldChanged(col.ColumnIndex) ? this.m_UndoBuffer.GetValueAsObject(col.ColumnIndex) : this.m_Data.GetValueAsObject(col.ColumnIndex));
             }
             command.CommandText = oStatement.ToString();
 

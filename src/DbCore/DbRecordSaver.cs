@@ -431,6 +431,8 @@ namespace Cydemex.TalroZa.Server.DbCore
 			}
 			finally
 			{	
+                    if(this.m_DeleteCommand != null)
+                        this.m_DeleteCommand.Dispose();
                     if(this.m_DataConnection != null)
                         ((IDisposable)this.m_DataConnection).Dispose();
 			}

@@ -799,8 +799,8 @@ namespace Cydemex.TalroZa.Server.DbCore
             // For example, (0,"a",2,5) becomes two conditions.
             if (numValues % 2 != 0)
                 throw new DbCoreException("There must be pairs of index and value.");
-            CVal[] objArray = null;
-            // When there are no arguments this returns null rather than an empty array.
+            // When there are no arguments this returns an empty array.
+            CVal[] objArray = new CVal[0];
             if (numValues / 2 > 0)
             {
                 objArray = new CVal[numValues / 2];

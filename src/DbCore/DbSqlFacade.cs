@@ -160,7 +160,7 @@ namespace Cydemex.TalroZa.Server.DbCore
                 cmdGetParameters.CommandText = "sp_procedure_params_rowset";
                 cmdGetParameters.CommandType = CommandType.StoredProcedure;
                 DbSqlFacade.AddParameter(cmdGetParameters, "@procedure_name", DbType.String, spn, 256); // @procedure_name
-                DbSqlFacade.AddParameter(cmdGetParameters, "@group_number", DbType.Int32, groupnumber); // @group_number
+                DbSqlFacade.AddParameter(cmdGetParameters, "@group_number", DbType.Int32, groupnumber, -1); // @group_number
                 // DBNull for schema and parameter name leaves those filters open, so all
                 // parameters of the procedure are returned.
                 DbSqlFacade.AddParameter(cmdGetParameters, "@procedure_schema", DbType.String, DBNull.Value, 256);

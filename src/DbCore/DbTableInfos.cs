@@ -130,9 +130,9 @@ namespace Cydemex.TalroZa.Server.DbCore
 								string Schema = rd.GetString(SchemaOrdinal);
 								string TableName = rd.GetString(TableNameOrdinal);
 
-								// Keys are bare table names, so the same name in two schemas makes
-								// Add throw.
-								loaded.Add(TableName, _TableInfos != null && _TableInfos.ContainsKey(TableName) ? _TableInfos[TableName] : new DbTableInfo(_Database, Schema, TableName, _TableType));
+								// Keys are bare table names, so the same name in two schemas keeps
+								// the last one listed.
+								loaded[TableName] = _TableInfos != null && _TableInfos.ContainsKey(TableName) ? _TableInfos[TableName] : new DbTableInfo(_Database, Schema, TableName, _TableType);
 							}
 							_TableInfos = loaded;
 							_Preloaded = true;
@@ -182,7 +182,8 @@ namespace Cydemex.TalroZa.Server.DbCore
 							if (rd.GetString(TableTypeOrdinal) != (_TableType == DbTableType.Table ? "TABLE" : "VIEW"))
 								continue;
 
-							_TableInfos.Add(TableName, new DbTableInfo(_Database, Schema, TableName, _TableType));
+							// The same name in two schemas keeps the last one listed.
+							_TableInfos[TableName] = new DbTableInfo(_Database, Schema, TableName, _TableType);
 						}
 					}
 				}

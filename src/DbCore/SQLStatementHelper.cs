@@ -25,7 +25,8 @@ namespace Cydemex.TalroZa.Server.DbCore
 
 		/// <summary>
 		/// Joins non-null, non-empty values with ", "; the first such value decides quoting for the
-		/// whole list, so a mix like 5 then "A1" gives "5, A1" unquoted.
+		/// whole list, and a later value that is not a number is quoted too, so a mix like 5 then
+		/// "A1" gives "5, 'A1'".
 		/// </summary>
 		public static string CreateCommaSeperatedString<T>(IEnumerable collection, AssignValuePredicate<T> itemValuePredicate, bool removeDuplicates)
 		{
@@ -48,7 +49,7 @@ namespace Cydemex.TalroZa.Server.DbCore
 						quoteItems = (o is String) || !(uCommonFunctions.IsNumeric(o.ToString()));
 					}
 					// Embedded single quotes are doubled, so O'Neil becomes 'O''Neil'.
-					if (quoteItems.Value)
+					if (quoteItems.Value || !uCommonFunctions.IsNumeric(o.ToString()))
 					{
 						//ok - it's a string
 						o = "'" +  o.ToString().Replace("'", "''") + "'";

@@ -43,6 +43,15 @@ namespace Cydemex.TalroZa.Server.Tests
                 Assert.True(rs[0].GetDataVector().GetIsNull(Item.CATEGORY));
                 Assert.Equal(7, rs[0].GetAsLong(Item.CATEGORY));
                 Assert.Equal("a", rs[0].GetAsString(Item.NAME));
+
+                // A changed key still finds its own row; a failed load leaves the loaded columns.
+                Item.Insert(db.Connection, "b", 8, "c", 9);
+                rs = Item.Factory(db.Connection).LoadRecordset(new[] { Item.NAME, Item.ID }, "SELECT {COLUMNS} FROM {TABLE} ORDER BY ID");
+                rs[1].SetAsLong(Item.ID, 3);
+                Assert.Equal(8, rs[1].GetAsLong(Item.CATEGORY));
+                db.Connection.ExecSQL("DELETE FROM ITEM WHERE NAME = 'c'", false);
+                Assert.Throws<DbCoreException>(() => rs[2].GetAsLong(Item.CATEGORY));
+                Assert.Equal("c", rs[2].GetAsString(Item.NAME));
             }
         }
 
@@ -53,6 +62,7 @@ namespace Cydemex.TalroZa.Server.Tests
             {
                 TableRecord r = new TableFactory(db.Connection, "BIG", 0, "ID", "N").LoadRecordset("", "ID")[0];
                 Assert.Equal(5000000000L, r.GetAsObject(1));
+                Assert.Equal(System.Data.DbType.Int64, db.Connection.GetTableInfo("BIG").Columns[1].DbType);
             }
         }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using Cydemex.TalroZa.Server.DbCore;
 using Cydemex.TalroZa.Server.Transactions;
@@ -27,7 +28,7 @@ namespace Cydemex.TalroZa.Server.Tests
         private static bool TryFromAnotherThread(DbCoreConnection connection, string key)
         {
             bool acquired = false;
-            Thread thread = new Thread(() => acquired = new OrderLock(connection, key).TryAquireLock());
+            Thread thread = new Thread(() => { using (OrderLock other = new OrderLock(connection, key)) acquired = other.TryAquireLock(); });
             thread.Start();
             thread.Join();
             return acquired;
@@ -93,6 +94,29 @@ namespace Cydemex.TalroZa.Server.Tests
                 Assert.False(brief.IsLocked());
                 Assert.Throws<DbLockTimeoutException>(() => brief.AquireLock());
                 Assert.True(TryFromAnotherThread(db.Connection, "order-5"));
+                brief.Dispose();
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static void TakeAndForget(DbCoreConnection connection, string key)
+        {
+            new OrderLock(connection, key).AquireLock();
+        }
+
+        [Fact]
+        public void ALockNobodyDisposesIsReleasedByItsFinalizer()
+        {
+            using (var db = new TestDatabase())
+            {
+                TakeAndForget(db.Connection, "order-7");
+                GC.Collect();
+                GC.WaitForPendingFinalizers();
+                OrderLock next = new OrderLock(db.Connection, "order-7");
+                Assert.False(next.IsLocked());
+                next.AquireLock();
+                Assert.True(next.HasLock());
+                next.Dispose();
             }
         }
 

@@ -29,6 +29,7 @@ namespace Cydemex.TalroZa.Server.Tests
                 string names = SQLStatementHelper.CreateCommaSeperatedString<string>(new[] { "O'Neil", null, "", "b", "b" }, s => s);
                 Assert.Equal("'O''Neil', 'b', 'b'", names);
                 Assert.Equal(new[] { "b" }, Names(db.Connection.GetRecordset("select NAME from ITEM where NAME in (" + names + ")", false)));
+                Assert.Equal("1, 'b'", SQLStatementHelper.CreateCommaSeperatedString<object>(new object[] { 1, "b" }, o => o));
             }
         }
 
