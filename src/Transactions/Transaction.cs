@@ -58,12 +58,16 @@ namespace Cydemex.TalroZa.Server.Transactions
             this.TransactionInformation.Status = TransactionStatus.Aborted;
             if (TransactionCompleted != null)
             {
-                try
+                // Every handler runs, even after one fails, so each connection rolls back.
+                foreach (TransactionCompletedEventHandler handler in this.TransactionCompleted.GetInvocationList())
                 {
-                    this.TransactionCompleted(this, new TransactionEventArgs(this));
-                }
-                catch (Exception)
-                {
+                    try
+                    {
+                        handler(this, new TransactionEventArgs(this));
+                    }
+                    catch (Exception)
+                    {
+                    }
                 }
             }
         }
@@ -78,13 +82,23 @@ namespace Cydemex.TalroZa.Server.Transactions
                 this.TransactionInformation.Status = TransactionStatus.Committed;
                 if (this.TransactionCompleted != null)
                 {
-                    try
+                    // Every handler runs, even after one fails; the first failure is passed on
+                    // once all have run.
+                    Exception failure = null;
+                    foreach (TransactionCompletedEventHandler handler in this.TransactionCompleted.GetInvocationList())
                     {
-                        this.TransactionCompleted(this, new TransactionEventArgs(this));
+                        try
+                        {
+                            handler(this, new TransactionEventArgs(this));
+                        }
+                        catch (Exception ex)
+                        {
+                            if (failure == null)
+                                failure = ex;
+                        }
                     }
-                    catch (Exception)
-                    {
-                    }
+                    if (failure != null)
+                        throw new TransactionException("The transaction could not be committed.", failure);
                 }
             }
 		}

@@ -184,8 +184,17 @@ namespace Cydemex.TalroZa.Server.Transactions
 		private void ExitScopeCommit(TransactionScope transactionScope)
 		{
 			StackObject so = CurrentScope();
-			if (so.ExitTransScopeCommit(transactionScope))
+			try
+			{
+				if (so.ExitTransScopeCommit(transactionScope))
+					transactionStack.Pop();
+			}
+			catch
+			{
+				// Only the last scope commits, so a failed commit has ended the transaction too.
 				transactionStack.Pop();
+				throw;
+			}
 		}
 		static internal void AddScope(TransactionScope transactionScope)
 		{

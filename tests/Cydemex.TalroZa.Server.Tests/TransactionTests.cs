@@ -42,6 +42,23 @@ namespace Cydemex.TalroZa.Server.Tests
         }
 
         [Fact]
+        public void AFailingCompletionHandlerStillCommitsTheRestAndIsReported()
+        {
+            using (var db = new TestDatabase(Item.Create))
+            {
+                using (TransactionScope scope = new TransactionScope())
+                {
+                    Transaction.Current.TransactionCompleted += (sender, e) => { throw new InvalidOperationException("handler failed"); };
+                    Insert(db, "a");
+                    scope.Complete();
+                    Assert.Throws<TransactionException>(() => scope.Dispose());
+                }
+                Assert.Null(Transaction.Current);
+                Assert.Equal(1, Count(db));
+            }
+        }
+
+        [Fact]
         public void AScopeLeftWithoutCompleteRollsBack()
         {
             using (var db = new TestDatabase(Item.Create))
