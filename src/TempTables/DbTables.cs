@@ -458,10 +458,16 @@ namespace Cydemex.TalroZa.Server.TempTables
 
 		void IDisposable.Dispose()
 		{
-			// Only unprotected tables are dropped before the connection is disposed.
-			DeleteTables();
-
-			if (dataConnection != null) ((IDisposable)dataConnection).Dispose();
+			// Only unprotected tables are dropped before the connection is disposed, which is
+			// disposed also when a drop fails.
+			try
+			{
+				DeleteTables();
+			}
+			finally
+			{
+				if (dataConnection != null) ((IDisposable)dataConnection).Dispose();
+			}
 		}
 
 		#endregion

@@ -80,7 +80,16 @@ namespace Cydemex.TalroZa.Server.TempTables
 			isProtectedTable = isProtected;
 			dataColumns = columns;
 			isLegacy = false;
-			CreateTable();
+			// The connection opened here is released again if the table cannot be created.
+			try
+			{
+				CreateTable();
+			}
+			catch
+			{
+				((IDisposable)connection).Dispose();
+				throw;
+			}
 		}
 
 		public TempTable(DbCoreConnection DbCoreConn, string tableName, TempTableEnum tableType, TempDataColumns columns)
@@ -367,8 +376,9 @@ namespace Cydemex.TalroZa.Server.TempTables
 				datatype = "SMALLINT";
 			else if (column.DataType == typeof(Int32))
 				datatype = "INT";
+			// The widest precision with ten decimals, so fractions are kept.
 			else if (column.DataType == typeof(decimal))
-				datatype = "DECIMAL";
+				datatype = "DECIMAL(38,10)";
 			else if (column.DataType == typeof(DateTime))
 				datatype = "DATETIME";
 			else
@@ -407,6 +417,7 @@ namespace Cydemex.TalroZa.Server.TempTables
 			}
 			//ok spara undan dessa columns också
 			dataColumns = columns;
+			isLegacy = false;
 
 			// Drop first so that creating the table again does not fail because it already exists.
 			connection.ExecSQL(SqlDeleteIfExist, false);
@@ -583,8 +594,11 @@ namespace Cydemex.TalroZa.Server.TempTables
 			try
 			{
 				DeleteTable();
-				// Only a connection that this table opened is disposed; a shared one is simply
-				// released.
+			}
+			finally
+			{
+				// Only a connection that this table opened is disposed, also when the drop fails;
+				// a shared one is simply released.
 				if (ownsConnection)
 				{
 					if (connection != null)
@@ -593,9 +607,6 @@ namespace Cydemex.TalroZa.Server.TempTables
 					}
 				}
 				connection = null;
-			}
-			finally
-			{
 			}
 		}
 

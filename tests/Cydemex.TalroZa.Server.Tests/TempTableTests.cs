@@ -60,6 +60,7 @@ namespace Cydemex.TalroZa.Server.Tests
                 DbColumns made = unique.Connection.GetRecordset("select * from " + unique.Name, false).Columns;
                 Assert.Equal(new[] { DbType.AnsiString, DbType.Int16, DbType.Int32, DbType.Decimal, DbType.DateTime },
                     new[] { made[0].DbType, made[1].DbType, made[2].DbType, made[3].DbType, made[4].DbType });
+                Assert.Equal(10, made[3].Scale);
 
                 TempTable real = new TempTable(db.Connection, "REALTEMP", TempTableEnum.legacyTableInDb, new TempTableColumnInt("A"));
                 real.Connection.ExecSQL("INSERT INTO REALTEMP (A) VALUES (1)", false);
