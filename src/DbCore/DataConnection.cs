@@ -402,7 +402,7 @@ namespace Cydemex.TalroZa.Server.DbCore
 		{
 			if (RequireLogging) EnsureLogginIsRegistered();
 			int result = 0;
-			IDbCommand spCmd = CreateNewCommand();
+			using IDbCommand spCmd = CreateNewCommand();
 			//call sp for return values
 			spCmd.CommandText = sql;
 			spCmd.CommandType = CommandType.StoredProcedure;
@@ -457,7 +457,7 @@ namespace Cydemex.TalroZa.Server.DbCore
 		internal void RunStoredProcedure(string sql, DbParam[] prms, bool RequireLogging)
 		{
 			if (RequireLogging) EnsureLogginIsRegistered();
-			IDbCommand spCmd = CreateNewCommand();
+			using IDbCommand spCmd = CreateNewCommand();
 			//call sp for return values
 			spCmd.CommandText = sql;
 			spCmd.CommandType = CommandType.StoredProcedure;

@@ -80,11 +80,10 @@ namespace Cydemex.TalroZa.Server.DbCore
         /// <returns>True if notified otherwise false.</returns>
         public bool GetNotifiedColumn(int Index)
         {
-            // With no array, GetNotifiedColumn reports false for every column, even though the
-            // field's description says null means all columns are notified.
+            // With no array every column is notified.
             if (m_NotifiedColumns != null)
                 return m_NotifiedColumns.Get(Index);
-            else return false;
+            else return true;
         }
 
         /// <summary>
@@ -421,7 +420,7 @@ namespace Cydemex.TalroZa.Server.DbCore
                 dn.EnsureLogginIsRegistered();
             try
             {
-                IDbCommand cmd = dn.CreateNewCommand();
+                using IDbCommand cmd = dn.CreateNewCommand();
                 SqlStatement.SetupCommand(cmd);
                 // Null for the loaded columns means all result columns count as loaded, and true
                 // means the column info is built from the result itself.
@@ -577,8 +576,7 @@ namespace Cydemex.TalroZa.Server.DbCore
                 dn.EnsureLogginIsRegistered();
             try
             {
-                // This command is not disposed here, unlike the commands in the other overloads.
-                IDbCommand cmd = dn.CreateNewCommand();
+                using IDbCommand cmd = dn.CreateNewCommand();
                 // Condition and order indexes refer to positions in this table's column list. An
                 // index outside that list throws.
                 DbColumns Columns = dbCoreConnection.DbDatabase.TableInfos[RecordFactory].Columns;
@@ -669,7 +667,8 @@ namespace Cydemex.TalroZa.Server.DbCore
             {
                 // The records are loaded under the caller's existing connection when one is given,
                 // and that connection stays open afterwards.
-                InitializeDataFromSqlStatement(RecordFactory, dn.CreateNewCommand(), SqlStatement);
+                using (IDbCommand cmd = dn.CreateNewCommand())
+                    InitializeDataFromSqlStatement(RecordFactory, cmd, SqlStatement);
             }
             finally
             {

@@ -81,9 +81,9 @@ namespace Cydemex.TalroZa.Server.DbCore
                 // is treated as modifying.
                 if (!ModifyStatementsWithoutLogging.ModifyStatementsEnabled)
                 {
-                    // Only the first six characters are compared, so a statement with leading
-                    // whitespace or one starting with WITH or MERGE is never classed as modifying.
-                    string s = Tools.Misc.StringTools.Left(this.SqlText, 6).ToUpper();
+                    // Only the first six characters after any leading blanks are compared, so one
+                    // starting with WITH or MERGE is never classed as modifying.
+                    string s = Tools.Misc.StringTools.Left(this.SqlText.TrimStart(), 6).ToUpper();
 
                     if ((s == "INSERT") || (s == "UPDATE") || (s == "DELETE"))
                         return true;

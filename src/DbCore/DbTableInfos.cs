@@ -84,11 +84,14 @@ namespace Cydemex.TalroZa.Server.DbCore
 		}
 
 		/// <summary>
-		/// This public entry point does not take the lock that the other members use.
+		/// Takes the same lock as the other members.
 		/// </summary>
 		public void PreloadTableInfos()
 		{
-			_PreloadTableInfos();
+			lock (this)
+			{
+				_PreloadTableInfos();
+			}
 		}
 
 		public DbTableType TableType
