@@ -56,20 +56,8 @@ namespace Cydemex.TalroZa.Server.Transactions
             // The status is set before the handlers run, so DataConnection sees Aborted and rolls
             // back.
             this.TransactionInformation.Status = TransactionStatus.Aborted;
-            if (TransactionCompleted != null)
-            {
-                // Every handler runs, even after one fails, so each connection rolls back.
-                foreach (TransactionCompletedEventHandler handler in this.TransactionCompleted.GetInvocationList())
-                {
-                    try
-                    {
-                        handler(this, new TransactionEventArgs(this));
-                    }
-                    catch (Exception)
-                    {
-                    }
-                }
-            }
+            // A failing handler does not keep the others from rolling back.
+            RaiseTransactionCompleted();
         }
 		internal void Commit()
 		{
@@ -80,28 +68,35 @@ namespace Cydemex.TalroZa.Server.Transactions
             else
             {
                 this.TransactionInformation.Status = TransactionStatus.Committed;
-                if (this.TransactionCompleted != null)
-                {
-                    // Every handler runs, even after one fails; the first failure is passed on
-                    // once all have run.
-                    Exception failure = null;
-                    foreach (TransactionCompletedEventHandler handler in this.TransactionCompleted.GetInvocationList())
-                    {
-                        try
-                        {
-                            handler(this, new TransactionEventArgs(this));
-                        }
-                        catch (Exception ex)
-                        {
-                            if (failure == null)
-                                failure = ex;
-                        }
-                    }
-                    if (failure != null)
-                        throw new TransactionException("The transaction could not be committed.", failure);
-                }
+                Exception failure = RaiseTransactionCompleted();
+                if (failure != null)
+                    throw new TransactionException("The transaction could not be committed.", failure);
             }
 		}
+
+        /// <summary>
+        /// Runs every handler, even after one fails, and returns the first failure or null.
+        /// </summary>
+        private Exception RaiseTransactionCompleted()
+        {
+            Exception failure = null;
+            if (this.TransactionCompleted != null)
+            {
+                foreach (TransactionCompletedEventHandler handler in this.TransactionCompleted.GetInvocationList())
+                {
+                    try
+                    {
+                        handler(this, new TransactionEventArgs(this));
+                    }
+                    catch (Exception ex)
+                    {
+                        if (failure == null)
+                            failure = ex;
+                    }
+                }
+            }
+            return failure;
+        }
 
 		/// <summary>
 		/// Returnera aktuell transaktion
