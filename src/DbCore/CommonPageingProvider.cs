@@ -46,7 +46,7 @@ namespace Cydemex.TalroZa.Server.DbCore
         public abstract DbSqlQuery GetIndexFindQuery(object[] key);
         public abstract bool SupportsDirectIndexFinding { get; }
 
-        public void InitializeProvider(DbRecordFactory m_RecordFactory,
+        public void InitializeProvider(DbRecordFactory RecordFactory,
                                         int PageSize,
                                         string LoadedColumnList,
                                         string LoadedColumnListNotComplete,
@@ -58,7 +58,7 @@ namespace Cydemex.TalroZa.Server.DbCore
                                         DbParam[] Params)
         {
             this.m_PageSize = PageSize;
-            this.m_RecordFactory = m_RecordFactory;
+            this.m_RecordFactory = RecordFactory;
             this.m_LoadedColumnList = LoadedColumnList;
             this.m_LoadedColumnListNotComplete = LoadedColumnListNotComplete;
             this.m_JoinType = joinType;

@@ -259,8 +259,6 @@ namespace Cydemex.TalroZa.Server.DbCore
         public string[] ListDatabases()
         {
             string[] output;
-            // Both the outer scope and the inner collection need their own name, so the inner one
-            // is called sc2.
             using (var sc = new TransactionScope(TransactionScopeOption.Suppress))
             {
                 using (IDbConnection connection = DataConnectionManager.ConstructConnection(this))
@@ -271,14 +269,14 @@ namespace Cydemex.TalroZa.Server.DbCore
                     using(IDataReader dr = DbSqlFacade.ExecuteReaderCommandBehavior(cmd, CommandBehavior.SingleResult | CommandBehavior.SequentialAccess))
                     {
                         int colt = dr.GetOrdinal("name");
-                        StringCollection sc2 = new StringCollection();
+                        StringCollection names = new StringCollection();
                         while (dr.Read())
-                            sc2.Add(dr.GetString(colt));
+                            names.Add(dr.GetString(colt));
 
                         // Convert to string array
-                        output = new string[sc2.Count];
-                        for(int i = 0; i < sc2.Count; i++)
-                            output[i] = sc2[i];
+                        output = new string[names.Count];
+                        for(int i = 0; i < names.Count; i++)
+                            output[i] = names[i];
                     }
                 }
                 sc.Complete();

@@ -683,7 +683,7 @@ namespace Cydemex.TalroZa.Server.DbCore
           if (!this.m_LoadedColumns[Index])
           {
             // One missing column loads all remaining columns in one query, not just that field.
-            RemainingValuesLoaded();
+            LoadRemainingFields();
           }
     }
     public string LoadRemainingFields_BuildSelectSql()
@@ -715,7 +715,7 @@ namespace Cydemex.TalroZa.Server.DbCore
       for (int i = 0; i < loadedColumns.Count; i++)
         if (loadedColumns[i]) m_Recordset.SignalFieldChanged(i);
     }
-    private void RemainingValuesLoaded()
+    private void LoadRemainingFields()
     {
       if (this.m_LoadedColumns != null)
       {

@@ -72,8 +72,8 @@ namespace Cydemex.TalroZa.Server.DbCore
 
 		public DbRecordSaver(DbRecordFactory RecordFactory, DbRecordsetBase Recordset)
 		{
-			// Only the records returned by m_NewAndChanged are saved.
-			this.SaveInit(RecordFactory, Recordset.m_NewAndChanged());
+			// Only the records returned by GetNewAndChanged are saved.
+			this.SaveInit(RecordFactory, Recordset.GetNewAndChanged());
 		}
 
 		/// <summary>

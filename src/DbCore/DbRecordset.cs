@@ -152,10 +152,8 @@ namespace Cydemex.TalroZa.Server.DbCore
             FillupNotifiedArrays(Columns, ref this.m_LoadedColumns);
             FillupNotifiedArrays(RecordFactory.NotifiedColumns, ref this.m_NotifiedColumns);
 
-            // The first list is built with the table prefix and the second without it, even though
-            // the names suggest the opposite. Both go to the pageing provider.
-            string columns = LoadRecordsetWithFactory_BuildSelectSql(Columns, true);
-            string columnsWithTableName = LoadRecordsetWithFactory_BuildSelectSql(Columns, false);
+            string columnsWithTableName = LoadRecordsetWithFactory_BuildSelectSql(Columns, true);
+            string columns = LoadRecordsetWithFactory_BuildSelectSql(Columns, false);
 
             //Additional condition from the RecordFactory
             string IncludeRecordFactoryRule = RecordFactory.BeforeSelect_AddCondition();
@@ -173,8 +171,8 @@ namespace Cydemex.TalroZa.Server.DbCore
             // Initializing the virtual table record.
             this.PageingProvider.InitializeProvider(this.recordFactory, 
                                                     PageSize, 
-                                                    columns,
                                                     columnsWithTableName,
+                                                    columns,
                                                     joinType, 
                                                     _TableJoin,
                                                     IncludeRecordFactoryRule,
@@ -284,13 +282,13 @@ namespace Cydemex.TalroZa.Server.DbCore
         /// </summary>
         /// <param name="selectCommand">The command to use for selecting the values</param>
         /// <param name="recordFactory">RecordFactory to use.</param>
-        /// <param name="nFirstRecord">Page number to load</param>
-        /// <param name="nLastRecord">Page size</param>
-        /// <param name="TableJoin">Tables to join.</param>
+        /// <param name="PageNumber">Page number to load</param>
+        /// <param name="PageSize">Page size</param>
+        /// <param name="WhereSql">Where clause, passed on as the extra condition.</param>
         /// <param name="OrderSql">Order statement.</param>
         /// <param name="Params">Params for sql.</param>
         private void InitializeDbRecordsetStatic(DbRecordFactory recordFactory, IDbCommand selectCommand, 
-                                                 int nFirstRecord, int nLastRecord, DbJoinTypeEnum joinType, string TableJoin,
+                                                 int PageNumber, int PageSize, DbJoinTypeEnum joinType, string WhereSql,
                                                  string OrderSql, DbParam[] Params)
         {
             this.recordFactory = recordFactory;
@@ -305,22 +303,19 @@ namespace Cydemex.TalroZa.Server.DbCore
             // table-qualified list.
             string unsortedSql = LoadRecordsetWithFactory_BuildSelectSql(Columns, false);
 
-            // Here nLastRecord is the page size and nFirstRecord is the page number. TableJoin is
-            // passed in the extra-condition position, and the factory's own table is passed as the
-            // join, so the WhereSql text from the public constructor ends up as the extra
-            // condition.
+            // The factory's own table is passed as the join, and WhereSql as the extra condition.
             this.PageingProvider.InitializeProvider(this.recordFactory, 
-                                                    nLastRecord,         
+                                                    PageSize,         
                                                     unsortedSql,
                                                     unsortedSql,
                                                     joinType, 
                                                     recordFactory.SchemaTableName,
                                                     IncludeRecordFactoryRule,
-                                                    TableJoin, 
+                                                    WhereSql, 
                                                     OrderSql, Params);
 
             //Retreive sql that retreives the selected page
-            DbSqlQuery SqlVirtualPaged = pageingProvider.GeneratePageingSQL(nFirstRecord);
+            DbSqlQuery SqlVirtualPaged = pageingProvider.GeneratePageingSQL(PageNumber);
             SqlVirtualPaged.SetupCommand(selectCommand);
 
             SQLStatementHelper.AddParameters(selectCommand, Params);
@@ -436,13 +431,13 @@ namespace Cydemex.TalroZa.Server.DbCore
         /// Initializes the dbrecordset with a page of records selected with the specified recordfactory, wheresql and order by sql
         /// </summary>
         /// <param name="RecordFactory">Recordfactory to use.</param>
-        /// <param name="nFirstRecord">Page number to load.</param>
-        /// <param name="nLastRecord">Page size.</param>
+        /// <param name="PageNumber">Page number to load.</param>
+        /// <param name="PageSize">Page size.</param>
         /// <param name="WhereSql">Where clause</param>
         /// <param name="OrderBy">Order by clause</param>
         /// <param name="Params">Parameter values for wheresql, if null no parameters will be set for wheresql statement.</param>
         /// <param name="RequireLogging">States if a transaction is created for the selection or not.</param>
-        private void InitializeDbRecordsetDynamic(DbRecordFactory RecordFactory, int nFirstRecord, int nLastRecord, DbJoinTypeEnum joinType, string WhereSql, string OrderBy, DbParam[] Params, bool RequireLogging)
+        private void InitializeDbRecordsetDynamic(DbRecordFactory RecordFactory, int PageNumber, int PageSize, DbJoinTypeEnum joinType, string WhereSql, string OrderBy, DbParam[] Params, bool RequireLogging)
         {
             if (RecordFactory == null)
                 throw new DbCoreException("RecordFactory is nil");
@@ -456,7 +451,7 @@ namespace Cydemex.TalroZa.Server.DbCore
             {				
                 using (IDbCommand selectCommand = dn.CreateNewCommand())
                 {
-                    InitializeDbRecordsetStatic(RecordFactory, selectCommand, nFirstRecord, nLastRecord,
+                    InitializeDbRecordsetStatic(RecordFactory, selectCommand, PageNumber, PageSize,
                                                 joinType, WhereSql, OrderBy, Params);
                 }
             }
@@ -519,13 +514,13 @@ namespace Cydemex.TalroZa.Server.DbCore
             }
         }
 
-        private void InitializeDbRecordsetDynamic(DbRecordFactory RecordFactory, int nFirstRecord, int nLastRecord,
+        private void InitializeDbRecordsetDynamic(DbRecordFactory RecordFactory, int PageNumber, int PageSize,
                                                   int[] Columns, string TableJoin, string UnsortedSql, string OrderSql, DbParam[] Params, bool RequireLogging)
         {
-            InitializeDbRecordsetDynamic(RecordFactory, nFirstRecord, nLastRecord, Columns, DbJoinTypeEnum.Default, TableJoin, UnsortedSql, OrderSql, Params, RequireLogging);
+            InitializeDbRecordsetDynamic(RecordFactory, PageNumber, PageSize, Columns, DbJoinTypeEnum.Default, TableJoin, UnsortedSql, OrderSql, Params, RequireLogging);
         }
 
-        private void InitializeDbRecordsetDynamic(DbRecordFactory RecordFactory, int nFirstRecord, int nLastRecord,
+        private void InitializeDbRecordsetDynamic(DbRecordFactory RecordFactory, int PageNumber, int PageSize,
                                                   int[] Columns, DbJoinTypeEnum joinType, string TableJoin, string UnsortedSql, string OrderSql, DbParam[] Params, bool RequireLogging)
         {
             if (RecordFactory == null)
@@ -542,7 +537,7 @@ namespace Cydemex.TalroZa.Server.DbCore
                 Array.Sort(Columns);
                 using (IDbCommand selectCommand = dn.CreateNewCommand())
                 {
-                    InitializeVirtualPaging(RecordFactory, nFirstRecord, nLastRecord, Columns,
+                    InitializeVirtualPaging(RecordFactory, PageNumber, PageSize, Columns,
                                             joinType, TableJoin, selectCommand, UnsortedSql, OrderSql, Params);
                 }
             }

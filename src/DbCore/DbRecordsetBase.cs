@@ -225,7 +225,7 @@ namespace Cydemex.TalroZa.Server.DbCore
         /// A new list of the records that are new, changed or deleted. It is not the live list,
         /// because CleanUp removes deleted records from the recordset while the saver walks it.
         /// </summary>
-        internal List<DbRecord> m_NewAndChanged()
+        internal List<DbRecord> GetNewAndChanged()
         {
             return m_Records.FindAll(delegate(DbRecord record) { return record.IsChanged; });
         }
@@ -693,14 +693,14 @@ namespace Cydemex.TalroZa.Server.DbCore
                 int foundIndex = indexedVectors.BinarySearch(matchingData, comparer);
                 if (foundIndex >= 0)
                 {
-                    int matchId = 0;
+                    int comparison = 0;
                     // Only the backward scan is needed here, to reach the first of the equal keys,
                     // which by the sort is the match with the lowest record position.
                     foundIndex--;
-                    while (foundIndex >= 0 && matchId == 0)
+                    while (foundIndex >= 0 && comparison == 0)
                     {
-                        matchId = comparer.Compare(indexedVectors[foundIndex], matchingData);
-                        if (matchId == 0)
+                        comparison = comparer.Compare(indexedVectors[foundIndex], matchingData);
+                        if (comparison == 0)
                             foundIndex--;
                     }
                     foundIndex++;

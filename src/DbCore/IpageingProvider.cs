@@ -8,7 +8,7 @@ namespace Cydemex.TalroZa.Server.DbCore
 	
 	public interface IPageingProvider
 	{
-		void InitializeProvider(DbRecordFactory m_RecordFactory, int PageSize, string LoadedColumnList, string LoadedColumnListNotComplete, DbJoinTypeEnum joinType, string TableJoin, string PrimaryKey, string WhereSQL, string OrderBySQL, DbParam[] Params);
+		void InitializeProvider(DbRecordFactory RecordFactory, int PageSize, string LoadedColumnList, string LoadedColumnListNotComplete, DbJoinTypeEnum joinType, string TableJoin, string PrimaryKey, string WhereSQL, string OrderBySQL, DbParam[] Params);
 		DbSqlQuery GeneratePageingSQL(int PageNumber);
 		int PageSize
 		{ get; }
