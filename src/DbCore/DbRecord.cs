@@ -137,7 +137,7 @@ namespace Cydemex.TalroZa.Server.DbCore
       get
       {
         // A record that is new or deleted counts as changed even when no field differs.
-        bool retval = !((this.m_Flags & (RecordFlags.IsDeleted | RecordFlags.IsNew)) == 0);
+        bool retval = (this.m_Flags & (RecordFlags.IsDeleted | RecordFlags.IsNew)) != 0;
         // Field bits exist only once some field has been stored, so without an undo buffer no
         // field can count as changed.
         if (!retval && this.m_UndoBuffer != null)
@@ -855,7 +855,7 @@ namespace Cydemex.TalroZa.Server.DbCore
       for (int i = 0; i < colIndexes.Length; i++)
       {
         int index = colIndexes[i];
-        if (!(index == avoidField))
+        if (index != avoidField)
         {
           object value = this.m_Data.GetValueAsObject(index);
           // Key parameters take the original value of a changed field, so the WHERE clause finds

@@ -583,7 +583,7 @@ namespace Cydemex.TalroZa.Server.DbCore
                     StringBuilder sb = new StringBuilder();
                     // Conditions are joined with AND. An empty array gives an empty where string,
                     // and the select then runs without a WHERE clause.
-                    for (int x = 0; x < (int)nCount; x++)
+                    for (int x = 0; x < nCount; x++)
                     {
                         // Each condition gets its own parameter, named @COL0, @COL1 and so on. A
                         // null value becomes IS NULL and adds no parameter, so the numbering can
@@ -611,7 +611,7 @@ namespace Cydemex.TalroZa.Server.DbCore
                 {
                     int nCount = OrderBy.Length;
                     StringBuilder sb = new StringBuilder();
-                    for (int x = 0; x < (int)nCount; x++)
+                    for (int x = 0; x < nCount; x++)
                     {
                         if (x > 0)
                             sb.Append(", ");

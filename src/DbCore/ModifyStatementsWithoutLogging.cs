@@ -61,7 +61,7 @@ namespace Cydemex.TalroZa.Server.DbCore
 
                 // Disposing out of order pops every scope pushed after this one too, so inner
                 // scopes left open are closed with it.
-                while (!((object)current.Owner == (object)this))
+                while (current.Owner != this)
                 {
                     _nestedInstancesStack.Pop();
                     if (_nestedInstancesStack.Count == 0)
