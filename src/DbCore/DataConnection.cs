@@ -49,7 +49,7 @@ namespace Cydemex.TalroZa.Server.DbCore
 			// Both fields are checked because -1 and the unknown login type are what an unset
 			// RegisteredLoginInfo holds; sending either to the procedure would record no real
 			// user.
-			if ((loginInfo.LopNrAnv == -1) || (loginInfo.InloggningsTyp == EnumInloggningsTyp.inloggningsTypOkant))
+			if ((loginInfo.LopNrAnv == RegisteredLoginInfo.NotRegistered) || (loginInfo.InloggningsTyp == EnumInloggningsTyp.inloggningsTypOkant))
 				throw new Exception(String.Format("Felaktig initiering av {0}", typeof(RegisteredLoginInfo).FullName));
 			// The command comes from CreateNewCommand, so the registration runs on this connection
 			// and inside its database transaction, if there is one.

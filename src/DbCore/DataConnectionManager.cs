@@ -93,7 +93,7 @@ namespace Cydemex.TalroZa.Server.DbCore
         /// LopNrAnv is -1.
         /// </summary>
         public DataConnectionManager(DbCoreConnection DbCoreConnection, EnumAktivtSystem AktivtSystem, int? commandTimeout)
-            : this(DbCoreConnection, AktivtSystem, -1)
+            : this(DbCoreConnection, AktivtSystem, RegisteredLoginInfo.NotRegistered)
         {
             CommandTimeout = commandTimeout ?? DefaultCommandTimeout;
         }
@@ -102,7 +102,7 @@ namespace Cydemex.TalroZa.Server.DbCore
         /// CommandTimeout is DefaultCommandTimeout on this path.
         /// </summary>
         public DataConnectionManager(DbCoreConnection DbCoreConnection, EnumAktivtSystem AktivtSystem)
-            : this(DbCoreConnection, AktivtSystem, -1)
+            : this(DbCoreConnection, AktivtSystem, RegisteredLoginInfo.NotRegistered)
         {               
         }
 

@@ -3,7 +3,7 @@ namespace Cydemex.TalroZa.Server.DbCore
 	public static class DbConsts
 	{
 		/// <summary>
-		/// Matches the -1 that DbRecordSaver uses for no identity column.
+		/// The identity column index that stands for no identity column.
 		/// </summary>
 		public const int NO_ID = -1;
 	}

@@ -110,14 +110,14 @@ namespace Cydemex.TalroZa.Server.DbCore
             database = new DbDatabase(ServerName, DatabaseName, UserName, Password, connectionTimeout);
             DbDatabases.Databases.Add(this.database);
             // Uses system 0 and no user, so LopNrAnv is -1.
-            this.dataConnectionManager = new DataConnectionManager(this, (EnumAktivtSystem)0, commandTimeout);
+            this.dataConnectionManager = new DataConnectionManager(this, EnumAktivtSystem.aktivtSystemTalroZa, commandTimeout);
         }
 
-        public DbCoreConnection(string ServerName, string DatabaseName, string UserName, string Password) : this(ServerName, DatabaseName, UserName, Password, (EnumAktivtSystem)0)
+        public DbCoreConnection(string ServerName, string DatabaseName, string UserName, string Password) : this(ServerName, DatabaseName, UserName, Password, EnumAktivtSystem.aktivtSystemTalroZa)
         {
         }
 
-        public DbCoreConnection(string ServerName, string DatabaseName, string UserName, string Password, Guid AliasTicket) : this(ServerName, DatabaseName, UserName, Password, (EnumAktivtSystem)0)
+        public DbCoreConnection(string ServerName, string DatabaseName, string UserName, string Password, Guid AliasTicket) : this(ServerName, DatabaseName, UserName, Password, EnumAktivtSystem.aktivtSystemTalroZa)
         {
             ticket = AliasTicket;
         }

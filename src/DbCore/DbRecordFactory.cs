@@ -126,7 +126,7 @@ namespace Cydemex.TalroZa.Server.DbCore
 			m_DbCoreConnection = DbCoreConnection;
 			// -1 means no single identity column. Primary key columns from the table info are used
 			// in its place.
-			m_IdentityColumn = -1;
+			m_IdentityColumn = DbConsts.NO_ID;
 			m_TableType = DbTableType.Table;
 			m_SelectMax = true;
 			// Runs after the defaults above are set, so an override sees IdentityColumn as -1, the
@@ -342,7 +342,7 @@ namespace Cydemex.TalroZa.Server.DbCore
 		{
 			// An explicitly set identity column takes precedence over the primary key from the
 			// database's table info.
-			if (m_IdentityColumn != -1)
+			if (m_IdentityColumn != DbConsts.NO_ID)
 				return new int[] { m_IdentityColumn };
 			else
 				return m_DbCoreConnection.DbDatabase.TableInfos[this].PrimaryKeyColumns;

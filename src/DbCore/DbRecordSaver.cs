@@ -188,7 +188,7 @@ namespace Cydemex.TalroZa.Server.DbCore
 				
 				int identityColumn = this.m_RecordFactory.IdentityColumn;
 				// An out-of-range index is treated as no identity column.
-				if(identityColumn < 0 || identityColumn >= this.m_Columns.Count) identityColumn = -1;
+				if(identityColumn < 0 || identityColumn >= this.m_Columns.Count) identityColumn = DbConsts.NO_ID;
 				
 				int columnCount;
 				int[] insertFields;
@@ -265,7 +265,7 @@ namespace Cydemex.TalroZa.Server.DbCore
 						else
 							columns = " (" + columnnames.ToString() + ") VALUES (" + columnvalues.ToString() + ")";
 						
-						if(identityColumn != -1)
+						if(identityColumn != DbConsts.NO_ID)
 						{
 							// With SelectMax the new key is the current maximum plus one, or 1 for
 							// an empty table, and TABLOCKX takes an exclusive table lock for that
@@ -301,7 +301,7 @@ namespace Cydemex.TalroZa.Server.DbCore
 						
 						Record.WriteToParameters(command.Parameters, insertFields, false, identityColumn);
 
-                        if (identityColumn != -1)
+                        if (identityColumn != DbConsts.NO_ID)
                         {
                             if (this.m_RecordFactory.SelectMax)
                             {
