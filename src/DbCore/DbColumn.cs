@@ -216,11 +216,11 @@ namespace Cydemex.TalroZa.Server.DbCore
             }
             // Columns with no default entry get hasDefault false and an empty DefaultValue, never
             // null.
-            DbTableInfo._ColumnInfo defaultManager = columnDefaults == null ? null : columnDefaults[m_Name];
-            if (defaultManager != null)
+            DbTableInfo._ColumnInfo columnInfo = columnDefaults == null ? null : columnDefaults[m_Name];
+            if (columnInfo != null)
             {
-                this.hasDefault = defaultManager.HasDefault;
-                this.defaultValue = defaultManager.DefaultValue;
+                this.hasDefault = columnInfo.HasDefault;
+                this.defaultValue = columnInfo.DefaultValue;
             }
             else
             {

@@ -28,12 +28,12 @@ namespace Cydemex.TalroZa.Server.DbCore
         /// </summary>
         protected sealed class DbLockInstances
         {
-            private readonly System.Threading.ReaderWriterLockSlim l =
+            private readonly System.Threading.ReaderWriterLockSlim syncLock =
                 new System.Threading.ReaderWriterLockSlim(System.Threading.
                                                               LockRecursionPolicy.
                                                               NoRecursion);
 
-            private Dictionary<string, WeakReference> d =
+            private Dictionary<string, WeakReference> locks =
                 new Dictionary<string, WeakReference>();
 
             public DbLockInstances()
@@ -43,30 +43,30 @@ namespace Cydemex.TalroZa.Server.DbCore
 
             public void Add(DbLockBase dbLock)
             {
-                l.EnterWriteLockScope(
+                syncLock.EnterWriteLockScope(
                     () =>
                     {
                         var key = ResolveLockKey(dbLock);
                         // The first live lock registered for a key stays; a later instance with
                         // the same key is not stored.
-                        if (!d.ContainsKey(key) || d[key].Target == null)
-                            d[key] = new WeakReference(dbLock);
+                        if (!locks.ContainsKey(key) || locks[key].Target == null)
+                            locks[key] = new WeakReference(dbLock);
                     });
             }
 
             public void Remove(DbLockBase dbLock)
             {
-                l.EnterWriteLockScope(
+                syncLock.EnterWriteLockScope(
                     () =>
                     {
                         var key = ResolveLockKey(dbLock);
-                        if (d.ContainsKey(key))
+                        if (locks.ContainsKey(key))
                         {
                             // Only the instance that registered the key may remove it, so disposing
                             // a reusing instance leaves the entry in place.
-                            if (d[key].Target == dbLock)
+                            if (locks[key].Target == dbLock)
                             {
-                                d.Remove(key);
+                                locks.Remove(key);
                             }
                         }
                     });
@@ -74,10 +74,10 @@ namespace Cydemex.TalroZa.Server.DbCore
 
             public void Clear()
             {
-                l.EnterWriteLockScope(
+                syncLock.EnterWriteLockScope(
                     () =>
                     {
-                        d.Clear();
+                        locks.Clear();
                     });
             }
 
@@ -87,11 +87,11 @@ namespace Cydemex.TalroZa.Server.DbCore
                 // The key is built outside the read lock; it only reads the lock's own fields.
                 string key = ResolveLockKey(dbLock);
 
-                l.EnterReadLockScope(
+                syncLock.EnterReadLockScope(
                     () =>
                     {
-                        if (d.ContainsKey(key))
-                            result = d[key].Target as DbLockBase;
+                        if (locks.ContainsKey(key))
+                            result = locks[key].Target as DbLockBase;
                     });
 
                 return result;
@@ -99,15 +99,15 @@ namespace Cydemex.TalroZa.Server.DbCore
 
             public bool IsLockOwner(DbLockBase dbLock)
             {
-                DbLockBase l = Find(dbLock);
+                DbLockBase registered = Find(dbLock);
 
                 // Returns true when nobody on this thread holds the key, meaning this instance may
                 // go to the database itself.
-                if (l == null)
+                if (registered == null)
                     return true;
 
                 // False here means another instance on this thread already holds the same key.
-                return l.InternalLockID == dbLock.InternalLockID;
+                return registered.InternalLockID == dbLock.InternalLockID;
             }
 
             public static string ResolveLockKey(DbLockBase dbLock)
@@ -482,11 +482,11 @@ namespace Cydemex.TalroZa.Server.DbCore
                 */
                 if(!CurrentLocks.IsLockOwner(this))
                 {
-                    var ll = CurrentLocks.Find(this);
+                    var registered = CurrentLocks.Find(this);
 
                     // Sharing the LockID means both instances refer to the same database row.
-                    LockID = ll.LockID;
-                    _ReusedLock = ll;
+                    LockID = registered.LockID;
+                    _ReusedLock = registered;
                     return true;
                 }
 
