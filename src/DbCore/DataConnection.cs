@@ -570,8 +570,7 @@ namespace Cydemex.TalroZa.Server.DbCore
 		{
 			// connTransaction is null outside a transaction or after completion, so the command
 			// then runs without one.
-			IDbCommand cmd = CreateCommand(DbConnection, connTransaction);
-			return cmd;
+			return CreateCommand(DbConnection, connTransaction);
 		}
 
 		private IDbCommand CreateCommand(IDbConnection conn, IDbTransaction transaction)

@@ -175,9 +175,7 @@ namespace Cydemex.TalroZa.Server.DbCore
         /// </summary>
         public DbTableInfo GetTableInfo(String TableName)
         {
-            DbTableInfo result = null;
-
-            result = this.TableInfos[TableName];
+            DbTableInfo result = this.TableInfos[TableName];
             if (result == null)
             {
                 result = this.ViewInfos[TableName];

@@ -244,8 +244,7 @@ namespace Cydemex.TalroZa.Server.DbCore
 				throw new Exception("UniqueID måste innehålla värden för alla de kolumner som ingår i nyckelbegreppet och enbart dessa");
 
 			//do the base procedure
-			PagePosition pp = this.GetPagePositionFromKey(id);
-			return pp;
+			return this.GetPagePositionFromKey(id);
 		}
 
 		public PagePosition GetPagePosition(TDbRecord ObjectToFind)
@@ -255,8 +254,7 @@ namespace Cydemex.TalroZa.Server.DbCore
 			int cntr = 0;
 			for (; cntr < cols.Length; cntr++)
 				id[cntr] = ObjectToFind[cols[cntr]];
-			PagePosition pp = this.GetPagePositionFromKey(id);
-			return pp;
+			return this.GetPagePositionFromKey(id);
 		}
 
 		/// <summary>

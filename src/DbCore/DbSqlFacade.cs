@@ -394,8 +394,7 @@ namespace Cydemex.TalroZa.Server.DbCore
             try
             {
                 PrepareCommand(cmd.CommandText);
-                object o = cmd.ExecuteScalar();
-                return o;
+                return cmd.ExecuteScalar();
             }
             catch (SqlException e)
             {
@@ -434,8 +433,7 @@ namespace Cydemex.TalroZa.Server.DbCore
             try
             {
                 PrepareCommand(cmd.CommandText);
-                IDataReader drr = cmd.ExecuteReader(cmdBehavior);
-                return drr;
+                return cmd.ExecuteReader(cmdBehavior);
             }
             catch (SqlException sqle)
             {
