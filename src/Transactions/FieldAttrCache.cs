@@ -26,10 +26,9 @@ namespace Cydemex.TalroZa.Server.Transactions
 				workType = workType.BaseType;
 			}
 
-			FieldInfo[] myfields = allFields.ToArray();
 			List<FieldAttr> fieldAttrs = new List<FieldAttr>();
 			object[] transactionSensitiveAttributes;
-			foreach (FieldInfo fi in myfields)
+			foreach (FieldInfo fi in allFields)
 			{
 				transactionSensitiveAttributes = fi.GetCustomAttributes(typeof(TransactionSensitiveAttribute), true);
 				if (transactionSensitiveAttributes.Length > 0)

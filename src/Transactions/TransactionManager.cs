@@ -198,27 +198,23 @@ namespace Cydemex.TalroZa.Server.Transactions
 		}
 		static internal void AddScope(TransactionScope transactionScope)
 		{
-			TransactionManager tm = GetManager();
-			tm.PushScope(transactionScope);
+			GetManager().PushScope(transactionScope);
 		}
 
 		static internal Transaction GetCurrentTransaction()
 		{
-			TransactionManager transactionManager = GetManager();
-			StackObject transactionStackTop = transactionManager.CurrentScope();
+			StackObject transactionStackTop = GetManager().CurrentScope();
 			return transactionStackTop == null ? null : transactionStackTop.transaction;
 		}
 
 		static internal void ExitCurrentTransactionScopeRollback(TransactionScope transactionScope)
 		{
-			TransactionManager transactionManager = GetManager();
-			transactionManager.ExitScopeRollback(transactionScope);
+			GetManager().ExitScopeRollback(transactionScope);
 		}
 
 		static internal void ExitCurrentTransactionScopeCommit(TransactionScope transactionScope)
 		{
-			TransactionManager transactionManager = GetManager();
-			transactionManager.ExitScopeCommit(transactionScope);
+			GetManager().ExitScopeCommit(transactionScope);
 		}
 	}
 
