@@ -189,19 +189,19 @@ namespace Cydemex.TalroZa.Server.TempTables
 							actualName = cleanedName;
 							break;
 						case TempTableEnum.legacyTableInDbUnique:
-							actualName = (cleanedName + "_" + ComputeHash());
+							actualName = (cleanedName + "_" + CreateUniqueSuffix());
 							break;
 						case TempTableEnum.tableInTempDbPrivate:
 							actualName = ("#" + cleanedName);
 							break;
 						case TempTableEnum.tableInTempDbPrivateUnique:
-							actualName = ("#" + cleanedName + "_" + ComputeHash());
+							actualName = ("#" + cleanedName + "_" + CreateUniqueSuffix());
 							break;
 						case TempTableEnum.legacyTableInTempDbGlobal:
 							actualName = ("##" + cleanedName);
 							break;
 						case TempTableEnum.legacyTableInTempDbGlobalUnique:
-							actualName = ("##" + cleanedName + "_" + ComputeHash());
+							actualName = ("##" + cleanedName + "_" + CreateUniqueSuffix());
 							break;
 					}
 				}
@@ -470,7 +470,7 @@ namespace Cydemex.TalroZa.Server.TempTables
 			legacyDefinition = tableDefinition;
 		}
 
-		private string ComputeHash()
+		private string CreateUniqueSuffix()
 		{
 			return (Guid.NewGuid().ToString().Replace('-', '_'));
 		}
