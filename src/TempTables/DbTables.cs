@@ -72,20 +72,20 @@ namespace Cydemex.TalroZa.Server.TempTables
 
 
 	/// <summary>
-	/// cr holds an optional select statement. When it is set, buildFromSelect replaces the column
-	/// list with that statement's schema.
+	/// When an optional select statement is given, buildFromSelect replaces the column list with
+	/// that statement's schema.
 	/// </summary>
 	public class TempDataColumns : List<DataColumn>
 	{
-		string cr;
+		string selectStatement;
 		public TempDataColumns()
 		{
-			cr = string.Empty;
+			selectStatement = string.Empty;
 		}
 		public TempDataColumns(string selectSqlStatement)
 			:this()
 		{
-			cr = selectSqlStatement;
+			selectStatement = selectSqlStatement;
 		}
 
 		/// <summary>
@@ -140,11 +140,11 @@ namespace Cydemex.TalroZa.Server.TempTables
 		internal void buildFromSelect(DataConnection dataConnection)
 		{
 			// Columns built without a select statement are left unchanged.
-			if (cr == string.Empty)
+			if (selectStatement == string.Empty)
 				return;
 
 			DataTable t = new DataTable();
-			dataConnection.FillSchema(cr, t, false);
+			dataConnection.FillSchema(selectStatement, t, false);
 
 			// The list is cleared only after FillSchema succeeds, so a failing select keeps the
 			// old columns. The DataColumns are then added while they still belong to t.
@@ -355,8 +355,7 @@ namespace Cydemex.TalroZa.Server.TempTables
 		/// </param>
 		public bool DeleteTable(int index)
 		{
-			TempTable tt = tableList[index];
-			return DeleteTable(tt);
+			return DeleteTable(tableList[index]);
 		}
 
 
@@ -406,26 +405,20 @@ namespace Cydemex.TalroZa.Server.TempTables
 
         public TempTable Find(string tableName)
         {
-            TempTable tt;
-
             if (tableList == null)
                 return null;
 
             // Find compares against Name exactly, without trimming or case folding, unlike the
             // lookup by original name.
-            tt = tableList.Find(delegate(TempTable suspect) { return suspect.Name == tableName; });
-            return tt;
+            return tableList.Find(delegate(TempTable suspect) { return suspect.Name == tableName; });
         }
 
         public TempTable FindByOriginalName(string tableName)
         {
-            TempTable tt;
-
             if (tableList == null)
                 return null;
 
-            tt = tableList.Find(delegate(TempTable suspect) { return suspect.NameOriginal == tableName; });
-            return tt;
+            return tableList.Find(delegate(TempTable suspect) { return suspect.NameOriginal == tableName; });
         }
 		/// <summary>
 		/// Item med specificerat index
@@ -446,8 +439,7 @@ namespace Cydemex.TalroZa.Server.TempTables
 		/// </summary>
 		public string ItemName(int index)
 		{
-			TempTable tt;
-			tt = this[index];
+			TempTable tt = this[index];
 			if (tt == null)
 				return string.Empty;
 			else
